@@ -257,7 +257,7 @@ public static class ServiceManager
                     return;
                 }
             }
-            throw new TimeoutException($"Служба StartupMonitor не перешла в состояние работы за {timeoutMs / 1000} секунд.");
+            throw new System.TimeoutException($"Служба StartupMonitor не перешла в состояние работы за {timeoutMs / 1000} секунд.");
         }
         else
         {
