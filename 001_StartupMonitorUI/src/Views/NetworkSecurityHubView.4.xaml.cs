@@ -50,8 +50,7 @@ namespace StartupMonitor.UI.Views
                 {
                     query = query.Where(i =>
                         i.ProcessName.Contains(search, StringComparison.OrdinalIgnoreCase) ||
-                        i.RemoteAddress.Contains(search, StringComparison.OrdinalIgnoreCase) ||
-                        i.RemoteHost.Contains(search, StringComparison.OrdinalIgnoreCase)).ToList();
+                        i.RemoteAddress.Contains(search, StringComparison.OrdinalIgnoreCase)).ToList();
                 }
 
                 // Index 0 means all verdicts, and a missing combo box counts as 0. Indexes 1 to 5
@@ -61,11 +60,11 @@ namespace StartupMonitor.UI.Views
                 {
                     query = verdict switch
                     {
-                        1 => query.Where(i => i.Verdict == NetworkHistoryVerdict.Allowed).ToList(),
-                        2 => query.Where(i => i.Verdict == NetworkHistoryVerdict.Blocked).ToList(),
-                        3 => query.Where(i => i.Verdict == NetworkHistoryVerdict.Whitelisted).ToList(),
-                        4 => query.Where(i => i.Verdict == NetworkHistoryVerdict.Blacklisted).ToList(),
-                        5 => query.Where(i => i.Verdict == NetworkHistoryVerdict.RuleMatched).ToList(),
+                        1 => query.Where(i => i.Verdict == NetworkConnectionVerdict.Allowed).ToList(),
+                        2 => query.Where(i => i.Verdict == NetworkConnectionVerdict.Blocked).ToList(),
+                        3 => query.Where(i => i.Verdict == NetworkConnectionVerdict.Whitelist).ToList(),
+                        4 => query.Where(i => i.Verdict == NetworkConnectionVerdict.Blacklist).ToList(),
+                        5 => query.Where(i => i.Verdict == NetworkConnectionVerdict.AllowedByFirewallRule).ToList(),
                         _ => query
                     };
                 }
@@ -79,9 +78,9 @@ namespace StartupMonitor.UI.Views
                     var now = DateTime.UtcNow;
                     query = period switch
                     {
-                        1 => query.Where(i => i.Time >= now.AddHours(-1)).ToList(),
-                        2 => query.Where(i => i.Time >= now.AddHours(-24)).ToList(),
-                        3 => query.Where(i => i.Time >= now.AddDays(-7)).ToList(),
+                        1 => query.Where(i => i.Timestamp >= now.AddHours(-1)).ToList(),
+                        2 => query.Where(i => i.Timestamp >= now.AddHours(-24)).ToList(),
+                        3 => query.Where(i => i.Timestamp >= now.AddDays(-7)).ToList(),
                         _ => query
                     };
                 }
