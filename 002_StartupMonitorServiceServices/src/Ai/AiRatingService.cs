@@ -1065,6 +1065,21 @@ public class RatingsCache
     /// </summary>
     private readonly object _lock = new();
 
+    /// <summary>
+    /// Ratings are also written onto the stored entries, so they survive a restart and the next
+    /// run reads them back without a new AI request.
+    /// </summary>
+    private readonly JsonDataStore _dataStore;
+
+    public RatingsCache(JsonDataStore dataStore) => _dataStore = dataStore;
+
+    public int Count { get { lock (_lock) return _store.Count; } }
+
+    public void Remove(StartupEntry entry)
+    {
+        lock (_lock) _store.Remove(CacheKey(entry));
+    }
+
     /// <summary>Стабильный ключ кэша: FilePath + SHA256 (or CommandLine).
     /// Осознанно не включаем Name: одинаковый файл под разными именами должен попадать
     /// в кэш один раз, иначе каждый новый (Name,File) сжигает суточный лимит Groq.
@@ -1081,6 +1096,9 @@ public class RatingsCache
             // Expired items are not removed from the dictionary.
             if (_store.TryGetValue(key, out var v) && v.expiry > DateTime.UtcNow)
                 return v.rating;
+            // A rating stored on the entry by an earlier run counts as cached.
+            if (entry.AiRating > 0 && !_store.ContainsKey(key))
+                return new StartupRating { Score = entry.AiRating, Category = entry.AiCategory ?? "", Risk = entry.AiRisk ?? "", Recommendation = entry.AiRecommendation ?? "" };
             return null;
         }
     }
@@ -1089,5 +1107,14 @@ public class RatingsCache
     {
         // Overwrites any existing value and restarts the 24-hour lifetime.
         lock (_lock) _store[CacheKey(entry)] = (rating, DateTime.UtcNow + Ttl);
+
+        var stored = _dataStore.FindEntry(e => e.Id == entry.Id);
+        if (stored == null) return;
+        stored.AiRating = rating.Score;
+        stored.AiCategory = rating.Category;
+        stored.AiRisk = rating.Risk;
+        stored.AiRecommendation = rating.Recommendation;
+        stored.IsUserRating = entry.IsUserRating;
+        _dataStore.UpdateEntry(stored);
     }
 }
