@@ -110,51 +110,7 @@ internal class Program
             // already be set by this point.
             var builder = Host.CreateDefaultBuilder(args)
                 .UseSerilog()
-                .ConfigureServices((_, services) =>
-                {
-                    services.AddSingleton(dataStore);
-                    services.AddSingleton<MonitoringStateCoordinator>();
-                    services.AddSingleton<InitialScanTracker>();
-                    services.AddSingleton<StartupMonitor.Service.Services.Remote.RemoteNotificationService>();
-                    services.AddSingleton<NotificationService>();
-                    services.AddSingleton<BlacklistManager>();
-                    services.AddSingleton<WindowsFirewallService>();
-                    // The factory returns the concrete singleton, so the interface and
-                    // WindowsFirewallService share one instance.
-                    services.AddSingleton<StartupMonitor.Service.Services.Firewall.IPortDefenderFirewall>(sp => sp.GetRequiredService<WindowsFirewallService>());
-                    services.AddSingleton<ProcessNetworkTracker>();
-                    services.AddSingleton<NetworkTrafficHistoryService>();
-                    // Resolving from the singleton keeps a single NetworkTrafficHistoryService. A
-                    // plain AddHostedService would create a second, separate instance.
-                    services.AddHostedService<NetworkTrafficHistoryService>(sp => sp.GetRequiredService<NetworkTrafficHistoryService>());
-                    services.AddSingleton<StartupMonitor.Service.Services.Firewall.NetworkConnectionAlertService>();
-                    services.AddSingleton<StartupMonitor.Service.Services.Firewall.AccessMatrixCoordinatorService>();
-                    services.AddSingleton<StartupMonitor.Service.Services.Firewall.ProcessPortDefenderService>();
-                    services.AddHostedService<StartupMonitor.Service.Services.Firewall.AutoUnbanWorker>();
-                    services.AddSingleton<HashLookupService>();
-                    services.AddSingleton<SystemScannerService>();
-                    services.AddSingleton<ProcessStartupLinker>();
-                    services.AddSingleton<ProcessMetadataEnricher>();
-                    services.AddSingleton<StartupMonitor.Service.Services.ProcessMetricsTracker>();
-                    // Hosted services start in registration order, so the watchers are started
-                    // before the pipe servers at the end of the list.
-                    services.AddHostedService<RegistryWatcher>();
-                    services.AddHostedService<StartupFolderWatcher>();
-                    services.AddHostedService<ServiceWatcher>();
-                    services.AddHostedService<TaskSchedulerWatcher>();
-                    services.AddHostedService<OtherStartupLocationsWatcher>();
-                    services.AddSingleton<DelayedStartupManager>();
-                    // This uses the same pattern, so one DelayedStartupManager is both injected
-                    // and run as a hosted service.
-                    services.AddHostedService(sp => sp.GetRequiredService<DelayedStartupManager>());
-                    services.AddSingleton<KasperskyScanService>();
-                    services.AddSingleton<SnapshotManager>();
-                    services.AddSingleton<StartupMonitor.Service.Services.BootTime.BootTimeService>();
-                    services.AddSingleton<StartupMonitor.Service.Services.Update.GitHubUpdateService>();
-                    services.AddHostedService<WmiSubscriptionWatcher>();
-                    services.AddHostedService<PipeServer>();
-                    services.AddHostedService<EventPipeServer>();
-                });
+                .ConfigureServices((_, services) => ConfigureServices(services, dataStore));
 
             // Register as Windows Service only when NOT running in console mode
             if (!consoleMode)
@@ -192,5 +148,54 @@ internal class Program
         {
             Log.CloseAndFlush();
         }
+    }
+
+    /// <summary>
+    /// Registers the service's components. Main and the tests build their hosts from this one list.
+    /// </summary>
+    internal static void ConfigureServices(IServiceCollection services, JsonDataStore dataStore)
+    {
+        services.AddSingleton(dataStore);
+        services.AddSingleton<MonitoringStateCoordinator>();
+        services.AddSingleton<InitialScanTracker>();
+        services.AddSingleton<StartupMonitor.Service.Services.Remote.RemoteNotificationService>();
+        services.AddSingleton<NotificationService>();
+        services.AddSingleton<BlacklistManager>();
+        services.AddSingleton<WindowsFirewallService>();
+        // The factory returns the concrete singleton, so the interface and
+        // WindowsFirewallService share one instance.
+        services.AddSingleton<StartupMonitor.Service.Services.Firewall.IPortDefenderFirewall>(sp => sp.GetRequiredService<WindowsFirewallService>());
+        services.AddSingleton<ProcessNetworkTracker>();
+        services.AddSingleton<NetworkTrafficHistoryService>();
+        // Resolving from the singleton keeps a single NetworkTrafficHistoryService. A
+        // plain AddHostedService would create a second, separate instance.
+        services.AddHostedService<NetworkTrafficHistoryService>(sp => sp.GetRequiredService<NetworkTrafficHistoryService>());
+        services.AddSingleton<StartupMonitor.Service.Services.Firewall.NetworkConnectionAlertService>();
+        services.AddSingleton<StartupMonitor.Service.Services.Firewall.AccessMatrixCoordinatorService>();
+        services.AddSingleton<StartupMonitor.Service.Services.Firewall.ProcessPortDefenderService>();
+        services.AddHostedService<StartupMonitor.Service.Services.Firewall.AutoUnbanWorker>();
+        services.AddSingleton<HashLookupService>();
+        services.AddSingleton<SystemScannerService>();
+        services.AddSingleton<ProcessStartupLinker>();
+        services.AddSingleton<ProcessMetadataEnricher>();
+        services.AddSingleton<StartupMonitor.Service.Services.ProcessMetricsTracker>();
+        // Hosted services start in registration order, so the watchers are started
+        // before the pipe servers at the end of the list.
+        services.AddHostedService<RegistryWatcher>();
+        services.AddHostedService<StartupFolderWatcher>();
+        services.AddHostedService<ServiceWatcher>();
+        services.AddHostedService<TaskSchedulerWatcher>();
+        services.AddHostedService<OtherStartupLocationsWatcher>();
+        services.AddSingleton<DelayedStartupManager>();
+        // This uses the same pattern, so one DelayedStartupManager is both injected
+        // and run as a hosted service.
+        services.AddHostedService(sp => sp.GetRequiredService<DelayedStartupManager>());
+        services.AddSingleton<KasperskyScanService>();
+        services.AddSingleton<SnapshotManager>();
+        services.AddSingleton<StartupMonitor.Service.Services.BootTime.BootTimeService>();
+        services.AddSingleton<StartupMonitor.Service.Services.Update.GitHubUpdateService>();
+        services.AddHostedService<WmiSubscriptionWatcher>();
+        services.AddHostedService<PipeServer>();
+        services.AddHostedService<EventPipeServer>();
     }
 }

@@ -35,36 +35,45 @@ public class ServiceWatcher : BackgroundService
         await InitialScan(stoppingToken);
         _tracker.MarkCompleted();
 
-        // WITHIN 5 seconds makes WMI poll for new instances, so an event can arrive up to about 5
-        // s after the change.
-        var createQuery = new WqlEventQuery(
-            "__InstanceCreationEvent",
-            TimeSpan.FromSeconds(5),
-            "TargetInstance ISA 'Win32_Service'");
+        // Without WMI (service stopped, or not Windows) only the initial scan stands; the host
+        // keeps running, as the other watchers do.
+        try
+        {
+            // WITHIN 5 seconds makes WMI poll for new instances, so an event can arrive up to about 5
+            // s after the change.
+            var createQuery = new WqlEventQuery(
+                "__InstanceCreationEvent",
+                TimeSpan.FromSeconds(5),
+                "TargetInstance ISA 'Win32_Service'");
 
-        using var createWatcher = new ManagementEventWatcher(createQuery);
-        createWatcher.EventArrived += OnServiceCreated;
-        createWatcher.Start();
+            using var createWatcher = new ManagementEventWatcher(createQuery);
+            createWatcher.EventArrived += OnServiceCreated;
+            createWatcher.Start();
 
-        // Слушатель модификации WMI для перехвата смены StartMode на Auto
-        var modQuery = new WqlEventQuery(
-            "__InstanceModificationEvent",
-            TimeSpan.FromSeconds(5),
-            "TargetInstance ISA 'Win32_Service' AND TargetInstance.StartMode = 'Auto' AND PreviousInstance.StartMode != 'Auto'");
+            // Слушатель модификации WMI для перехвата смены StartMode на Auto
+            var modQuery = new WqlEventQuery(
+                "__InstanceModificationEvent",
+                TimeSpan.FromSeconds(5),
+                "TargetInstance ISA 'Win32_Service' AND TargetInstance.StartMode = 'Auto' AND PreviousInstance.StartMode != 'Auto'");
 
-        using var modWatcher = new ManagementEventWatcher(modQuery);
-        // Both subscriptions share one handler, which re-reads StartMode and ignores anything that
-        // is not Auto.
-        modWatcher.EventArrived += OnServiceCreated;
-        modWatcher.Start();
+            using var modWatcher = new ManagementEventWatcher(modQuery);
+            // Both subscriptions share one handler, which re-reads StartMode and ignores anything that
+            // is not Auto.
+            modWatcher.EventArrived += OnServiceCreated;
+            modWatcher.Start();
 
-        // The finally stops both watchers when the stop token cancels the delay, before the using
-        // declarations dispose them.
-        try { await Task.Delay(-1, stoppingToken); }
-        finally 
-        { 
-            try { createWatcher.Stop(); } catch { }
-            try { modWatcher.Stop(); } catch { }
+            // The finally stops both watchers when the stop token cancels the delay, before the using
+            // declarations dispose them.
+            try { await Task.Delay(-1, stoppingToken); }
+            finally 
+            { 
+                try { createWatcher.Stop(); } catch { }
+                try { modWatcher.Stop(); } catch { }
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "ServiceWatcher: не удалось подписаться на события WMI Win32_Service, слежение за новыми службами отключено");
         }
     }
 

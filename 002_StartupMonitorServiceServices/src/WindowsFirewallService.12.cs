@@ -55,7 +55,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
         }
     }
 
-    private static object CreatePolicy(out object? raw)
+    private static dynamic CreatePolicy(out object? raw)
     {
         // Passing false returns null instead of throwing, so a missing class surfaces as
         // FirewallNotAvailableException like the other failures.

@@ -1,7 +1,5 @@
 using System.Net;
 using Microsoft.Win32.TaskScheduler;
-using StartupMonitor.Service.Utils;
-using StartupMonitor.Service.Services.Firewall.Legacy;
 using StartupMonitor.Shared.Models.Firewall;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -368,7 +366,7 @@ public sealed partial class WindowsFirewallService : StartupMonitor.Service.Serv
         string name, string description,
         FirewallDirection direction, FirewallAction action,
         FirewallProtocol protocol,
-        string localPorts = "", string remoteAddresses = "",
+        string localPorts = "", string remoteIps = "",
         string? remotePorts = null, string? applicationPath = null)
     {
         return new FirewallRuleDto
@@ -380,7 +378,7 @@ public sealed partial class WindowsFirewallService : StartupMonitor.Service.Serv
             Protocol        = protocol,
             LocalPorts      = localPorts,
             RemotePorts     = remotePorts,
-            RemoteAddresses = remoteAddresses,
+            RemoteAddresses = remoteIps,
             ApplicationPath = applicationPath,
             Enabled         = true,
             Profiles        = FirewallProfile.All,

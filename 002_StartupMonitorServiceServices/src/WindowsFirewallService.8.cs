@@ -234,20 +234,20 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
             SecurityPresetType.MaxPrivacy =>
                 new List<FirewallRuleDto>
                 {
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_MaxPrivacy_Telemetry",
                         "MaxPrivacy: блокировка телеметрии Microsoft (диапазоны IP телеметрии).",
                         FirewallDirection.Outbound, FirewallAction.Block, (FirewallProtocol)ProtoAny,
                         localPorts: "",
                         remoteIps: "20.180.0.0/16,51.10.0.0/16,13.107.4.0/24,20.190.128.0/18",
                         remotePorts: null, applicationPath: null),
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_MaxPrivacy_Cortana",
                         "MaxPrivacy: блокировка Cortana (SearchUI) — исходящие соединения.",
                         FirewallDirection.Outbound, FirewallAction.Block, (FirewallProtocol)ProtoAny,
                         localPorts: "", remoteIps: "", remotePorts: null,
                         applicationPath: "%SystemRoot%\\SystemApps\\Microsoft.Windows.Cortana_cw5n1h2txyewy\\SearchUI.exe"),
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_MaxPrivacy_Diagnostics",
                         "MaxPrivacy: блокировка диагностических серверов Microsoft.",
                         FirewallDirection.Outbound, FirewallAction.Block, FirewallProtocol.Tcp,
@@ -258,19 +258,19 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
             SecurityPresetType.Gaming =>
                 new List<FirewallRuleDto>
                 {
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_Gaming_Steam",
                         "Gaming: входящие Steam (27015-27036 TCP/UDP).",
                         FirewallDirection.Inbound, FirewallAction.Allow, (FirewallProtocol)ProtoAny,
                         localPorts: "27015-27036",
                         remoteIps: "", remotePorts: null, applicationPath: null),
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_Gaming_BattleNet",
                         "Gaming: входящие Battle.net (3724, 1119 TCP).",
                         FirewallDirection.Inbound, FirewallAction.Allow, FirewallProtocol.Tcp,
                         localPorts: "3724,1119",
                         remoteIps: "", remotePorts: null, applicationPath: null),
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_Gaming_EpicGames",
                         "Gaming: входящие Epic Games (5222, 443, 3478-3479).",
                         FirewallDirection.Inbound, FirewallAction.Allow, FirewallProtocol.Tcp,
@@ -280,25 +280,25 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
             SecurityPresetType.PublicWifi =>
                 new List<FirewallRuleDto>
                 {
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_PublicWifi_NetBIOS",
                         "PublicWifi: блокировка входящих NetBIOS (137-139).",
                         FirewallDirection.Inbound, FirewallAction.Block, (FirewallProtocol)ProtoAny,
                         localPorts: "137-139",
                         remoteIps: "", remotePorts: null, applicationPath: null),
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_PublicWifi_SMB",
                         "PublicWifi: блокировка входящего SMB (445).",
                         FirewallDirection.Inbound, FirewallAction.Block, FirewallProtocol.Tcp,
                         localPorts: "445",
                         remoteIps: "", remotePorts: null, applicationPath: null),
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_PublicWifi_RDP",
                         "PublicWifi: блокировка входящего RDP (3389).",
                         FirewallDirection.Inbound, FirewallAction.Block, FirewallProtocol.Tcp,
                         localPorts: "3389",
                         remoteIps: "", remotePorts: null, applicationPath: null),
-                    MkPresetRule(
+                    CreateManagedRuleDto(
                         "StartupMonitor_Preset_PublicWifi_RPC",
                         "PublicWifi: блокировка входящего RPC (135).",
                         FirewallDirection.Inbound, FirewallAction.Block, FirewallProtocol.Tcp,

@@ -14,8 +14,6 @@ public class HashLookupService
     private readonly SemaphoreSlim _scanLock = new(1, 1);
     private readonly HashSet<string> _sessionScanned = new(); // не переснимать один раз проверенное
 
-    private const string LookupUrl = "https://hashlookup.circl.lu/api/lookup/sha256/";
-
     public HashLookupService(JsonDataStore store, ILogger<HashLookupService> logger)
     {
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -64,7 +62,7 @@ public class HashLookupService
 
     private async Task<(string zone, string detection, string status)> QueryHashAsync(string sha256, CancellationToken ct)
     {
-        var url = LookupUrl + sha256;
+        var url = _store.GetSettings().HashLookupUrl + sha256;
         try
         {
             using var response = await _http.GetAsync(url, ct);

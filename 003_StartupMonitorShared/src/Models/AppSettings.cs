@@ -27,6 +27,7 @@ public class AppSettings
     [JsonPropertyName("telegram_enabled")] public bool TelegramEnabled { get; set; }
     [JsonPropertyName("telegram_bot_token")] public string TelegramBotToken { get; set; } = string.Empty;
     [JsonPropertyName("telegram_chat_id")] public string TelegramChatId { get; set; } = string.Empty;
+    [JsonPropertyName("telegram_api_url")] public string TelegramApiUrl { get; set; } = "https://api.telegram.org";
     [JsonPropertyName("discord_webhook_enabled")] public bool DiscordWebhookEnabled { get; set; }
     [JsonPropertyName("discord_webhook_url")] public string DiscordWebhookUrl { get; set; } = string.Empty;
 
@@ -37,6 +38,7 @@ public class AppSettings
     [JsonPropertyName("kaspersky_enabled")] public bool KasperskyEnabled { get; set; } = true;
     [JsonPropertyName("kaspersky_api_key")] public string KasperskyApiKey { get; set; } = "<KASPERSKY_API_KEY>";
     [JsonPropertyName("kaspersky_api_url")] public string KasperskyApiUrl { get; set; } = "https://opentip.kaspersky.com/api/v1/search/hash";
+    [JsonPropertyName("hash_lookup_url")] public string HashLookupUrl { get; set; } = "https://hashlookup.circl.lu/api/lookup/sha256/";
 
     [JsonPropertyName("guard_block_temp_path")] public bool GuardBlockTempPath { get; set; }
     [JsonPropertyName("guard_block_unsigned")] public bool GuardBlockUnsigned { get; set; }

@@ -367,7 +367,7 @@ public class PipeServer : BackgroundService
         }
     }
 
-    private async Task<PipeMessage> ProcessMessage(PipeMessage message, CancellationToken ct = default)
+    internal async Task<PipeMessage> ProcessMessage(PipeMessage message, CancellationToken ct = default)
     {
         using var profile = ExecutionProfiler.Profile("Service.PipeProcessMessage");
         var response = new PipeMessage { Type = "Success" };
@@ -728,7 +728,7 @@ public class PipeServer : BackgroundService
                         var model = aiPayload?.Model;
                         var testResult = await _aiRating.TestConnectionAsync(key, url, model);
                         response.Type = "TestAiConnectionResponse";
-                        response.Payload = JsonSerializer.Serialize(new { success = testResult.success, message = testResult.message }, JsonOptions);
+                        response.Payload = JsonSerializer.Serialize(new { success = testResult.Success, message = testResult.Message }, JsonOptions);
                         break;
                     }
 
@@ -1401,7 +1401,7 @@ public class PipeServer : BackgroundService
                                 Type = "DownloadUpdateProgress",
                                 Payload = System.Text.Json.JsonSerializer.Serialize(progressInfo, JsonOptions)
                             });
-                        });
+                        }, CancellationToken.None);
                     });
                     response.Type = "Success";
                     break;
@@ -2208,8 +2208,8 @@ public class PipeServer : BackgroundService
                                 response.Type = "EvaluateNetworkAlertResponse";
                                 response.Payload = JsonSerializer.Serialize(
                                     new StartupMonitor.Shared.Models.EvaluateNetworkAlertResponsePayload(
-                                        req.AlertId, eval.Value.SuggestedIntent,
-                                        eval.Value.Category, eval.Value.Risk, eval.Value.Explanation),
+                                        req.AlertId, eval.Value.Purpose,
+                                        eval.Value.BlockingRisk, eval.Value.Recommendation, eval.Value.RecommendedAction),
                                     JsonOptions);
                             }
                             else
@@ -2698,9 +2698,17 @@ public class PipeServer : BackgroundService
 
                 try
                 {
-                    _logger.LogInformation("KasperskyScan: начинаю фоновую проверку хешей через Kaspersky OpenTIP");
                     var config = _store.Load();
-                    await _kaspersky.ScanAllAsync(config.Entries, ct);
+                    if (config.Settings.KasperskyEnabled && !string.IsNullOrWhiteSpace(config.Settings.KasperskyApiKey))
+                    {
+                        _logger.LogInformation("KasperskyScan: начинаю фоновую проверку хешей через Kaspersky OpenTIP");
+                        await _kaspersky.ScanAllAsync(config.Entries, ct);
+                    }
+                    else
+                    {
+                        // Without OpenTIP the hashes are looked up in the public hash database.
+                        await _hashLookup.ScanAllAsync(config.Entries, ct);
+                    }
                     _logger.LogInformation("KasperskyScan: фоновая проверка завершена");
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
