@@ -17,16 +17,21 @@ public sealed class JsonDataStore
     private const string SnapshotsFileName = "snapshots.json";
 
     /// <summary>
-    /// camelCase gives StartupEntry, BlacklistRule and RemovedEntry the lowercase "id" key that
-    /// ConfigurationMerge matches array items by; JsonPropertyName attributes (AppConfig,
-    /// AppSettings, HistoryEntry) keep their own names.
+    /// The naming policy writes "Id" as the lowercase "id" that ConfigurationMerge matches array
+    /// items by (entries, blacklist, removed); other names stay as declared, and JsonPropertyName
+    /// attributes (AppConfig, AppSettings, HistoryEntry) keep their own names.
     /// </summary>
     private static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
         PropertyNameCaseInsensitive = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+        PropertyNamingPolicy = new MergeKeyNamingPolicy()
     };
+
+    private sealed class MergeKeyNamingPolicy : JsonNamingPolicy
+    {
+        public override string ConvertName(string name) => name == "Id" ? "id" : name;
+    }
 
     private readonly string _configPath;
     private readonly string _snapshotsPath;
