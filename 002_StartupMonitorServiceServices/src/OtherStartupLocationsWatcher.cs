@@ -3,9 +3,6 @@ using Microsoft.Win32;
 using StartupMonitor.Shared.Diagnostics;
 using StartupMonitor.Shared.Helpers;
 using StartupMonitor.Shared.Models;
-using StartupMonitor.Shared.Registry;
-using StartupMonitor.Shared.Services;
-using StartupMonitor.Shared.Utils;
 
 namespace StartupMonitor.Service.Services;
 

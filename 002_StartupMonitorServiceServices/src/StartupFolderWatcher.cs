@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
-using StartupMonitor.Shared.Import;
 using StartupMonitor.Shared.Models;
 
 namespace StartupMonitor.Service.Services;

@@ -20,7 +20,7 @@ namespace StartupMonitor.Service.Services.Firewall
     /// </summary>
     public sealed class NetworkConnectionAlertService : IDisposable
     {
-        private static readonly ILogger Log = Serilog.Log.ForContext<NetworkConnectionAlertService>();
+        private static readonly Serilog.ILogger Log = Serilog.Log.ForContext<NetworkConnectionAlertService>();
 
         private readonly ProcessNetworkTracker _tracker;
         private readonly WindowsFirewallService _firewall;

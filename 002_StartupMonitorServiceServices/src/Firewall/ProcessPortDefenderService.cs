@@ -3,7 +3,6 @@ using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using StartupMonitor.Service.Services.Runtime;
-using StartupMonitor.Service.Services.Events;
 using StartupMonitor.Shared.Models;
 using StartupMonitor.Shared.Models.Firewall;
 
