@@ -1235,7 +1235,7 @@ namespace StartupMonitor.Service.Services.Firewall
         /// <summary>
         /// Строит исходящее правило фаерволла для приложения.
         /// </summary>
-        private static FirewallRuleDto BuildAppRule(string processPath, string? processName, FirewallAction action)
+        internal static FirewallRuleDto BuildAppRule(string processPath, string? processName, FirewallAction action)
         {
             var safeName = "app";
             try
