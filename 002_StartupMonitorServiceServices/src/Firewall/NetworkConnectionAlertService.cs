@@ -20,7 +20,7 @@ namespace StartupMonitor.Service.Services.Firewall
     /// </summary>
     public sealed class NetworkConnectionAlertService : IDisposable
     {
-        private static readonly ILogger Log = Serilog.Log.ForContext<NetworkConnectionAlertService>();
+        private static readonly Serilog.ILogger Log = Serilog.Log.ForContext<NetworkConnectionAlertService>();
 
         private readonly ProcessNetworkTracker _tracker;
         private readonly WindowsFirewallService _firewall;
@@ -1235,7 +1235,7 @@ namespace StartupMonitor.Service.Services.Firewall
         /// <summary>
         /// Строит исходящее правило фаерволла для приложения.
         /// </summary>
-        private static FirewallRuleDto BuildAppRule(string processPath, string? processName, FirewallAction action)
+        internal static FirewallRuleDto BuildAppRule(string processPath, string? processName, FirewallAction action)
         {
             var safeName = "app";
             try
