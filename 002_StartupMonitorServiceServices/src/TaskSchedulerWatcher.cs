@@ -6,7 +6,6 @@ using StartupMonitor.Shared.Diagnostics;
 using StartupMonitor.Shared.Helpers;
 using StartupMonitor.Shared.Models;
 using System.Text.Json;
-using Task = System.Threading.Tasks.Task;
 
 namespace StartupMonitor.Service.Services;
 
