@@ -286,12 +286,7 @@ public static class EntryOperations
 
     // ── Identity checks ──
 
-    public static bool IsProtectedProcessName(string name)
-    {
-        if (string.IsNullOrWhiteSpace(name)) return false;
-        var bare = Path.GetFileNameWithoutExtension(name.Trim().Trim('"'));
-        return SystemProtectionHelper.IsProtectedProcessName(name) || SystemProtectionHelper.IsProtectedProcessName(bare);
-    }
+    public static bool IsProtectedProcessName(string name) => SystemProtectionHelper.IsProtectedProcessName(name);
 
     /// <summary>The StartupMonitor Windows service itself.</summary>
     public static bool IsOwnService(StartupEntry entry)

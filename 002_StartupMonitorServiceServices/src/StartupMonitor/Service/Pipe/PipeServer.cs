@@ -503,7 +503,7 @@ public class PipeServer : BackgroundService
                                     response.Payload = restoreError ?? "Failed to restore blocked entry";
                                     break;
                                 }
-                                enableConfig.RemovedEntries.Remove(blockedEntry);
+                                _store.RemoveRemovedEntryByOriginalId(enToEnable.Id);
                             }
                         }
 
