@@ -720,7 +720,9 @@ public static class EntryOperations
             return (false, $"Процесс (PID {pid}) не найден.");
         }
 
-        if (pid == Environment.ProcessId || IsProtectedProcessName(actualName) || IsProtectedProcessName(name ?? ""))
+        if (pid == Environment.ProcessId)
+            return (false, $"Процесс службы StartupMonitor (PID {pid}) нельзя {(suspend ? "приостановить" : "возобновить")}.");
+        if (IsProtectedProcessName(actualName) || IsProtectedProcessName(name ?? ""))
             return (false, $"Процесс {actualName} является системным и защищён от {(suspend ? "приостановки" : "изменения состояния")}.");
 
         try
@@ -820,7 +822,11 @@ public static class EntryOperations
         var candidate = !string.IsNullOrWhiteSpace(filePath) ? filePath : WatcherHelper.ParsePath(commandLine ?? string.Empty);
         if (string.IsNullOrWhiteSpace(candidate)) return null;
 
-        candidate = Environment.ExpandEnvironmentVariables(candidate.Trim().Trim('"'));
+        candidate = Environment.ExpandEnvironmentVariables(candidate.Trim());
+        // A task's FilePath holds its whole action ("program args"): the program part is taken.
+        if (!File.Exists(candidate.Trim('"')) && candidate.Contains(' '))
+            candidate = WatcherHelper.ParsePath(candidate);
+        candidate = candidate.Trim('"');
         var windowsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         if (candidate.StartsWith(@"\??\", StringComparison.Ordinal)) candidate = candidate[4..];
         if (candidate.StartsWith(@"\SystemRoot\", StringComparison.OrdinalIgnoreCase))
