@@ -17,7 +17,7 @@ public partial class AiRatingService
     private async Task<StartupRating?> FetchRatingAsync(StartupEntry entry)
     {
         using var profile = ExecutionProfiler.Measure("Service.Ai.FetchRating");
-        var isRu = _uiLang != "en";
+        var isRu = _uiLang == "ru";
 
         if (IsSelfProjectEntry(entry))
         {

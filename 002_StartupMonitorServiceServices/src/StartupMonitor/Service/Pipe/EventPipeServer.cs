@@ -68,7 +68,7 @@ public class EventPipeServer : BackgroundService
                     var pipe = pending;
                     pending = null;
                     clientTasks[id] = Task.Run(() => ServeClientAsync(id, pipe, queue, stoppingToken), CancellationToken.None)
-                        .ContinueWith(_ => clientTasks.TryRemove(id, out _), TaskScheduler.Default);
+                        .ContinueWith(_ => clientTasks.TryRemove(id, out Task? _), TaskScheduler.Default);
                 }
                 catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
                 {
