@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32.TaskScheduler;
+using Task = System.Threading.Tasks.Task;
 using StartupMonitor.Shared.Diagnostics;
 using StartupMonitor.Shared.Helpers;
 using StartupMonitor.Shared.Models;
