@@ -2703,13 +2703,13 @@ public class PipeServer : BackgroundService
                     {
                         _logger.LogInformation("KasperskyScan: начинаю фоновую проверку хешей через Kaspersky OpenTIP");
                         await _kaspersky.ScanAllAsync(config.Entries, ct);
+                        _logger.LogInformation("KasperskyScan: фоновая проверка завершена");
                     }
                     else
                     {
                         // Without OpenTIP the hashes are looked up in the public hash database.
                         await _hashLookup.ScanAllAsync(config.Entries, ct);
                     }
-                    _logger.LogInformation("KasperskyScan: фоновая проверка завершена");
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
                 catch (Exception ex)
