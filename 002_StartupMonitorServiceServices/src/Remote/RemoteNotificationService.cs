@@ -26,19 +26,19 @@ public class RemoteNotificationService
     }
 
     public Task NotifyNewEntryAsync(StartupEntry entry)
-        => SendIfAsync(s => s.RemoteNotifyOnNewEntry,
+        => SendIfAsync(s => s.RemoteNotifyOnNewEntry, () =>
             $"🆕 Новая запись автозагрузки\n{Describe(entry)}");
 
     public Task NotifyThreatAsync(StartupEntry entry, CliThreatInfo threat)
-        => SendIfAsync(s => s.RemoteNotifyOnThreat,
+        => SendIfAsync(s => s.RemoteNotifyOnThreat, () =>
             $"⚠️ Угроза в автозагрузке ({threat?.ThreatLevel})\n{Describe(entry)}\n{threat?.Description}".TrimEnd());
 
     public Task NotifyBlockedAsync(StartupEntry entry, string reason)
-        => SendIfAsync(s => s.RemoteNotifyOnBlocked,
+        => SendIfAsync(s => s.RemoteNotifyOnBlocked, () =>
             $"⛔ Заблокировано: {reason}\n{Describe(entry)}");
 
     public Task NotifyUpdateAvailableAsync(string version, string title, string downloadUrl)
-        => SendIfAsync(_ => true,
+        => SendIfAsync(_ => true, () =>
             $"⬆️ Доступно обновление Startup Monitor v{version}\n{title}\n{downloadUrl}".TrimEnd());
 
     /// <summary>
@@ -65,12 +65,17 @@ public class RemoteNotificationService
         return (results.All(r => r.ok), string.Join(" ", results.Select(r => r.message)));
     }
 
-    private async Task SendIfAsync(Func<AppSettings, bool> wanted, string text)
+    /// <summary>
+    /// Everything, the message text included, is built inside the try, so the Notify* calls that
+    /// NotificationService does not await never throw and never leave a faulted task.
+    /// </summary>
+    private async Task SendIfAsync(Func<AppSettings, bool> wanted, Func<string> buildText)
     {
         try
         {
             var settings = _store.GetSettings();
             if (!wanted(settings)) return;
+            var text = buildText();
             if (settings.TelegramEnabled && HasTelegram(settings))
                 await TrySendAsync("Telegram", () => SendTelegramAsync(settings, text)).ConfigureAwait(false);
             if (settings.DiscordWebhookEnabled && HasDiscord(settings))
