@@ -270,7 +270,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     {
                         Id = Guid.NewGuid().ToString(),
                         Timestamp = DateTime.Now,
-                        Level = LogLevel.Debug,
+                        Level = "Debug",
                         Message = logInfo,
                         FullLine = logInfo
                     }
@@ -285,10 +285,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            // The search text is captured before the dispatcher call.
-            var filter = LogSearchText;
             _allLogEntries = logs;
-            Application.Current?.Dispatcher?.Invoke(() => ApplyLogFilter(filter));
+            Application.Current?.Dispatcher?.Invoke(() => ApplyLogFilter());
         }
         catch
         {

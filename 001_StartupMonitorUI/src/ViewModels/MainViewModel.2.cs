@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using StartupMonitor.Shared.Models;
-using StartupMonitor.Shared.Enums;
 using StartupMonitor.Shared.Helpers;
 using StartupMonitor.UI.Services;
 using StartupMonitor.UI.Views.Dialogs;
@@ -318,11 +317,13 @@ namespace StartupMonitor.UI.ViewModels
         private readonly object _entriesLock = new();
         private HashSet<string> _previousEntryIds = [];
 
-        private string _sortColumn = "name";
-        private bool _sortAscending = true;
-
+        [ObservableProperty]
         private string _serviceStatusDetails = "...";
+
+        [ObservableProperty]
         private string _serviceVersion = "1.0.25";
+
+        [ObservableProperty]
         private int? _servicePid = null;
 
         [ObservableProperty]

@@ -15,8 +15,6 @@ namespace StartupMonitor.UI.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-    public HashSet<string> SnapshotAddedEntryIds { get; }
-    public Dictionary<string, string> SnapshotModifiedEntrySummaries { get; }
     public event Action OpenSystemInfoRequested;
     [RelayCommand]
     public void OpenSystemInfo()

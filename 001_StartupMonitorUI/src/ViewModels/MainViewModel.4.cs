@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using StartupMonitor.Shared.Audit;
 using StartupMonitor.Shared.Audit.Models;
-using StartupMonitor.Shared.Constants;
 using StartupMonitor.Shared.Helpers;
 using StartupMonitor.Shared.Models;
 using StartupMonitor.Shared.Models.Firewall;
@@ -563,7 +562,7 @@ namespace StartupMonitor.UI.ViewModels
                 var firstAlert = alerts[0];
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    var window = new StartupMonitor.UI.Views.NetworkConnectionAlertWindow(firstAlert);
+                    var window = new StartupMonitor.UI.Views.Dialogs.NetworkConnectionAlertWindow(firstAlert, _pipeClient);
                     // Closing the window is the only normal path that clears the flag; without
                     // this handler no further alerts would ever be shown.
                     window.Closed += (_, _) => Interlocked.Exchange(ref _isAlertWindowOpen, 0);

@@ -40,11 +40,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     [ObservableProperty] private string _pauseMonitoringButtonIcon = "PauseCircle24";
 
-    [ObservableProperty] private int _totalCount;
-    [ObservableProperty] private int _enabledCount;
-    [ObservableProperty] private int _blockedCount;
     [ObservableProperty] private string _aiTestStatusMessage = "";
-    [ObservableProperty] private bool _aiTestSuccess;
 
     [ObservableProperty] private ObservableCollection<StartupEntry> _entries = new();
     /// <summary>
@@ -58,8 +54,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty] private bool _notifyOnNewEntry = true;
     [ObservableProperty] private bool _minimizeToTray;
     [ObservableProperty] private bool _startWithWindows;
-    [ObservableProperty] private bool _strictMode;
-    [ObservableProperty] private bool _cpuThrottleEnabled;
     /// <summary>
     /// A CPU percentage, logged with a percent sign, so the default 30 means 30%.
     /// </summary>
@@ -67,16 +61,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _currentCpuUsageText = "CPU: --%";
     [ObservableProperty] private string _cpuUsagePercentText = "--%";
     [ObservableProperty] private string _cpuUsageDetailText = "Getting CPU info...";
-    [ObservableProperty] private bool _autoBlockOnRemove;
-    [ObservableProperty] private bool _killOnDisable;
-    [ObservableProperty] private bool _silentMode;
 
     // --- AI Security ---
     [ObservableProperty] private bool _aiEnabled;
     [ObservableProperty] private string _aiApiKey = "";
     [ObservableProperty] private string _aiApiUrl = "";
     [ObservableProperty] private string _aiModel = "gpt-4o";
-    [ObservableProperty] private bool _aiAutonomousNetworkDecisionsEnabled;
     /// <summary>
     /// The mode is held as plain text and written to settings unchanged, without checking it
     /// against any list of modes.

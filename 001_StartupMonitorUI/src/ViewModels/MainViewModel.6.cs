@@ -37,13 +37,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _isAgentRunning;
 
-    [ObservableProperty]
-    private bool _isAiTesting;
-
-    /// <summary>
-    /// Inverse of IsAiTesting for bindings that need the negated flag.
-    /// </summary>
-    public bool IsNotAiTesting => !IsAiTesting;
 
     [ObservableProperty]
     private bool _kasperskyEnabled;
@@ -73,11 +66,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _kasperskyTestStatusMessage = "";
 
-    [ObservableProperty]
-    private bool _kasperskyTestSuccess;
-
-    [ObservableProperty]
-    private bool _isKasperskyTesting;
 
     /// <summary>
     /// Loads the current settings, overwrites only the scan service fields and saves the whole
@@ -133,33 +121,21 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _autoGuardMode = "Off";
 
-    [ObservableProperty]
-    private bool _guardBlockDangerousCli;
 
     partial void OnGuardBlockDangerousCliChanged(bool value) => SaveGuardSettings();
 
-    [ObservableProperty]
-    private bool _guardBlockTempPath;
 
     partial void OnGuardBlockTempPathChanged(bool value) => SaveGuardSettings();
 
-    [ObservableProperty]
-    private bool _guardBlockScripts;
 
     partial void OnGuardBlockScriptsChanged(bool value) => SaveGuardSettings();
 
-    [ObservableProperty]
-    private bool _guardBlockUnsigned;
 
     partial void OnGuardBlockUnsignedChanged(bool value) => SaveGuardSettings();
 
-    [ObservableProperty]
-    private bool _guardBlockNewServices;
 
     partial void OnGuardBlockNewServicesChanged(bool value) => SaveGuardSettings();
 
-    [ObservableProperty]
-    private bool _telegramEnabled;
 
     partial void OnTelegramEnabledChanged(bool value) => SaveNotificationSettings();
 
@@ -173,8 +149,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     partial void OnTelegramChatIdChanged(string value) => SaveNotificationSettings();
 
-    [ObservableProperty]
-    private bool _discordWebhookEnabled;
 
     partial void OnDiscordWebhookEnabledChanged(bool value) => SaveNotificationSettings();
 
@@ -201,20 +175,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _telegramTestStatusMessage = "";
 
-    [ObservableProperty]
-    private bool _telegramTestSuccess;
 
-    [ObservableProperty]
-    private bool _isTelegramTesting;
 
     [ObservableProperty]
     private string _discordTestStatusMessage = "";
 
-    [ObservableProperty]
-    private bool _discordTestSuccess;
 
-    [ObservableProperty]
-    private bool _isDiscordTesting;
 
     /// <summary>
     /// Same pattern as the scan service save: only the chat and webhook fields are copied onto the
@@ -302,14 +268,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _autoCheckUpdates = true;
 
-    [ObservableProperty]
-    private bool _autoDownloadUpdates;
-    [ObservableProperty]
-    private string? _skippedUpdateVersion;
     
 
-    [ObservableProperty]
-    private bool _isCheckingUpdates;
 
     [ObservableProperty]
     private string _updateStatusMessage = "";

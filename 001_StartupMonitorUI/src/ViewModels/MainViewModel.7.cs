@@ -4,11 +4,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using StartupMonitor.Shared.Constants;
-using StartupMonitor.Shared.Enums;
 using StartupMonitor.UI.Services;
-using StartupMonitor.UI.Features.Main;
-using StartupMonitor.UI.ViewModels.Tabs;
 using StartupMonitor.Shared.Models;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
@@ -18,25 +14,6 @@ namespace StartupMonitor.UI.ViewModels;
 public partial class MainViewModel : ObservableObject, IDisposable
 {
     [ObservableProperty] private bool _isDataLoaded;
-
-    [ObservableProperty]
-    private ObservableCollection<RemovedEntry> _removedEntries = new();
-
-    [ObservableProperty]
-    private ObservableCollection<HistoryEntry> _historyEntries = new();
-
-    [ObservableProperty]
-    private ObservableCollection<LogEntry> _logEntries = new();
-
-    [ObservableProperty] private string _logSearchText = "";
-
-    // Add Rule dialog fields
-    [ObservableProperty] private string _newRuleValue = "";
-    /// <summary>
-    /// Default values that the Add Rule dialog opens with.
-    /// </summary>
-    [ObservableProperty] private string _newRuleMatchType = "filename";
-    [ObservableProperty] private string _newRuleAction = "suspicious";
 
     [ObservableProperty]
     private bool _isSnapshotComparisonActive;
@@ -50,15 +27,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private int _savedSnapshotsCount;
     [ObservableProperty]
-    private SystemComputerInfo _computerInfo = new();
-    [ObservableProperty]
     private StartupMonitor.Shared.Models.BootTime.BootTimeReport? _bootTimeReport;
     [ObservableProperty]
     private bool _isBootTimeLoading;
-    [ObservableProperty]
-    private string _bootTimeDeltaText = "";
-    [ObservableProperty]
-    private string _bootTimeDeltaColor = "#64748B";
 
     partial void OnIsConnectedChanged(bool value)
     {

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using StartupMonitor.Shared.Diagnostics;
 using StartupMonitor.Shared.Models;
 using StartupMonitor.Shared.Models.BootTime;
@@ -11,6 +12,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 {
     public record SelectOption(string Display, string Code);
 
+    [RelayCommand]
     public async Task LoadDataAsync()
     {
         using var scope = ExecutionProfiler.Measure("UI.Main.LoadDataAsync");

@@ -360,21 +360,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     #endregion
 
-    #region Свойства AI → AutonomousDecision
-
-    /// <summary>
-    /// Labels are functions, so the text is read when shown and follows a language switch.
-    /// </summary>
-    public List<AutonomousDecisionModeOption> AutonomousDecisionModeOptions { get; } = new()
-    {
-        new("ObserveOnly", () => LocalizationService.Instance.AutoDecisionModeObserveOnly),
-        new("MonitorKaspersky", () => LocalizationService.Instance.AutoDecisionModeMonitorKaspersky),
-        new("MonitorAiThreat", () => LocalizationService.Instance.AutoDecisionModeMonitorAiThreat),
-        new("Active", () => LocalizationService.Instance.AutoDecisionModeActive)
-    };
-
-    #endregion
-
     #region AI-клиент
 
     [RelayCommand]
