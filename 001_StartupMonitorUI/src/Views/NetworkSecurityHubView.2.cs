@@ -97,7 +97,7 @@ namespace StartupMonitor.UI.Views
         }
 
         /// <summary>Строка таблицы правил фаервола.</summary>
-        public sealed class FirewallRuleRow
+        public sealed partial class FirewallRuleRow
         {
             public FirewallRuleRow(FirewallRuleDto dto)
             {

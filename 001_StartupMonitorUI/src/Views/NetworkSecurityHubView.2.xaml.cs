@@ -35,9 +35,9 @@ public partial class NetworkSecurityHubView : UserControl
     {
         try
         {
-            // Manual refresh passes forceRefresh: false, while the handlers that change bans pass
-            // true.
-            await LoadBansAsync(forceRefresh: false);
+            // Manual refresh reports its progress (silent: false), while the handlers that change
+            // bans pass true to keep their own result message.
+            await LoadBansAsync(silent: false);
         }
         catch (Exception ex)
         {
@@ -64,7 +64,7 @@ public partial class NetworkSecurityHubView : UserControl
             if (result?.Success == true)
             {
                 SetStatus(result.Message);
-                await LoadBansAsync(forceRefresh: true);
+                await LoadBansAsync(silent: true);
             }
             else
             {
@@ -108,7 +108,7 @@ public partial class NetworkSecurityHubView : UserControl
                 : "Служба не подтвердила сброс банов.");
             // The list reloads even when the service did not confirm, so the grid shows the actual
             // state.
-            await LoadBansAsync(forceRefresh: true);
+            await LoadBansAsync(silent: true);
         }
         catch (Exception ex)
         {

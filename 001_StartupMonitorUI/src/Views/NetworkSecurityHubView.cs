@@ -107,7 +107,7 @@ namespace StartupMonitor.UI.Views
                 {
                     await EnsureServiceAvailableAsync(
                         "Сетевой центр (брандмауэр, активные подключения, правила)",
-                        LocalizationService.Instance.GetString("ProtectionShortTitle"),
+                        LocalizationService.Instance["ProtectionShortTitle"],
                         "статус брандмауэра, список сетевых правил, активные соединения ОС, защита портов");
                     
                     await LoadAccessMatrixAsync();
@@ -124,6 +124,18 @@ namespace StartupMonitor.UI.Views
             // empty property name means every change is received.
             PropertyChangedEventManager.AddHandler(LocalizationService.Instance, OnLanguageChanged, string.Empty);
             ApplyHubHistoryFilter();
+        }
+
+        /// <summary>
+        /// A hub created from XAML gets its own pipe client, which is not connected yet. If the
+        /// service cannot be reached, the status line says which feature needs it and for what.
+        /// </summary>
+        private async Task EnsureServiceAvailableAsync(string feature, string title, string needs)
+        {
+            if (_pipeClient.IsConnected) return;
+            await _pipeClient.ConnectAsync();
+            if (!_pipeClient.IsConnected)
+                SetStatus($"{title}: служба Startup Monitor недоступна. {feature} получает от неё {needs}.");
         }
 
         private void OnLanguageChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
