@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using StartupMonitor.Shared.Infrastructure;
 using StartupMonitor.Shared.Models;
 using StartupMonitor.Shared.Models.Firewall;
 using StartupMonitor.UI.Controls;
