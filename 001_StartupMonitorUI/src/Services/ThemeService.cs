@@ -6,7 +6,8 @@ namespace StartupMonitor.UI.Services;
 
 /// <summary>
 /// Puts the theme brushes the windows ask for by DynamicResource into the application resources,
-/// in the dark or light palette. Replacing a brush under the same key repaints every window.
+/// in the dark or light palette, plus the text brush the windows themselves use. Replacing a brush
+/// under the same key repaints every window.
 /// </summary>
 public static class ThemeService
 {

@@ -16,8 +16,9 @@ public class FluentWindow : Window
 
     public FluentWindow()
     {
-        // Window backgrounds follow the application's theme brush, as the library's windows do.
+        // Window background and text follow the application's theme brushes, as the library's windows do.
         SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
     }
 
     public bool ExtendsContentIntoTitleBar

@@ -1,5 +1,4 @@
-// Stand-in for WPF-UI's Wpf.Ui.Controls.ToggleSwitch: a plain WPF ToggleButton that reads "Вкл"/"Выкл".
-using System.Windows;
+// Stand-in for WPF-UI's Wpf.Ui.Controls.ToggleSwitch: a plain WPF ToggleButton (checked = on).
 using System.Windows.Controls.Primitives;
 
 namespace Wpf.Ui.Controls;
@@ -8,15 +7,7 @@ public class ToggleSwitch : ToggleButton
 {
     public ToggleSwitch()
     {
-        MinWidth = 56;
-        UpdateLabel();
-        Checked += (_, _) => UpdateLabel();
-        Unchecked += (_, _) => UpdateLabel();
-        Indeterminate += (_, _) => UpdateLabel();
-    }
-
-    private void UpdateLabel()
-    {
-        Content = IsChecked == true ? "Вкл" : "Выкл";
+        MinWidth = 40;
+        MinHeight = 20;
     }
 }
