@@ -1,6 +1,6 @@
+using System.Globalization;
 using System.IO;
 using System.Windows;
-using System.Windows.Threading;
 using StartupMonitor.UI.Services;
 using StartupMonitor.UI.Views;
 using Wpf.Ui.Appearance;
@@ -60,7 +60,8 @@ public class App : Application
     {
         try
         {
-            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{Environment.CurrentManagedThreadId}] {message}{Environment.NewLine}";
+            var stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+            var line = $"{stamp} [{Environment.CurrentManagedThreadId}] {message}{Environment.NewLine}";
             lock (LogLock)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
