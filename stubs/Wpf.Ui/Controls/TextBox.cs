@@ -18,10 +18,12 @@ public class TextBox : System.Windows.Controls.TextBox
             new PropertyMetadata(null, (d, e) => ((TextBox)d)._decoration?.InvalidateVisual()));
 
     private DecorationAdorner? _decoration;
+    private AdornerLayer? _layer;
 
     public TextBox()
     {
         Loaded += (_, _) => AttachDecoration();
+        Unloaded += (_, _) => DetachDecoration();
         TextChanged += (_, _) => _decoration?.InvalidateVisual();
     }
 
@@ -43,7 +45,18 @@ public class TextBox : System.Windows.Controls.TextBox
         var layer = AdornerLayer.GetAdornerLayer(this);
         if (layer == null) return;
         _decoration = new DecorationAdorner(this);
+        _layer = layer;
         layer.Add(_decoration);
+    }
+
+    // The adorner lives in the window's adorner layer; it is removed while the box is out of the
+    // tree (e.g. on another tab) and added again when the box comes back.
+    private void DetachDecoration()
+    {
+        if (_decoration == null) return;
+        _layer?.Remove(_decoration);
+        _decoration = null;
+        _layer = null;
     }
 
     private sealed class DecorationAdorner : Adorner
