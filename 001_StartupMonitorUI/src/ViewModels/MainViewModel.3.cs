@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using StartupMonitor.Shared;
@@ -15,8 +16,6 @@ namespace StartupMonitor.UI.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-    public HashSet<string> SnapshotAddedEntryIds { get; }
-    public Dictionary<string, string> SnapshotModifiedEntrySummaries { get; }
     public event Action OpenSystemInfoRequested;
     [RelayCommand]
     public void OpenSystemInfo()
