@@ -432,6 +432,19 @@ namespace StartupMonitor.UI.Views
             detailWindow.ShowDialog();
         }
 
+        // Кнопки «Подключения» и «Модули» в строке процесса диспетчера задач
+        private void OnProcessConnectionsClick(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is not ProcessInfo process) return;
+            new ProcessConnectionsWindow(process, _pipeClient) { Owner = this }.ShowDialog();
+        }
+
+        private void OnProcessModulesClick(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is not ProcessInfo process) return;
+            new ProcessModulesWindow(process, _pipeClient) { Owner = this }.ShowDialog();
+        }
+
         // Inline ON/OFF switch
         private async void OnToggleEntryClick(object sender, RoutedEventArgs e)
         {
