@@ -140,6 +140,10 @@ namespace StartupMonitor.UI.Views
         private void OnHubHistSelectionChanged(object sender, SelectionChangedEventArgs e)
             => UpdateHubHistButtons();
 
+        // Полная история подключений в отдельном окне
+        private void OnOpenHubHistWindowClick(object sender, RoutedEventArgs e)
+            => new Dialogs.ConnectionHistoryWindow(_pipeClient) { Owner = Window.GetWindow(this) }.ShowDialog();
+
         private bool AreHistoryActionsInitialized() =>
             BtnHubHistAllow != null && BtnHubHistBlock != null &&
             BtnHubHistWhitelist != null && BtnHubHistBlacklist != null &&
