@@ -55,7 +55,7 @@ public partial class ProcessModulesWindow : FluentWindow
         try
         {
             TxtStatus.Text = "Загрузка модулей и дескрипторов...";
-            var response = await _pipeClient.GetProcessModulesAsync(_targetProcess.Pid, includeModules: true);
+            var response = await _pipeClient.GetProcessModulesAsync(_targetProcess.Pid, includeHandles: true);
 
             if (response != null && response.Success)
             {
