@@ -13,8 +13,6 @@ namespace StartupMonitor.Service.Services.Update
 {
     public sealed class GitHubUpdateService : IDisposable
     {
-        private const string GitHubApiLatestReleaseUrl = "https://api.github.com/repos/example-owner/SM/releases/latest";
-        private const string GitHubApiFallbackReleaseUrl = "https://api.github.com/repos/example-owner/Startup-Monitor/releases/latest";
         private static readonly TimeSpan DefaultCheckInterval = TimeSpan.FromHours(12);
 
         private readonly JsonDataStore _store;
@@ -156,7 +154,8 @@ namespace StartupMonitor.Service.Services.Update
         {
             try
             {
-                var urlsToTry = new[] { GitHubApiLatestReleaseUrl, GitHubApiFallbackReleaseUrl };
+                var settings = _store.GetSettings();
+                var urlsToTry = new[] { settings.UpdateReleaseUrl, settings.UpdateReleaseFallbackUrl };
                 HttpResponseMessage? httpResponse = null;
 
                 for (int i = 0; i < urlsToTry.Length; i++)

@@ -48,6 +48,8 @@ public class AppSettings
     [JsonPropertyName("auto_guard_mode")] public string AutoGuardMode { get; set; } = "AuditOnly";
 
     [JsonPropertyName("auto_check_updates")] public bool AutoCheckUpdates { get; set; } = true;
+    [JsonPropertyName("update_release_url")] public string UpdateReleaseUrl { get; set; } = "https://api.github.com/repos/example-owner/SM/releases/latest";
+    [JsonPropertyName("update_release_fallback_url")] public string UpdateReleaseFallbackUrl { get; set; } = "https://api.github.com/repos/example-owner/Startup-Monitor/releases/latest";
     [JsonPropertyName("auto_download_updates")] public bool AutoDownloadUpdates { get; set; }
     [JsonPropertyName("last_update_check_utc")] public DateTime? LastUpdateCheckUtc { get; set; }
     [JsonPropertyName("skipped_update_version")] public string? SkippedUpdateVersion { get; set; } // Пользователь мог отказать в обновлении
