@@ -1,0 +1,141 @@
+using StartupMonitor.Service.Services;
+using StartupMonitor.Shared.Models;
+
+namespace StartupMonitor.Tests;
+
+/// <summary>Entry and blacklist jobs, driven through PipeServer as the UI drives them.</summary>
+[Collection(ServiceCollection.Name)]
+public class ServiceEntryTests
+{
+    /// <summary>A file in a startup folder, recorded as StartupFolderWatcher records it.</summary>
+    private static (StartupEntry Entry, string File) AddStartupFile(ServiceHarness service)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(service.Folder, "Startup")).FullName;
+        var file = Path.Combine(folder, "tool.cmd");
+        File.WriteAllText(file, "@echo off");
+        var entry = new StartupEntry { Name = "tool.cmd", FilePath = file, Location = EntryLocation.StartupFolder, LocationDetail = folder };
+        entry.Id = WatcherHelper.ComputeStableId(entry);
+        service.Store.AddEntry(entry, skipBroadcast: false);
+        return (entry, file);
+    }
+
+    private static StartupEntry Stored(ServiceHarness service, string id) => service.Store.FindEntry(e => e.Id == id)!;
+
+    [Fact]
+    public async Task Entries_from_the_config_file_come_back_in_full_and_as_delta()
+    {
+        using var service = new ServiceHarness(folder => File.WriteAllText(Path.Combine(folder, "startup-monitor.json"), """
+            {
+              "language": "ru",
+              "entries": [
+                { "id": "a1", "Name": "Updater", "FilePath": "C:\\Apps\\updater.exe", "Location": 0,
+                  "LocationDetail": "HKLM\\Software\\Microsoft\\Windows\\CurrentVersion\\Run\\Updater", "Status": 0 },
+                { "id": "b2", "Name": "Sync", "FilePath": "C:\\Apps\\sync.exe", "Location": 16,
+                  "LocationDetail": "\\Sync", "Status": 1 }
+              ]
+            }
+            """));
+
+        var all = ServiceHarness.Read<List<StartupEntry>>(await service.Send("GetAllEntries"));
+        Assert.Equal(["a1", "b2"], all.Select(e => e.Id));
+        Assert.Equal(EntryLocation.ScheduledTask, all[1].Location);
+        Assert.Equal(EntryStatus.Disabled, all[1].Status);
+
+        var first = await service.Send("GetEntriesDelta", new EntriesRevisionRequest(0));
+        Assert.Equal("GetEntriesDeltaResponse", first.Type);
+        var delta = ServiceHarness.Read<EntriesDeltaResponse>(first);
+        Assert.True(delta.IsModified);
+        Assert.Equal(["a1", "b2"], delta.Entries!.Select(e => e.Id));
+        // The client's revision is current: nothing to send.
+        Assert.Equal("NotModified", (await service.Send("GetEntriesDelta", new EntriesRevisionRequest(delta.NewRevision))).Type);
+    }
+
+    [Fact]
+    public async Task Blacklist_rules_are_added_listed_and_removed()
+    {
+        using var service = new ServiceHarness();
+        var rule = new BlacklistRule { MatchType = BlacklistMatchType.Wildcard, Value = @"C:\Users\*\AppData\Local\Temp\*.exe", Action = BlacklistAction.Block };
+
+        Assert.Equal("Success", (await service.Send("AddToBlacklist", rule)).Type);
+        var listed = await service.Send("GetBlacklist");
+        Assert.Equal("GetBlacklistResponse", listed.Type);
+        var stored = Assert.Single(ServiceHarness.Read<List<BlacklistRule>>(listed));
+        Assert.Equal((rule.Id, rule.Value, BlacklistAction.Block), (stored.Id, stored.Value, stored.Action));
+
+        // A rule naming a process Windows cannot run without is refused.
+        var refused = await service.Send("AddToBlacklist", new BlacklistRule { MatchType = BlacklistMatchType.Name, Value = "winlogon.exe" });
+        Assert.Equal("Error", refused.Type);
+
+        Assert.Equal("Success", (await service.Send("RemoveFromBlacklist", rule.Id)).Type);
+        Assert.Empty(ServiceHarness.Read<List<BlacklistRule>>(await service.Send("GetBlacklist")));
+    }
+
+    [Fact]
+    public async Task Startup_folder_entry_is_disabled_enabled_removed_and_restored_on_disk()
+    {
+        using var service = new ServiceHarness();
+        var (entry, file) = AddStartupFile(service);
+
+        Assert.Equal("Success", (await service.Send("DisableEntry", entry.Id)).Type);
+        Assert.False(File.Exists(file));
+        Assert.True(File.Exists(file + ".disabled"));
+        Assert.Equal(EntryStatus.Disabled, Stored(service, entry.Id).Status);
+
+        Assert.Equal("Success", (await service.Send("EnableEntry", entry.Id)).Type);
+        Assert.True(File.Exists(file));
+        Assert.False(File.Exists(file + ".disabled"));
+        Assert.Equal(EntryStatus.Enabled, Stored(service, entry.Id).Status);
+
+        Assert.Equal("Success", (await service.Send("RemoveFromSystem", entry.Id)).Type);
+        Assert.False(File.Exists(file));
+        Assert.False(service.Store.EntryExists(entry.Id));
+        var removedResponse = await service.Send("GetRemovedEntries");
+        Assert.Equal("GetRemovedEntriesResponse", removedResponse.Type);
+        var removed = Assert.Single(ServiceHarness.Read<List<RemovedEntry>>(removedResponse));
+        Assert.Equal(entry.Id, removed.OriginalEntryId);
+
+        Assert.Equal("Success", (await service.Send("RestoreEntry", removed.Id)).Type);
+        Assert.Equal("@echo off", File.ReadAllText(file));
+        Assert.Empty(ServiceHarness.Read<List<RemovedEntry>>(await service.Send("GetRemovedEntries")));
+    }
+
+    [Fact]
+    public async Task Registry_entry_removal_answers_this_machines_error_and_keeps_the_entry()
+    {
+        using var service = new ServiceHarness();
+        var entry = new StartupEntry
+        {
+            Name = "Updater", FilePath = @"C:\Apps\updater.exe", Location = EntryLocation.Registry_Run,
+            LocationDetail = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run\Updater"
+        };
+        entry.Id = WatcherHelper.ComputeStableId(entry);
+        service.Store.AddEntry(entry, skipBroadcast: false);
+
+        var response = await service.Send("RemoveFromSystem", entry.Id);
+
+        // There is no Windows registry here: the failure is reported, and nothing is recorded as removed.
+        Assert.Equal("Error", response.Type);
+        Assert.False(string.IsNullOrWhiteSpace(response.Payload));
+        Assert.True(service.Store.EntryExists(entry.Id));
+        Assert.Empty(service.Store.GetRemovedEntries());
+    }
+
+    [Fact]
+    public async Task Delayed_entry_leaves_autostart_until_the_delay_is_cancelled()
+    {
+        using var service = new ServiceHarness();
+        var (entry, file) = AddStartupFile(service);
+
+        Assert.Equal("Success", (await service.Send("SetDelayedEntry", new SetDelayedEntryPayload(entry.Id, 2))).Type);
+        Assert.False(File.Exists(file));
+        var delayed = Stored(service, entry.Id);
+        Assert.Equal((EntryStatus.Delayed, 5), (delayed.Status, delayed.DelaySeconds));
+
+        Assert.Equal("Success", (await service.Send("CancelDelayedEntry", new CancelDelayedEntryPayload(entry.Id))).Type);
+        Assert.True(File.Exists(file));
+        Assert.Equal(EntryStatus.Enabled, Stored(service, entry.Id).Status);
+
+        // Only a delayed entry can have its delay cancelled.
+        Assert.Equal("Error", (await service.Send("CancelDelayedEntry", new CancelDelayedEntryPayload(entry.Id))).Type);
+    }
+}
