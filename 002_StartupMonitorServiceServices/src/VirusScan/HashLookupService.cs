@@ -95,7 +95,7 @@ public class HashLookupService
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
 
-            var source = root.TryGetProperty("Source", out var s) ? s.GetString() ?? "" : "";
+            var source = root.TryGetProperty("source", out var s) ? s.GetString() ?? "" : "";
             var db     = root.TryGetProperty("db", out var d) ? d.GetString() ?? "" : "";
             var name   = root.TryGetProperty("FileName", out var n) ? n.GetString() ?? "" : "";
 
