@@ -57,6 +57,7 @@ public class BlacklistManager
         }
         else
         {
+            store.UpdateEntry(entry);
             notifications.Enqueue(new PipeMessage { Type = "BlacklistMatch", Payload = JsonSerializer.Serialize(entry) });
         }
 

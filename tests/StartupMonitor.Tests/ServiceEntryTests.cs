@@ -51,12 +51,20 @@ public class ServiceEntryTests
     }
 
     [Fact]
-    public async Task Blacklist_rules_are_added_listed_and_removed()
+    public async Task Blacklist_rules_are_added_applied_listed_and_removed()
     {
         using var service = new ServiceHarness();
+        var dropper = new StartupEntry
+        {
+            Id = "d1", Name = "dropper", FilePath = @"C:\Users\Bob\AppData\Local\Temp\dropper.exe", Location = EntryLocation.Registry_Run,
+            LocationDetail = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run\dropper"
+        };
+        service.Store.AddEntry(dropper, skipBroadcast: false);
         var rule = new BlacklistRule { MatchType = BlacklistMatchType.Wildcard, Value = @"C:\Users\*\AppData\Local\Temp\*.exe", Action = BlacklistAction.Block };
 
         Assert.Equal("Success", (await service.Send("AddToBlacklist", rule)).Type);
+        // The new rule is applied to the entries already found.
+        Assert.Equal((EntryStatus.Blocked, true), (Stored(service, "d1").Status, Stored(service, "d1").FromBlacklist));
         var listed = await service.Send("GetBlacklist");
         Assert.Equal("GetBlacklistResponse", listed.Type);
         var stored = Assert.Single(ServiceHarness.Read<List<BlacklistRule>>(listed));
