@@ -5,12 +5,6 @@ namespace StartupMonitor.Shared.Audit.Exporters;
 /// <summary>Renders an <see cref="AuditReport"/> into one file format, all in memory.</summary>
 public interface IAuditReportExporter
 {
-    /// <summary>File extension without the dot ("html", "csv", "json").</summary>
-    string FileExtension { get; }
-
-    /// <summary>MIME type of the output.</summary>
-    string ContentType { get; }
-
     /// <summary>Render the report as text.</summary>
     string ExportToString(AuditReport report);
 
