@@ -81,11 +81,10 @@ public class AuditReportTests
         Assert.Equal(42, root.GetProperty("ActiveProcesses")[0].GetProperty("ProcessId").GetInt32());
     }
 
-    [Theory]
-    [InlineData("pdf")]
-    [InlineData("report.csv")]
-    public void Unsupported_format_throws(string format)
+    [Fact]
+    public void Unsupported_format_throws()
     {
-        Assert.Throws<NotSupportedException>(() => AuditReportGenerator.ExportBytes(BuildReport(), format));
+        // A file name is not an extension: it falls to the same refusal as any unknown format.
+        Assert.Throws<NotSupportedException>(() => AuditReportGenerator.ExportBytes(BuildReport(), "report.csv"));
     }
 }

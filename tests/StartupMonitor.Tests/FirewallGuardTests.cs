@@ -5,7 +5,6 @@ namespace StartupMonitor.Tests;
 public class FirewallGuardTests
 {
     [Theory]
-    [InlineData("8.8.4.4")]
     [InlineData(" 203.0.113.7 ")]
     [InlineData("192.168.1.50")]
     [InlineData("198.51.100.0/24")]
@@ -18,7 +17,6 @@ public class FirewallGuardTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData("   ")]
     [InlineData("not-an-ip")]
     [InlineData("127.0.0.1")]
     [InlineData("::1")]

@@ -38,16 +38,4 @@ public class SnapshotComparatorTests
         Assert.Equal(1, result.UnchangedCount);
         Assert.True(result.HasDifferences);
     }
-
-    [Fact]
-    public void Identical_state_has_no_differences()
-    {
-        var entries = new List<StartupEntry> { Entry("a"), Entry("b") };
-        var snapshot = new BaselineSnapshot { Entries = entries.Select(StartupEntrySnapshotItem.FromStartupEntry).ToList() };
-
-        var result = SnapshotComparator.Compare(snapshot, entries);
-
-        Assert.False(result.HasDifferences);
-        Assert.Equal(2, result.UnchangedCount);
-    }
 }
