@@ -41,7 +41,7 @@ public static class CpuUsageHelper
     /// a reading younger than one second is returned again instead of sampling anew (a first call
     /// samples over 100 ms).
     /// </summary>
-    public static double GetCpuUsage(bool useCache = true)
+    public static double GetCpuUsage(bool useCache)
     {
         lock (Sync)
         {
