@@ -37,6 +37,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _isAgentRunning;
 
+    /// <summary>
+    /// Inverse of IsAiTesting for bindings that need the negated flag.
+    /// </summary>
+    public bool IsNotAiTesting => !IsAiTesting;
 
     [ObservableProperty]
     private bool _kasperskyEnabled;

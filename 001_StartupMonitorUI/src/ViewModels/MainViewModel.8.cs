@@ -1276,6 +1276,45 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
 
+    private void OnCpuTimerTick(object? state)
+    {
+        if (_cpuTimerSuspended)
+        {
+            return;
+        }
+
+        try
+        {
+            var servicePid = ServicePid;
+            var pids = servicePid.HasValue && servicePid.Value > 0 && servicePid.Value != _uiPid
+                ? new[] { _uiPid, servicePid.Value }
+                : new[] { _uiPid };
+            var (total, external) = CpuUsageHelper.GetCpuUsagePairForPids(pids);
+            var format = LocalizationService.Instance.CurrentCpuUsageFormat;
+            var text = string.Format(CultureInfo.CurrentUICulture, format, total, external);
+
+            Application.Current?.Dispatcher?.Invoke(() =>
+            {
+                CurrentCpuUsageText = text;
+                CpuUsagePercentText = $"{total:F1}%";
+                CpuUsageDetailText = string.Format(CultureInfo.CurrentUICulture, LocalizationService.Instance["CpuExternalFormat"], external.ToString("F1"));
+            });
+        }
+        catch
+        {
+            // Timer callback must not throw
+        }
+    }
+
+    private void RefreshStatsHandler()
+    {
+        RefreshStats();
+    }
+
+    private void RefreshStatsCallback()
+    {
+        RefreshStats();
+    }
 
     public partial record SelectOption(string Display, string Code);
 

@@ -38,11 +38,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _isAiTesting;
 
-    /// <summary>
-    /// Inverse of IsAiTesting for bindings that need the negated flag.
-    /// </summary>
-    public bool IsNotAiTesting => !IsAiTesting;
-
     [ObservableProperty]
     private bool _kasperskyTestSuccess;
 
@@ -102,46 +97,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     private static readonly object _settingsLock = new object();
-
-    private void OnCpuTimerTick(object? state)
-    {
-        if (_cpuTimerSuspended)
-        {
-            return;
-        }
-
-        try
-        {
-            var servicePid = ServicePid;
-            var pids = servicePid.HasValue && servicePid.Value > 0 && servicePid.Value != _uiPid
-                ? new[] { _uiPid, servicePid.Value }
-                : new[] { _uiPid };
-            var (total, external) = CpuUsageHelper.GetCpuUsagePairForPids(pids);
-            var format = LocalizationService.Instance.CurrentCpuUsageFormat;
-            var text = string.Format(CultureInfo.CurrentUICulture, format, total, external);
-
-            Application.Current?.Dispatcher?.Invoke(() =>
-            {
-                CurrentCpuUsageText = text;
-                CpuUsagePercentText = $"{total:F1}%";
-                CpuUsageDetailText = string.Format(CultureInfo.CurrentUICulture, LocalizationService.Instance["CpuExternalFormat"], external.ToString("F1"));
-            });
-        }
-        catch
-        {
-            // Timer callback must not throw
-        }
-    }
-
-    private void RefreshStatsHandler()
-    {
-        RefreshStats();
-    }
-
-    private void RefreshStatsCallback()
-    {
-        RefreshStats();
-    }
 
     #endregion
     #region Declared by no piece
