@@ -255,14 +255,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // The log file is read on the thread pool so the UI thread is not blocked.
             var logs = await Task.Run(() =>
             {
-                var loaded = LoadDaemonLogs();
+                var loaded = LogReaderService.ReadAllLogs(baseDir);
                 if (loaded.Count > 0)
                     return loaded;
 
                 // When nothing loads, a single Debug entry showing the base directory and log path
                 // is listed instead.
                 var logInfo = "[Init] BaseDirectory: " + baseDir + "\n";
-                logInfo += "[Init] File path: " + GetDaemonLogPath() + "\n";
+                logInfo += "[Init] File path: " + (LogReaderService.FindLatestServiceLog(baseDir) ?? System.IO.Path.Combine(baseDir, "logs")) + "\n";
                 logInfo += "[Init] Loaded entries: " + loaded.Count;
                 return new List<LogEntry>
                 {

@@ -344,7 +344,7 @@ namespace StartupMonitor.UI.ViewModels
             // Replaces any earlier timer so repeated calls do not stack timers; the first check
             // runs 3 seconds after the call and then every 3 seconds.
             _logWatchTimer?.Dispose();
-            _logWatchTimer = new System.Threading.Timer(async _ => await RefreshLogsIfChanged(),
+            _logWatchTimer = new System.Threading.Timer(async _ => await ReloadLogsAsync(),
                 null, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(3));
         }
 

@@ -1,10 +1,6 @@
-using System.Globalization;
-using System.IO;
 using System.Threading;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using StartupMonitor.Shared.Helpers;
 using StartupMonitor.Shared.Models;
 using StartupMonitor.UI.Services;
 using StartupMonitor.UI.Views.Dialogs;
@@ -139,8 +135,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private void OnPipeClientEventsReceived(object? sender, List<PipeMessage> batch) => ProcessBatchUpdate(batch);
 
-    private Task RefreshLogsIfChanged() => ReloadLogsAsync();
-
     /// <summary>
     /// The current column flips its direction; another column starts ascending. The choice is saved.
     /// </summary>
@@ -169,12 +163,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         App.Log($"MainViewModel: служба сообщила об обновлении ({payload.Name})");
         return CheckForUpdatesAsync();
     }
-
-    // The service writes its logs beside both executables, in logs/.
-    private static List<LogEntry> LoadDaemonLogs() => LogReaderService.ReadAllLogs(AppContext.BaseDirectory);
-
-    private static string GetDaemonLogPath() =>
-        LogReaderService.FindLatestServiceLog(AppContext.BaseDirectory) ?? Path.Combine(AppContext.BaseDirectory, "logs");
 
     #endregion
 }
