@@ -93,10 +93,8 @@ public class App : Application
                 : Forms.ToolTipIcon.Info;
 
             _balloonEntryId = string.IsNullOrEmpty(entryId) ? null : entryId;
-            _trayIcon.ShowBalloonTip(5000,
-                string.IsNullOrWhiteSpace(title) ? LocalizationService.Instance.AppName : title,
-                string.IsNullOrWhiteSpace(text) ? " " : text,
-                icon);
+            // NotifyIcon refuses an empty balloon text.
+            _trayIcon.ShowBalloonTip(5000, title, string.IsNullOrWhiteSpace(text) ? " " : text, icon);
         });
     }
 
@@ -129,7 +127,7 @@ public class App : Application
         _trayIcon = new Forms.NotifyIcon
         {
             Icon = System.Drawing.SystemIcons.Shield,
-            Text = TrayText(),
+            Text = LocalizationService.Instance.AppName,
             ContextMenuStrip = menu,
             Visible = true
         };
@@ -148,13 +146,6 @@ public class App : Application
             }
         };
         _trayIcon.BalloonTipClosed += (_, _) => _balloonEntryId = null;
-    }
-
-    private static string TrayText()
-    {
-        // NotifyIcon.Text is limited to 127 characters.
-        var text = LocalizationService.Instance.AppName;
-        return text.Length > 127 ? text.Substring(0, 127) : text;
     }
 
     private void RestoreMainWindow()

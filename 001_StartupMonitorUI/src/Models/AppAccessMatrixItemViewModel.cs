@@ -11,9 +11,8 @@ public partial class AppAccessMatrixItemViewModel : ObservableObject
 {
     public AppAccessMatrixItemViewModel(AppAccessMatrixItemDto dto)
     {
-        ArgumentNullException.ThrowIfNull(dto);
-        ProcessName = dto.ProcessName ?? string.Empty;
-        FullPath = dto.FullPath ?? string.Empty;
+        ProcessName = dto.ProcessName;
+        FullPath = dto.FullPath;
         State = dto.State;
         Scope = dto.Scope;
         ProtectionLevel = dto.ProtectionLevel;

@@ -7,16 +7,15 @@ public class LiveConnectionRow
 {
     public LiveConnectionRow(ProcessNetworkSocket socket, string status)
     {
-        ArgumentNullException.ThrowIfNull(socket);
         ProcessId = socket.ProcessId;
-        ProcessName = socket.ProcessName ?? string.Empty;
-        Protocol = socket.Protocol ?? string.Empty;
+        ProcessName = socket.ProcessName;
+        Protocol = socket.Protocol;
         LocalEndPoint = FormatEndPoint(socket.LocalAddress, socket.LocalPort);
-        RemoteAddress = socket.RemoteAddress ?? string.Empty;
+        RemoteAddress = socket.RemoteAddress;
         RemoteEndPoint = !string.IsNullOrWhiteSpace(socket.RemoteEndPoint)
             ? socket.RemoteEndPoint
             : FormatEndPoint(socket.RemoteAddress, socket.RemotePort);
-        State = socket.State ?? string.Empty;
+        State = socket.State;
         IsPrivate = socket.IsRemotePrivate;
         Status = status;
     }

@@ -46,8 +46,7 @@ public static class ThemeService
     /// </summary>
     public static void ApplyTheme(ApplicationTheme theme, bool force = true)
     {
-        var resources = Application.Current?.Resources;
-        if (resources == null) return;
+        var resources = Application.Current.Resources;
         if (!force && _applied && theme == CurrentTheme) return;
 
         var palette = theme == ApplicationTheme.Light ? LightPalette : DarkPalette;

@@ -16,9 +16,6 @@ public static class WindowVisibilitySynchronizer
 
     public static void Attach(Window window, Action restore)
     {
-        ArgumentNullException.ThrowIfNull(window);
-        ArgumentNullException.ThrowIfNull(restore);
-
         window.SourceInitialized += (_, _) =>
         {
             var source = HwndSource.FromHwnd(new WindowInteropHelper(window).Handle);

@@ -91,7 +91,7 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
     {
         PerformanceSnapshot = snapshot;
 
-        var ordered = (snapshot.Processes ?? new List<ProcessInfo>())
+        var ordered = snapshot.Processes
             .OrderBy(p => p.ProcessName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(p => p.Pid)
             .ToList();
@@ -111,41 +111,37 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async Task KillProcess(ProcessInfo? process)
+    private async Task KillProcess(ProcessInfo process)
     {
-        if (process == null) return;
         var result = await _pipeClient.KillProcessAsync(process.Pid, process.ProcessName);
         Report(LocalizationService.Instance.ActionKillProcess, process, result);
     }
 
     [RelayCommand]
-    private async Task SuspendProcess(ProcessInfo? process)
+    private async Task SuspendProcess(ProcessInfo process)
     {
-        if (process == null) return;
         var result = await _pipeClient.SuspendProcessAsync(process.Pid, process.ProcessName);
         Report(LocalizationService.Instance.ActionSuspendProcess, process, result);
     }
 
     [RelayCommand]
-    private async Task ResumeProcess(ProcessInfo? process)
+    private async Task ResumeProcess(ProcessInfo process)
     {
-        if (process == null) return;
         var result = await _pipeClient.ResumeProcessAsync(process.Pid, process.ProcessName);
         Report(LocalizationService.Instance.ActionResumeProcess, process, result);
     }
 
     [RelayCommand]
-    private async Task BlockProcess(ProcessInfo? process)
+    private async Task BlockProcess(ProcessInfo process)
     {
-        if (process == null || string.IsNullOrWhiteSpace(process.FilePath)) return;
         var result = await _pipeClient.BlockProcessAsync(process.Pid, process.FilePath, process.ProcessName);
         Report(LocalizationService.Instance.ActionBlockProcess, process, result);
     }
 
     [RelayCommand]
-    private void LocateStartupEntry(ProcessInfo? process)
+    private void LocateStartupEntry(ProcessInfo process)
     {
-        if (!string.IsNullOrEmpty(process?.StartupEntryId))
+        if (!string.IsNullOrEmpty(process.StartupEntryId))
         {
             LocateStartupEntryRequested?.Invoke(process.StartupEntryId);
         }
