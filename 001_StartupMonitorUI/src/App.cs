@@ -83,11 +83,6 @@ public class App : Application
         Dispatcher.BeginInvoke(() =>
         {
             if (_trayIcon == null) return;
-            if (kind == TrayNotificationKind.Auto)
-            {
-                kind = TrayNotificationAggregator.Classify(title);
-            }
-
             var icon = kind is TrayNotificationKind.BlacklistMatch or TrayNotificationKind.SystemDanger
                 ? Forms.ToolTipIcon.Warning
                 : Forms.ToolTipIcon.Info;

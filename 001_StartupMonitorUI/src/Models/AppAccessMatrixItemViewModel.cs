@@ -33,8 +33,7 @@ public partial class AppAccessMatrixItemViewModel : ObservableObject
     [ObservableProperty]
     private AccessControlState _state;
 
-    [ObservableProperty]
-    private AccessRuleScope _scope;
+    public AccessRuleScope Scope { get; }
 
     public void SetState(AccessControlState state)
     {

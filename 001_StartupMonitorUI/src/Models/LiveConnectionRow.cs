@@ -12,9 +12,7 @@ public class LiveConnectionRow
         Protocol = socket.Protocol;
         LocalEndPoint = FormatEndPoint(socket.LocalAddress, socket.LocalPort);
         RemoteAddress = socket.RemoteAddress;
-        RemoteEndPoint = !string.IsNullOrWhiteSpace(socket.RemoteEndPoint)
-            ? socket.RemoteEndPoint
-            : FormatEndPoint(socket.RemoteAddress, socket.RemotePort);
+        RemoteEndPoint = socket.RemoteEndPoint;
         State = socket.State;
         IsPrivate = socket.IsRemotePrivate;
         Status = status;

@@ -35,8 +35,6 @@ public static class ThemeService
         ["TextFillColorTertiaryBrush"] = Color.FromArgb(0x72, 0x00, 0x00, 0x00),
     };
 
-    private static bool _applied;
-
     public static ApplicationTheme CurrentTheme { get; private set; } = ApplicationTheme.Dark;
 
     /// <summary>
@@ -46,9 +44,9 @@ public static class ThemeService
     /// </summary>
     public static void ApplyTheme(ApplicationTheme theme, bool force = true)
     {
-        var resources = Application.Current.Resources;
-        if (!force && _applied && theme == CurrentTheme) return;
+        if (!force && theme == CurrentTheme) return;
 
+        var resources = Application.Current.Resources;
         var palette = theme == ApplicationTheme.Light ? LightPalette : DarkPalette;
         foreach (var (key, color) in palette)
         {
@@ -57,7 +55,6 @@ public static class ThemeService
             resources[key] = brush;
         }
 
-        _applied = true;
         CurrentTheme = theme == ApplicationTheme.Light ? ApplicationTheme.Light : ApplicationTheme.Dark;
     }
 }

@@ -14,7 +14,6 @@ namespace StartupMonitor.UI.ViewModels;
 public partial class TaskManagerViewModel : ObservableObject, IDisposable
 {
     private readonly PipeClient _pipeClient;
-    private bool _disposed;
 
     /// <summary>Asks the window to show the startup entry with this id on the main page.</summary>
     public event Action<string>? LocateStartupEntryRequested;
@@ -43,7 +42,7 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
     /// </summary>
     public async Task ActivateAsync()
     {
-        if (_disposed || IsActive) return;
+        if (IsActive) return;
         IsActive = true;
         try
         {
@@ -80,10 +79,10 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
     private void OnProcessSnapshotReceived(object? sender, SystemPerformanceSnapshot snapshot)
     {
         // Pushed from the event pipe's reader task; the list belongs to the UI thread.
-        if (!IsActive || _disposed) return;
+        if (!IsActive) return;
         Application.Current?.Dispatcher?.BeginInvoke(() =>
         {
-            if (IsActive && !_disposed) ApplySnapshot(snapshot);
+            if (IsActive) ApplySnapshot(snapshot);
         });
     }
 
@@ -157,8 +156,6 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
         _pipeClient.ProcessSnapshotReceived -= OnProcessSnapshotReceived;
         IsActive = false;
     }
