@@ -55,6 +55,6 @@ public static class ThemeService
             resources[key] = brush;
         }
 
-        CurrentTheme = theme == ApplicationTheme.Light ? ApplicationTheme.Light : ApplicationTheme.Dark;
+        CurrentTheme = theme;
     }
 }

@@ -3,7 +3,6 @@ namespace Wpf.Ui.Appearance;
 
 public enum ApplicationTheme
 {
-    Unknown = 0,
-    Dark = 1,
-    Light = 2
+    Dark,
+    Light
 }

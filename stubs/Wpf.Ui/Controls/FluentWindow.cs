@@ -6,14 +6,6 @@ namespace Wpf.Ui.Controls;
 
 public class FluentWindow : Window
 {
-    public static readonly DependencyProperty ExtendsContentIntoTitleBarProperty =
-        DependencyProperty.Register(nameof(ExtendsContentIntoTitleBar), typeof(bool), typeof(FluentWindow),
-            new PropertyMetadata(false));
-
-    public static readonly DependencyProperty WindowBackdropTypeProperty =
-        DependencyProperty.Register(nameof(WindowBackdropType), typeof(WindowBackdropType), typeof(FluentWindow),
-            new PropertyMetadata(WindowBackdropType.None));
-
     public FluentWindow()
     {
         // Window background and text follow the application's theme brushes, as the library's windows do.
@@ -21,15 +13,7 @@ public class FluentWindow : Window
         SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
     }
 
-    public bool ExtendsContentIntoTitleBar
-    {
-        get => (bool)GetValue(ExtendsContentIntoTitleBarProperty);
-        set => SetValue(ExtendsContentIntoTitleBarProperty, value);
-    }
+    public bool ExtendsContentIntoTitleBar { get; set; }
 
-    public WindowBackdropType WindowBackdropType
-    {
-        get => (WindowBackdropType)GetValue(WindowBackdropTypeProperty);
-        set => SetValue(WindowBackdropTypeProperty, value);
-    }
+    public WindowBackdropType WindowBackdropType { get; set; }
 }

@@ -11,12 +11,6 @@ public class TitleBar : ContentControl
         DependencyProperty.Register(nameof(Title), typeof(string), typeof(TitleBar),
             new PropertyMetadata(null, (d, e) => ((TitleBar)d).Content = e.NewValue));
 
-    public static readonly DependencyProperty ShowMinimizeProperty =
-        DependencyProperty.Register(nameof(ShowMinimize), typeof(bool), typeof(TitleBar), new PropertyMetadata(true));
-
-    public static readonly DependencyProperty ShowMaximizeProperty =
-        DependencyProperty.Register(nameof(ShowMaximize), typeof(bool), typeof(TitleBar), new PropertyMetadata(true));
-
     public TitleBar()
     {
         Padding = new Thickness(12, 8, 12, 8);
@@ -30,17 +24,9 @@ public class TitleBar : ContentControl
         set => SetValue(TitleProperty, value);
     }
 
-    public bool ShowMinimize
-    {
-        get => (bool)GetValue(ShowMinimizeProperty);
-        set => SetValue(ShowMinimizeProperty, value);
-    }
+    public bool ShowMinimize { get; set; } = true;
 
-    public bool ShowMaximize
-    {
-        get => (bool)GetValue(ShowMaximizeProperty);
-        set => SetValue(ShowMaximizeProperty, value);
-    }
+    public bool ShowMaximize { get; set; } = true;
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {

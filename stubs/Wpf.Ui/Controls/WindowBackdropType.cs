@@ -3,6 +3,5 @@ namespace Wpf.Ui.Controls;
 
 public enum WindowBackdropType
 {
-    None = 0,
-    Mica = 1
+    Mica
 }

@@ -7,17 +7,12 @@ namespace Wpf.Ui.Markup;
 [MarkupExtensionReturnType(typeof(SymbolIcon))]
 public class SymbolIconExtension : MarkupExtension
 {
-    public SymbolIconExtension()
-    {
-    }
+    private readonly SymbolRegular _symbol;
 
     public SymbolIconExtension(SymbolRegular symbol)
     {
-        Symbol = symbol;
+        _symbol = symbol;
     }
 
-    [ConstructorArgument("symbol")]
-    public SymbolRegular Symbol { get; set; }
-
-    public override object ProvideValue(IServiceProvider serviceProvider) => new SymbolIcon(Symbol);
+    public override object ProvideValue(IServiceProvider serviceProvider) => new SymbolIcon(_symbol);
 }
