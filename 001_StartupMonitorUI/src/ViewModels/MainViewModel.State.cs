@@ -9,8 +9,8 @@ namespace StartupMonitor.UI.ViewModels;
 
 /// <summary>
 /// State and plumbing of the built MainViewModel that its other pieces use but do not declare.
-/// The first region holds the members that only the excluded variant pieces (.5, .6, .8) declared,
-/// moved here unchanged; the second holds what no piece declared.
+/// The first region holds members that otherwise only the out-of-build pieces (.5, .6, .8) declare;
+/// the second, members that no piece declares.
 /// </summary>
 public partial class MainViewModel : ObservableObject, IDisposable
 {

@@ -432,7 +432,7 @@ namespace StartupMonitor.UI.Views
             detailWindow.ShowDialog();
         }
 
-        // Кнопки «Подключения» и «Модули» в строке процесса диспетчера задач
+        // Connections and Modules buttons on a task manager process row
         private void OnProcessConnectionsClick(object sender, RoutedEventArgs e)
         {
             if ((sender as FrameworkElement)?.DataContext is not ProcessInfo process) return;

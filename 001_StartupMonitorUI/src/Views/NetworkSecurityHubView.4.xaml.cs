@@ -139,7 +139,7 @@ namespace StartupMonitor.UI.Views
         private void OnHubHistSelectionChanged(object sender, SelectionChangedEventArgs e)
             => UpdateHubHistButtons();
 
-        // Полная история подключений в отдельном окне
+        // The full connection history in its own window
         private void OnOpenHubHistWindowClick(object sender, RoutedEventArgs e)
             => new Dialogs.ConnectionHistoryWindow(_pipeClient) { Owner = Window.GetWindow(this) }.ShowDialog();
 
