@@ -9,8 +9,8 @@ namespace StartupMonitor.UI.ViewModels;
 
 /// <summary>
 /// State and plumbing of the built MainViewModel that its other pieces use but do not declare.
-/// The first region holds members that otherwise only the out-of-build pieces (.5, .6, .8) declare;
-/// the second, members that no piece declares.
+/// The first region holds the members of the out-of-build pieces (.5, .6, .8) that the built class
+/// needs; the second, members that no piece declares.
 /// </summary>
 public partial class MainViewModel : ObservableObject, IDisposable
 {
