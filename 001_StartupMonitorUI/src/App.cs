@@ -83,20 +83,13 @@ public class App : Application
         Dispatcher.BeginInvoke(() =>
         {
             if (_trayIcon == null) return;
-            if (kind == TrayNotificationKind.Auto)
-            {
-                kind = TrayNotificationAggregator.Classify(title);
-            }
-
             var icon = kind is TrayNotificationKind.BlacklistMatch or TrayNotificationKind.SystemDanger
                 ? Forms.ToolTipIcon.Warning
                 : Forms.ToolTipIcon.Info;
 
             _balloonEntryId = string.IsNullOrEmpty(entryId) ? null : entryId;
-            _trayIcon.ShowBalloonTip(5000,
-                string.IsNullOrWhiteSpace(title) ? LocalizationService.Instance.AppName : title,
-                string.IsNullOrWhiteSpace(text) ? " " : text,
-                icon);
+            // NotifyIcon refuses an empty balloon text.
+            _trayIcon.ShowBalloonTip(5000, title, string.IsNullOrWhiteSpace(text) ? " " : text, icon);
         });
     }
 
@@ -129,7 +122,7 @@ public class App : Application
         _trayIcon = new Forms.NotifyIcon
         {
             Icon = System.Drawing.SystemIcons.Shield,
-            Text = TrayText(),
+            Text = LocalizationService.Instance.AppName,
             ContextMenuStrip = menu,
             Visible = true
         };
@@ -148,13 +141,6 @@ public class App : Application
             }
         };
         _trayIcon.BalloonTipClosed += (_, _) => _balloonEntryId = null;
-    }
-
-    private static string TrayText()
-    {
-        // NotifyIcon.Text is limited to 127 characters.
-        var text = LocalizationService.Instance.AppName;
-        return text.Length > 127 ? text.Substring(0, 127) : text;
     }
 
     private void RestoreMainWindow()

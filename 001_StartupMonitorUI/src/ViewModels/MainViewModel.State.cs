@@ -1,10 +1,6 @@
-using System.Globalization;
-using System.IO;
 using System.Threading;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using StartupMonitor.Shared.Helpers;
 using StartupMonitor.Shared.Models;
 using StartupMonitor.UI.Services;
 using StartupMonitor.UI.Views.Dialogs;
@@ -13,8 +9,8 @@ namespace StartupMonitor.UI.ViewModels;
 
 /// <summary>
 /// State and plumbing of the built MainViewModel that its other pieces use but do not declare.
-/// The first region holds the members that only the excluded variant pieces (.5, .6, .8) declared,
-/// moved here unchanged; the second holds what no piece declared.
+/// The first region holds the members of the out-of-build pieces (.5, .6, .8) that the built class
+/// needs; the second, members that no piece declares.
 /// </summary>
 public partial class MainViewModel : ObservableObject, IDisposable
 {
@@ -37,11 +33,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private bool _isAiTesting;
-
-    /// <summary>
-    /// Inverse of IsAiTesting for bindings that need the negated flag.
-    /// </summary>
-    public bool IsNotAiTesting => !IsAiTesting;
 
     [ObservableProperty]
     private bool _kasperskyTestSuccess;
@@ -103,46 +94,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private static readonly object _settingsLock = new object();
 
-    private void OnCpuTimerTick(object? state)
-    {
-        if (_cpuTimerSuspended)
-        {
-            return;
-        }
-
-        try
-        {
-            var servicePid = ServicePid;
-            var pids = servicePid.HasValue && servicePid.Value > 0 && servicePid.Value != _uiPid
-                ? new[] { _uiPid, servicePid.Value }
-                : new[] { _uiPid };
-            var (total, external) = CpuUsageHelper.GetCpuUsagePairForPids(pids);
-            var format = LocalizationService.Instance.CurrentCpuUsageFormat;
-            var text = string.Format(CultureInfo.CurrentUICulture, format, total, external);
-
-            Application.Current?.Dispatcher?.Invoke(() =>
-            {
-                CurrentCpuUsageText = text;
-                CpuUsagePercentText = $"{total:F1}%";
-                CpuUsageDetailText = string.Format(CultureInfo.CurrentUICulture, LocalizationService.Instance["CpuExternalFormat"], external.ToString("F1"));
-            });
-        }
-        catch
-        {
-            // Timer callback must not throw
-        }
-    }
-
-    private void RefreshStatsHandler()
-    {
-        RefreshStats();
-    }
-
-    private void RefreshStatsCallback()
-    {
-        RefreshStats();
-    }
-
     #endregion
     #region Declared by no piece
 
@@ -184,8 +135,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private void OnPipeClientEventsReceived(object? sender, List<PipeMessage> batch) => ProcessBatchUpdate(batch);
 
-    private Task RefreshLogsIfChanged() => ReloadLogsAsync();
-
     /// <summary>
     /// The current column flips its direction; another column starts ascending. The choice is saved.
     /// </summary>
@@ -214,12 +163,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         App.Log($"MainViewModel: служба сообщила об обновлении ({payload.Name})");
         return CheckForUpdatesAsync();
     }
-
-    // The service writes its logs beside both executables, in logs/.
-    private static List<LogEntry> LoadDaemonLogs() => LogReaderService.ReadAllLogs(AppContext.BaseDirectory);
-
-    private static string GetDaemonLogPath() =>
-        LogReaderService.FindLatestServiceLog(AppContext.BaseDirectory) ?? Path.Combine(AppContext.BaseDirectory, "logs");
 
     #endregion
 }

@@ -14,7 +14,6 @@ namespace StartupMonitor.UI.ViewModels;
 public partial class TaskManagerViewModel : ObservableObject, IDisposable
 {
     private readonly PipeClient _pipeClient;
-    private bool _disposed;
 
     /// <summary>Asks the window to show the startup entry with this id on the main page.</summary>
     public event Action<string>? LocateStartupEntryRequested;
@@ -43,7 +42,7 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
     /// </summary>
     public async Task ActivateAsync()
     {
-        if (_disposed || IsActive) return;
+        if (IsActive) return;
         IsActive = true;
         try
         {
@@ -80,10 +79,10 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
     private void OnProcessSnapshotReceived(object? sender, SystemPerformanceSnapshot snapshot)
     {
         // Pushed from the event pipe's reader task; the list belongs to the UI thread.
-        if (!IsActive || _disposed) return;
+        if (!IsActive) return;
         Application.Current?.Dispatcher?.BeginInvoke(() =>
         {
-            if (IsActive && !_disposed) ApplySnapshot(snapshot);
+            if (IsActive) ApplySnapshot(snapshot);
         });
     }
 
@@ -91,7 +90,7 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
     {
         PerformanceSnapshot = snapshot;
 
-        var ordered = (snapshot.Processes ?? new List<ProcessInfo>())
+        var ordered = snapshot.Processes
             .OrderBy(p => p.ProcessName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(p => p.Pid)
             .ToList();
@@ -111,41 +110,37 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async Task KillProcess(ProcessInfo? process)
+    private async Task KillProcess(ProcessInfo process)
     {
-        if (process == null) return;
         var result = await _pipeClient.KillProcessAsync(process.Pid, process.ProcessName);
         Report(LocalizationService.Instance.ActionKillProcess, process, result);
     }
 
     [RelayCommand]
-    private async Task SuspendProcess(ProcessInfo? process)
+    private async Task SuspendProcess(ProcessInfo process)
     {
-        if (process == null) return;
         var result = await _pipeClient.SuspendProcessAsync(process.Pid, process.ProcessName);
         Report(LocalizationService.Instance.ActionSuspendProcess, process, result);
     }
 
     [RelayCommand]
-    private async Task ResumeProcess(ProcessInfo? process)
+    private async Task ResumeProcess(ProcessInfo process)
     {
-        if (process == null) return;
         var result = await _pipeClient.ResumeProcessAsync(process.Pid, process.ProcessName);
         Report(LocalizationService.Instance.ActionResumeProcess, process, result);
     }
 
     [RelayCommand]
-    private async Task BlockProcess(ProcessInfo? process)
+    private async Task BlockProcess(ProcessInfo process)
     {
-        if (process == null || string.IsNullOrWhiteSpace(process.FilePath)) return;
         var result = await _pipeClient.BlockProcessAsync(process.Pid, process.FilePath, process.ProcessName);
         Report(LocalizationService.Instance.ActionBlockProcess, process, result);
     }
 
     [RelayCommand]
-    private void LocateStartupEntry(ProcessInfo? process)
+    private void LocateStartupEntry(ProcessInfo process)
     {
-        if (!string.IsNullOrEmpty(process?.StartupEntryId))
+        if (!string.IsNullOrEmpty(process.StartupEntryId))
         {
             LocateStartupEntryRequested?.Invoke(process.StartupEntryId);
         }
@@ -161,8 +156,6 @@ public partial class TaskManagerViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
         _pipeClient.ProcessSnapshotReceived -= OnProcessSnapshotReceived;
         IsActive = false;
     }
