@@ -82,7 +82,7 @@ public static class UserSessionLauncher
             if (Process.GetCurrentProcess().SessionId != 0)
             {
                 // Already in a user session: the program belongs to this desktop.
-                var started = StartInCurrentSession(filePath, launchCommand, workingDirectory);
+                var started = StartInCurrentSession(launchCommand, workingDirectory);
                 logger.LogInformation("Программа запущена в текущей сессии: {Command} (PID {Pid})", launchCommand, started);
                 return (true, $"Запущено в текущей сессии (PID {started})", started);
             }
@@ -166,7 +166,7 @@ public static class UserSessionLauncher
         catch { return null; }
     }
 
-    private static int StartInCurrentSession(string filePath, string launchCommand, string? workingDirectory)
+    private static int StartInCurrentSession(string launchCommand, string? workingDirectory)
     {
         var program = WatcherHelper.ParsePath(launchCommand);
         var arguments = launchCommand.Trim();

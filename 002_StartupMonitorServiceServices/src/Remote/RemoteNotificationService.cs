@@ -15,14 +15,11 @@ public class RemoteNotificationService
     private readonly ILogger<RemoteNotificationService> _logger;
     private readonly HttpClient _http;
 
-    public RemoteNotificationService(
-        JsonDataStore store,
-        ILogger<RemoteNotificationService> logger,
-        HttpClient? httpClient = null)
+    public RemoteNotificationService(JsonDataStore store, ILogger<RemoteNotificationService> logger)
     {
         _store = store;
         _logger = logger;
-        _http = httpClient ?? new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
     }
 
     public Task NotifyNewEntryAsync(StartupEntry entry)
