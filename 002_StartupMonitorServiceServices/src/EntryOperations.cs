@@ -693,12 +693,6 @@ public static class EntryOperations
 
     // ── Processes ──
 
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern IntPtr OpenProcess(uint desiredAccess, bool inheritHandle, int processId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(IntPtr handle);
-
     [DllImport("ntdll.dll")]
     private static extern int NtSuspendProcess(IntPtr processHandle);
 
@@ -727,7 +721,7 @@ public static class EntryOperations
 
         try
         {
-            var handle = OpenProcess(ProcessSuspendResume, false, pid);
+            var handle = ProcessMetadataEnricher.OpenProcess(ProcessSuspendResume, false, pid);
             if (handle == IntPtr.Zero)
                 return (false, $"Не удалось открыть процесс {actualName} (PID {pid}): {new Win32Exception(Marshal.GetLastWin32Error()).Message}");
             try
@@ -738,7 +732,7 @@ public static class EntryOperations
             }
             finally
             {
-                CloseHandle(handle);
+                ProcessMetadataEnricher.CloseHandle(handle);
             }
             return (true, suspend
                 ? $"Процесс {actualName} (PID {pid}) приостановлен."

@@ -9,16 +9,16 @@ namespace StartupMonitor.Service.Services;
 /// </summary>
 public class ProcessMetadataEnricher
 {
-    private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+    internal const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint OpenProcess(uint dwDesiredAccess, bool bInheritHandle, int dwProcessId);
+    internal static extern nint OpenProcess(uint dwDesiredAccess, bool bInheritHandle, int dwProcessId);
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool QueryFullProcessImageName(nint hProcess, uint dwFlags, StringBuilder lpExeName, ref uint lpdwSize);
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(nint hObject);
+    internal static extern bool CloseHandle(nint hObject);
 
     /// <summary>
     /// Полный Win32-путь исполняемого файла процесса или null, если процесс недоступен
