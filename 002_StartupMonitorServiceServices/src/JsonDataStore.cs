@@ -225,8 +225,6 @@ public sealed class JsonDataStore
     {
         lock (_sync)
         {
-            if (string.IsNullOrEmpty(removed.Id)) removed.Id = Guid.NewGuid().ToString("N")[..8];
-            if (removed.RemovedAt == default) removed.RemovedAt = DateTime.UtcNow;
             var index = _config.RemovedEntries.FindIndex(r => r.Id == removed.Id);
             if (index >= 0) _config.RemovedEntries[index] = Copy(removed);
             else _config.RemovedEntries.Add(Copy(removed));
