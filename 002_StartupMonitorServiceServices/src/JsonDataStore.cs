@@ -332,23 +332,13 @@ public sealed class JsonDataStore
 
     /// <summary>
     /// Called under _sync after every change: refreshes the serialized state, moves the revision
-    /// and writes the file through a temporary file so a crash never leaves half a file.
+    /// and writes the file.
     /// </summary>
     private void Persist()
     {
         _json = JsonSerializer.SerializeToUtf8Bytes(_config, Options);
         Interlocked.Increment(ref _revision);
-        try
-        {
-            Directory.CreateDirectory(BaseDirectory);
-            var tempPath = _configPath + ".tmp";
-            File.WriteAllBytes(tempPath, _json);
-            File.Move(tempPath, _configPath, overwrite: true);
-        }
-        catch (Exception ex)
-        {
-            _warn($"Не удалось записать файл конфигурации {_configPath}", ex);
-        }
+        WriteFile(_configPath, _json, "Не удалось записать файл конфигурации");
     }
 
     private List<BaselineSnapshot> ReadSnapshots()
@@ -365,18 +355,22 @@ public sealed class JsonDataStore
         }
     }
 
-    private void WriteSnapshots(List<BaselineSnapshot> snapshots)
+    private void WriteSnapshots(List<BaselineSnapshot> snapshots) =>
+        WriteFile(_snapshotsPath, JsonSerializer.SerializeToUtf8Bytes(snapshots, Options), "Не удалось записать файл снимков");
+
+    /// <summary>Writes through a temporary file so a crash never leaves half a file.</summary>
+    private void WriteFile(string path, byte[] bytes, string failure)
     {
         try
         {
             Directory.CreateDirectory(BaseDirectory);
-            var tempPath = _snapshotsPath + ".tmp";
-            File.WriteAllBytes(tempPath, JsonSerializer.SerializeToUtf8Bytes(snapshots, Options));
-            File.Move(tempPath, _snapshotsPath, overwrite: true);
+            var tempPath = path + ".tmp";
+            File.WriteAllBytes(tempPath, bytes);
+            File.Move(tempPath, path, overwrite: true);
         }
         catch (Exception ex)
         {
-            _warn($"Не удалось записать файл снимков {_snapshotsPath}", ex);
+            _warn($"{failure} {path}", ex);
         }
     }
 

@@ -20,13 +20,10 @@ public static class WmiSubscriptionHelper
     {
         var scope = Connect();
         var bindings = new List<(string FilterPath, string ConsumerPath)>();
-        using (var searcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * FROM __FilterToConsumerBinding")))
+        foreach (var binding in FindAllBindings(scope))
         {
-            foreach (ManagementObject binding in searcher.Get())
-            {
-                using (binding)
-                    bindings.Add((binding["Filter"]?.ToString() ?? "", binding["Consumer"]?.ToString() ?? ""));
-            }
+            using (binding)
+                bindings.Add((binding["Filter"]?.ToString() ?? "", binding["Consumer"]?.ToString() ?? ""));
         }
 
         var entries = new List<StartupEntry>();
