@@ -1,11 +1,14 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
+using StartupMonitor.Shared.Models;
 
 namespace StartupMonitor.Service.Services;
 
 /// <summary>
-/// Полный путь образа процесса (QueryFullProcessImageName, работает и для процессов,
-/// у которых MainModule недоступен).
+/// Дополняет сведения о процессе: полный путь образа (QueryFullProcessImageName, работает и
+/// для процессов, у которых MainModule недоступен) и издатель файла (с кешем по пути).
 /// </summary>
 public class ProcessMetadataEnricher
 {
@@ -19,6 +22,8 @@ public class ProcessMetadataEnricher
 
     [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern bool CloseHandle(nint hObject);
+
+    private readonly ConcurrentDictionary<string, string?> _publisherByPath = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Полный Win32-путь исполняемого файла процесса или null, если процесс недоступен
@@ -38,6 +43,25 @@ public class ProcessMetadataEnricher
         finally
         {
             CloseHandle(handle);
+        }
+    }
+
+    /// <summary>Заполняет путь и издателя процесса, если они ещё не известны.</summary>
+    public void Enrich(ProcessInfo process)
+    {
+        if (string.IsNullOrEmpty(process.FilePath))
+        {
+            try { process.FilePath = TryGetProcessPath(process.ProcessId) ?? string.Empty; }
+            catch { /* процесс недоступен */ }
+        }
+
+        if (string.IsNullOrEmpty(process.Publisher) && !string.IsNullOrEmpty(process.FilePath))
+        {
+            process.Publisher = _publisherByPath.GetOrAdd(process.FilePath, static path =>
+            {
+                try { return FileVersionInfo.GetVersionInfo(path).CompanyName?.Trim(); }
+                catch { return null; }
+            }) ?? string.Empty;
         }
     }
 }
