@@ -58,12 +58,8 @@ public class AccessMatrixCoordinatorService
         // Applications on the network right now, with no stored policy: decided per session.
         try
         {
-            foreach (var pid in _network.GetSockets(-1).Select(s => s.ProcessId).Where(pid => pid > 4).Distinct())
-            {
-                string? path = null;
-                try { path = ProcessMetadataEnricher.TryGetProcessPath(pid); } catch { }
-                Add(path, AccessControlState.PromptByDefault, AccessRuleScope.Session);
-            }
+            foreach (var pid in _network.GetSockets(-1).Select(s => s.ProcessId).Distinct())
+                Add(ProcessMetadataEnricher.TryGetProcessPath(pid), AccessControlState.PromptByDefault, AccessRuleScope.Session);
         }
         catch (Exception ex)
         {

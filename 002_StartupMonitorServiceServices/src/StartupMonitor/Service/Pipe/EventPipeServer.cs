@@ -110,7 +110,6 @@ public class EventPipeServer : BackgroundService
             {
                 await foreach (var line in queue.Reader.ReadAllAsync(ct))
                 {
-                    if (!pipe.IsConnected) break;
                     using var writeCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     writeCts.CancelAfter(TimeSpan.FromSeconds(10));
                     await writer.WriteLineAsync(line.AsMemory(), writeCts.Token);
