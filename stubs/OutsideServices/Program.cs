@@ -27,7 +27,6 @@ namespace OutsideServices
         public void Add(ReceivedRequest r) => _items.Enqueue(r);
         public List<ReceivedRequest> Snapshot(string? service = null) =>
             _items.Where(r => service is null || r.Service.Equals(service, StringComparison.OrdinalIgnoreCase)).ToList();
-        public void Clear() => _items.Clear();
     }
 
     public static class OutsideServicesApp
@@ -76,7 +75,6 @@ namespace OutsideServices
             });
 
             app.MapGet("/_received", (string? service) => Results.Json(log.Snapshot(service)));
-            app.MapDelete("/_received", () => { log.Clear(); return Results.NoContent(); });
 
             // --- OpenAI-style chat completions (Groq's path and the plain one) ---
             async Task<IResult> ChatCompletions(HttpRequest req)
