@@ -1,8 +1,8 @@
 namespace StartupMonitor.Service.Services;
 
 /// <summary>
-/// Брандмауэр Windows недоступен: COM-класс не зарегистрирован или объект политики не создан.
-/// <see cref="WindowsFirewallService"/> возвращает это как результат «недоступен», а не как сбой.
+/// Windows Firewall is unavailable: the COM class is not registered or the policy object could not be created.
+/// <see cref="WindowsFirewallService"/> returns this as an "unavailable" result, not as a failure.
 /// </summary>
 public sealed class FirewallNotAvailableException : Exception
 {
@@ -11,7 +11,7 @@ public sealed class FirewallNotAvailableException : Exception
     public FirewallNotAvailableException(string message, Exception innerException) : base(message, innerException) { }
 }
 
-/// <summary>Значения перечислений COM-API брандмауэра (NET_FW_ACTION, NET_FW_RULE_DIRECTION).</summary>
+/// <summary>Enumeration values of the firewall COM API (NET_FW_ACTION, NET_FW_RULE_DIRECTION).</summary>
 internal static class FwEnums
 {
     public const int NetFwActionBlock = 0;
@@ -20,7 +20,7 @@ internal static class FwEnums
     public const int NetFwRuleDirectionOut = 2;
 }
 
-/// <summary>В каких направлениях IP-адрес закрыт включённым блокирующим правилом.</summary>
+/// <summary>In which directions an IP address is blocked by an enabled blocking rule.</summary>
 public enum FirewallBlockStatus
 {
     NotBlocked = 0,

@@ -7,8 +7,8 @@ using StartupMonitor.Shared.Models;
 namespace StartupMonitor.Service.Services;
 
 /// <summary>
-/// Дополняет сведения о процессе: полный путь образа (QueryFullProcessImageName, работает и
-/// для процессов, у которых MainModule недоступен) и издатель файла (с кешем по пути).
+/// Fills in process details: the full image path (QueryFullProcessImageName, which also works
+/// for processes whose MainModule is inaccessible) and the file publisher (cached by path).
 /// </summary>
 public class ProcessMetadataEnricher
 {
@@ -26,8 +26,8 @@ public class ProcessMetadataEnricher
     private readonly ConcurrentDictionary<string, string?> _publisherByPath = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Полный Win32-путь исполняемого файла процесса или null, если процесс недоступен
-    /// (завершился, защищён, системные PID 0 и 4).
+    /// The full Win32 path of the process executable, or null if the process is inaccessible
+    /// (exited, protected, or the system PIDs 0 and 4).
     /// </summary>
     public static string? TryGetProcessPath(int pid)
     {
@@ -46,13 +46,13 @@ public class ProcessMetadataEnricher
         }
     }
 
-    /// <summary>Заполняет путь и издателя процесса, если они ещё не известны.</summary>
+    /// <summary>Fills in the process path and publisher if they are not known yet.</summary>
     public void Enrich(ProcessInfo process)
     {
         if (string.IsNullOrEmpty(process.FilePath))
         {
             try { process.FilePath = TryGetProcessPath(process.ProcessId) ?? string.Empty; }
-            catch { /* процесс недоступен */ }
+            catch { /* process is inaccessible */ }
         }
 
         if (string.IsNullOrEmpty(process.Publisher) && !string.IsNullOrEmpty(process.FilePath))

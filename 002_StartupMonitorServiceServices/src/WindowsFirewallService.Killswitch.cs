@@ -2,13 +2,13 @@ namespace StartupMonitor.Service.Services;
 
 public sealed partial class WindowsFirewallService
 {
-    /// <summary>Включает или выключает брандмауэр во всех трёх профилях (домен, частный, общий).</summary>
+    /// <summary>Turns the firewall on or off in all three profiles (domain, private, public).</summary>
     private static void SetFirewallEnabledAll(dynamic policy, bool enabled)
     {
         foreach (int p in new[] { ProfileDomain, ProfilePrivate, ProfilePublic }) policy.FirewallEnabled[p] = enabled;
     }
 
-    /// <summary>Создаёт или включает правило kill-switch «блокировать всё» для направления.</summary>
+    /// <summary>Creates or enables the "block everything" kill-switch rule for a direction.</summary>
     private static void UpsertKillswitchRule(dynamic rules, string name, int direction)
     {
         dynamic? rule = FindRule(rules, name);
@@ -32,7 +32,7 @@ public sealed partial class WindowsFirewallService
         }
     }
 
-    /// <summary>Есть ли включённое правило kill-switch хотя бы для одного направления.</summary>
+    /// <summary>Whether an enabled kill-switch rule exists for at least one direction.</summary>
     private static bool IsKillswitchActive(dynamic rules)
     {
         foreach (var name in new[] { KillswitchRuleNameIn, KillswitchRuleNameOut })

@@ -4,8 +4,8 @@ using StartupMonitor.Shared.Models.BootTime;
 namespace StartupMonitor.Service.Services.BootTime;
 
 /// <summary>
-/// Отчёт о времени загрузки Windows из журнала Diagnostics-Performance
-/// (через <see cref="WindowsDiagnosticsLogReader"/>).
+/// Windows boot time report from the Diagnostics-Performance log
+/// (via <see cref="WindowsDiagnosticsLogReader"/>).
 /// </summary>
 public class BootTimeService
 {
@@ -20,7 +20,7 @@ public class BootTimeService
         _reader = new WindowsDiagnosticsLogReader(logger);
     }
 
-    /// <summary>Последние загрузки (новые первыми) и самые медленные компоненты старта.</summary>
+    /// <summary>Recent boots (newest first) and the slowest startup components.</summary>
     public BootTimeReport GetReport()
     {
         var sessions = _reader.ReadBootSessions(MaxSessions);

@@ -4,9 +4,9 @@ using StartupMonitor.Shared.Models.Firewall;
 namespace StartupMonitor.Service.Services.Firewall;
 
 /// <summary>
-/// Матрица сетевого доступа приложений: белый и чёрный списки из настроек плюс процессы,
-/// которые сейчас держат сетевые сокеты. Смена состояния правит списки (их читает
-/// <see cref="NetworkConnectionAlertService"/>) и исходящее правило брандмауэра приложения.
+/// Application network access matrix: the whitelist and blacklist from settings plus the processes
+/// that currently hold network sockets. Changing a state updates the lists (read by
+/// <see cref="NetworkConnectionAlertService"/>) and the application's outbound firewall rule.
 /// </summary>
 public class AccessMatrixCoordinatorService
 {

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace StartupMonitor.Service.Services.Firewall;
 
 /// <summary>
-/// Периодически снимает просроченные баны Port Defender
+/// Periodically lifts expired Port Defender bans
 /// (<see cref="ProcessPortDefenderService.ProcessExpiredBans"/>).
 /// </summary>
 public sealed class AutoUnbanWorker : BackgroundService

@@ -3,14 +3,14 @@ using StartupMonitor.Shared.Models.Firewall;
 namespace StartupMonitor.Service.Services.Firewall;
 
 /// <summary>
-/// Брандмауэр, через который Port Defender блокирует и разблокирует адреса.
-/// Реализуется <see cref="WindowsFirewallService"/>.
+/// The firewall through which Port Defender blocks and unblocks addresses.
+/// Implemented by <see cref="WindowsFirewallService"/>.
 /// </summary>
 public interface IPortDefenderFirewall
 {
-    /// <summary>Блокирует IP-адрес (агрегированное правило или отдельные правила на адрес).</summary>
+    /// <summary>Blocks an IP address (an aggregated rule or separate rules per address).</summary>
     FirewallOperationResult BlockIp(BlockIpRequest request);
 
-    /// <summary>Снимает управляемую блокировку IP-адреса.</summary>
+    /// <summary>Removes a managed block of an IP address.</summary>
     FirewallOperationResult UnblockIp(UnblockIpRequest request);
 }

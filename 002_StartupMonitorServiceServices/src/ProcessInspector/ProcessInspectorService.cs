@@ -8,8 +8,8 @@ using StartupMonitor.Shared.Models;
 namespace StartupMonitor.Service.Services.ProcessInspector;
 
 /// <summary>
-/// Модули, загруженные процессом (с издателем и подписью), и по запросу его открытые
-/// дескрипторы (NtQuerySystemInformation + NtQueryObject на копии дескриптора).
+/// Modules loaded by a process (with publisher and signature) and, on request, its open
+/// handles (NtQuerySystemInformation + NtQueryObject on a duplicate of the handle).
 /// </summary>
 public class ProcessInspectorService
 {

@@ -5,9 +5,9 @@ using StartupMonitor.Shared.Models;
 namespace StartupMonitor.Service.Services.Remote;
 
 /// <summary>
-/// Дублирует важные события в Telegram (Bot API sendMessage) и Discord (webhook).
-/// Каналы, их учётные данные и поводы уведомлений берутся из настроек при каждой отправке,
-/// поэтому изменения из UI действуют сразу. Ошибки отправки только логируются.
+/// Forwards important events to Telegram (Bot API sendMessage) and Discord (webhook).
+/// Channels, their credentials and notification triggers are read from settings on every send,
+/// so changes made in the UI take effect immediately. Send errors are only logged.
 /// </summary>
 public class RemoteNotificationService
 {
@@ -39,8 +39,8 @@ public class RemoteNotificationService
             $"⬆️ Доступно обновление Startup Monitor v{version}\n{title}\n{downloadUrl}".TrimEnd());
 
     /// <summary>
-    /// Отправляет тестовое сообщение в канал "telegram", "discord" или во все настроенные ("all").
-    /// Канал проверяется по учётным данным, даже если он ещё не включён.
+    /// Sends a test message to the "telegram" or "discord" channel, or to all configured ones ("all").
+    /// The channel is checked by its credentials even if it is not enabled yet.
     /// </summary>
     public async Task<(bool success, string message)> TestChannelAsync(string channel)
     {

@@ -1,15 +1,15 @@
 namespace StartupMonitor.Service.Services.VirusScan;
 
-/// <summary>Разобранный ответ Kaspersky OpenTIP по одному SHA256.</summary>
+/// <summary>A parsed Kaspersky OpenTIP response for a single SHA256.</summary>
 public sealed class KasperskyResult
 {
-    /// <summary>Red, Yellow, Green или Grey.</summary>
+    /// <summary>Red, Yellow, Green or Grey.</summary>
     public string Zone { get; set; } = "Grey";
     public string FileStatus { get; set; } = string.Empty;
     public string DetectionName { get; set; } = string.Empty;
     public int? HitsCount { get; set; }
     public string? Signer { get; set; }
     public string? DescriptionUrl { get; set; }
-    /// <summary>Получен ли разборчивый ответ сервиса о файле.</summary>
+    /// <summary>Whether the service returned a usable response about the file.</summary>
     public bool IsFound { get; set; }
 }

@@ -8,9 +8,9 @@ using StartupMonitor.Shared.Models;
 namespace StartupMonitor.Service.Pipe;
 
 /// <summary>
-/// Канал событий <c>StartupMonitorEvents</c>: рассылает подключённым UI пакеты уведомлений
-/// из <see cref="NotificationService.MessagesBatchReady"/>. Каждый пакет — одна строка,
-/// JSON-массив <see cref="PipeMessage"/>. Клиенты только читают.
+/// The <c>StartupMonitorEvents</c> event pipe: sends batches of notifications to connected UIs
+/// from <see cref="NotificationService.MessagesBatchReady"/>. Each batch is one line,
+/// a JSON array of <see cref="PipeMessage"/>. Clients only read.
 /// </summary>
 public class EventPipeServer : BackgroundService
 {

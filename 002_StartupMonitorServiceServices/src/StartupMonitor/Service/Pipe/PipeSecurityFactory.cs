@@ -5,9 +5,9 @@ using System.Security.Principal;
 namespace StartupMonitor.Service.Pipe;
 
 /// <summary>
-/// ACL именованных каналов службы. Служба работает от SYSTEM, а UI — от пользователя, поэтому
-/// каналу нужен явный доступ для вошедших пользователей; что им разрешено, решает
-/// <see cref="PipeServer"/> по правам клиента.
+/// ACLs for the service's named pipes. The service runs as SYSTEM and the UI as the user, so
+/// the pipe needs explicit access for logged-on users; what they are allowed to do is decided by
+/// <see cref="PipeServer"/> based on the client's rights.
 /// </summary>
 internal static class PipeSecurityFactory
 {
