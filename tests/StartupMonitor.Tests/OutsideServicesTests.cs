@@ -153,7 +153,7 @@ public class OutsideServicesTests
     }
 
     [Fact]
-    public async Task Hash_lookup_result_reaches_the_entry()
+    public async Task Hash_lookup_result_reaches_the_entry_and_keeps_its_other_changes()
     {
         await using var app = await OutsideServicesApp.StartAsync();
         using var service = new ServiceHarness();
@@ -163,11 +163,15 @@ public class OutsideServicesTests
         AddEntry(service, "Known", @"C:\Apps\known-file.dll", NsrlHash);
         AddEntry(service, "Unknown", @"C:\Apps\other.exe", UnknownHash);
 
-        await service.Get<HashLookupService>().ScanAllAsync(service.Store.Load().Entries);
+        // The scan works on entries loaded before it; the user disables one meanwhile.
+        var loaded = service.Store.Load().Entries;
+        await service.Send("DisableEntry", "Known");
+        await service.Get<HashLookupService>().ScanAllAsync(loaded);
 
         var known = service.Store.FindEntry(e => e.Id == "Known")!;
         var unknown = service.Store.FindEntry(e => e.Id == "Unknown")!;
         Assert.Equal(("Red", "Found", "NSRL"), (known.KasperskyZone, known.KasperskyFileStatus, known.KasperskyDetection));
+        Assert.Equal(EntryStatus.Disabled, known.Status);
         Assert.Equal(("Green", "NotFound"), (unknown.KasperskyZone, unknown.KasperskyFileStatus));
         Assert.Equal(2, Received(app, "hashlookup").Count);
     }

@@ -34,7 +34,7 @@ public class HashLookupService
             {
                 entry.KasperskyZone = "Grey";
                 entry.KasperskyFileStatus = "NoHash";
-                _store.UpdateEntry(entry);
+                _store.UpdateEntryReputations([entry]);
                 return false;
             }
         }
@@ -45,7 +45,7 @@ public class HashLookupService
             entry.KasperskyZone = zone;
             entry.KasperskyDetection = detection;
             entry.KasperskyFileStatus = status;
-            _store.UpdateEntry(entry);
+            _store.UpdateEntryReputations([entry]);
             return true;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -144,7 +144,7 @@ public class HashLookupService
                     entry.KasperskyZone = "Green";
                     entry.KasperskyFileStatus = "Trusted";
                     _sessionScanned.Add(entry.Id);
-                    _store.UpdateEntry(entry);
+                    _store.UpdateEntryReputations([entry]);
                     ok++;
                     continue;
                 }
