@@ -678,6 +678,8 @@ public class PipeServer : BackgroundService
                         var effectiveSkipRegScan = configToClean.Settings.CpuThrottleEnabled &&
                             CpuUsageHelper.GetCpuUsage(true) >= configToClean.Settings.CpuThrottleThreshold;
                         var snapshot = _scanner.ScanAll(_logger, effectiveSkipRegScan);
+                        // Loaded again after the scan, so an entry disabled while it ran is not taken for stale.
+                        configToClean = _store.Load();
                         EntryOperations.CleanupStaleEntries(configToClean.Entries, _store, snapshot, _logger, scanStartedAtUtc, _scanner.FailedLocations);
                         _store.Save(configToClean);
                         NotifyExternalEntriesChanged();
@@ -2666,6 +2668,8 @@ public class PipeServer : BackgroundService
                         }
                         var currentSnapshot = _scanner.ScanAll(_logger, skipRegistry);
 
+                        // Loaded again after the scan, so an entry disabled while it ran is not taken for stale.
+                        cfg = _store.Load();
                         EntryOperations.CleanupStaleEntries(cfg.Entries, _store, currentSnapshot, _logger, scanStartedAtUtc, _scanner.FailedLocations);
                         _store.Save(cfg);
                     }
