@@ -100,10 +100,11 @@ public class BlacklistManager
         }
 
         // PublisherMask and HashSha256 compare the whole value case-insensitively, with no
-        // wildcards.
+        // wildcards. A Path rule also matches the LocationDetail the UI blocks registry entries by.
         return rule.MatchType switch
         {
-            BlacklistMatchType.ExactPath => MatchesFilePath(rule, entry.FilePath),
+            BlacklistMatchType.ExactPath => MatchesFilePath(rule, entry.FilePath)
+                || string.Equals(entry.LocationDetail, rule.Value, StringComparison.OrdinalIgnoreCase),
             BlacklistMatchType.Wildcard => MatchesFilePath(rule, entry.FilePath),
             BlacklistMatchType.PublisherMask => !string.IsNullOrWhiteSpace(entry.Publisher)
                 && string.Equals(entry.Publisher, rule.Value, StringComparison.OrdinalIgnoreCase),

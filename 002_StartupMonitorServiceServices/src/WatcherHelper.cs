@@ -66,8 +66,7 @@ public static class WatcherHelper
 
     /// <summary>
     /// Order matters: a paused monitor records nothing, and self entries bypass removal, lockdown
-    /// and policy checks. True is returned only when a self entry or a protected system entry is
-    /// newly stored; every other path returns false, even after a successful add.
+    /// and policy checks. True is returned when the entry is newly stored.
     /// </summary>
     public static bool AddOrUpdate(JsonDataStore store, NotificationService notifications, StartupEntry entry, BlacklistRule? matchedRule = null, BlacklistManager? blacklist = null)
     {
@@ -231,7 +230,8 @@ public static class WatcherHelper
             }
         }
 
-        if (store.AddEntry(entry, true))
+        var added = store.AddEntry(entry, true);
+        if (added)
         {
             Pipe.PipeServer.NotifyExternalEntriesChanged();
             store.AddHistory(new HistoryEntry
@@ -281,7 +281,7 @@ public static class WatcherHelper
             notifications.Enqueue(new PipeMessage { Type = "EntryModified", Payload = JsonSerializer.Serialize(existingEntry) });
         }
 
-        return false;
+        return added;
     }
 
     /// <summary>

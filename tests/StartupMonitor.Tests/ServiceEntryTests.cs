@@ -79,6 +79,37 @@ public class ServiceEntryTests
     }
 
     [Fact]
+    public async Task The_uis_block_of_a_registry_entry_matches_it_by_its_location_detail()
+    {
+        using var service = new ServiceHarness();
+        var entry = new StartupEntry
+        {
+            Id = "r1", Name = "Updater", FilePath = @"C:\Apps\updater.exe", Location = EntryLocation.Registry_Run,
+            LocationDetail = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run\Updater"
+        };
+        service.Store.AddEntry(entry, skipBroadcast: false);
+
+        // The rule MainViewModel.BlockEntryAsync sends for a registry entry.
+        var rule = new BlacklistRule { MatchType = BlacklistMatchType.Path, Value = entry.LocationDetail, Action = BlacklistAction.Block };
+        Assert.Equal("Success", (await service.Send("AddToBlacklist", rule)).Type);
+
+        Assert.Equal(EntryStatus.Blocked, Stored(service, "r1").Status);
+    }
+
+    [Fact]
+    public void A_watcher_hears_that_an_entry_is_new_only_when_it_is_first_stored()
+    {
+        using var service = new ServiceHarness();
+        var entry = new StartupEntry { Name = "tool.cmd", FilePath = Path.Combine(service.Folder, "tool.cmd"), Location = EntryLocation.StartupFolder, LocationDetail = service.Folder };
+        entry.Id = WatcherHelper.ComputeStableId(entry);
+        var notifications = service.Get<NotificationService>();
+
+        Assert.True(WatcherHelper.AddOrUpdate(service.Store, notifications, entry));
+        Assert.True(service.Store.EntryExists(entry.Id));
+        Assert.False(WatcherHelper.AddOrUpdate(service.Store, notifications, entry));
+    }
+
+    [Fact]
     public async Task Startup_folder_entry_is_disabled_enabled_removed_and_restored_on_disk()
     {
         using var service = new ServiceHarness();

@@ -1157,7 +1157,7 @@ public class PipeClient : IDisposable
             {
                 using var document = System.Text.Json.JsonDocument.Parse(response.Payload);
                 var success = document.RootElement.TryGetProperty("success", out var s) && s.GetBoolean();
-                var message = document.RootElement.TryGetProperty("message", out var m) ? m.GetString() ?? "" : "";
+                var message = document.RootElement.TryGetProperty("error", out var m) ? m.GetString() ?? "" : "";
                 return (success, message);
             }
             catch (Exception ex)

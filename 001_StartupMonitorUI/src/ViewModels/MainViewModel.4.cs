@@ -374,10 +374,12 @@ namespace StartupMonitor.UI.ViewModels
         [RelayCommand]
         private async Task UnblockEntryAsync(StartupEntry entry)
         {
-            // Only a Path rule whose value equals the entry's file path, ignoring case, is
-            // removed; the entry is enabled whether or not such a rule is found.
+            // Only a Path rule whose value equals the entry's file path or LocationDetail (the
+            // block target BlockEntryAsync picks), ignoring case, is removed; the entry is enabled
+            // whether or not such a rule is found.
             var matchingRule = Blacklist.FirstOrDefault(r =>
-                r.Value.Equals(entry.FilePath, StringComparison.OrdinalIgnoreCase) &&
+                (r.Value.Equals(entry.FilePath, StringComparison.OrdinalIgnoreCase)
+                    || r.Value.Equals(entry.LocationDetail, StringComparison.OrdinalIgnoreCase)) &&
                 r.MatchType == BlacklistMatchType.Path);
 
             if (matchingRule is not null)

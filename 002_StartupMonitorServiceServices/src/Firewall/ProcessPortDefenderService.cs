@@ -286,7 +286,8 @@ namespace StartupMonitor.Service.Services.Firewall
             {
                 try
                 {
-                    result = _firewall.UnblockIp(new UnblockIpRequest { Ip = normalized, Direction = FirewallDirection.Inbound });
+                    // Both directions: a timed block from the UI (AddTimedBan) covers both.
+                    result = _firewall.UnblockIp(new UnblockIpRequest { Ip = normalized, Direction = FirewallDirection.Both });
                     if (!result.Success)
                     {
                         _logger.LogWarning("PortDefender: IP {Ip} не разблокирован, сохранён для повтора: {Message}", normalized, result.Message);
@@ -307,6 +308,28 @@ namespace StartupMonitor.Service.Services.Firewall
                     _logger.LogWarning(ex, "PortDefender: Ошибка при разблокировке IP {Ip}", normalized);
                     return false;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Keeps a timed block made through BlockIp (BanDurationMinutes) with the bans kept here,
+        /// so it is listed, lifted and expired like a Port Defender ban.
+        /// </summary>
+        public void AddTimedBan(BlockIpRequest request, string? ruleName)
+        {
+            var nowUtc = DateTime.UtcNow;
+            var ip = request.Ip.Trim();
+            lock (_sync)
+            {
+                _activeBans[ip] = new ActiveBanDto
+                {
+                    Ip = ip,
+                    BanStartedUtc = nowUtc,
+                    ExpiresAtUtc = nowUtc.AddMinutes(request.BanDurationMinutes!.Value),
+                    Reason = request.Reason ?? string.Empty,
+                    RuleName = ruleName,
+                };
+                SaveActiveBansToFile();
             }
         }
 
@@ -1053,8 +1076,7 @@ namespace StartupMonitor.Service.Services.Firewall
                     {
                         try
                         {
-                            // Startup cleanup removes both directions, while a normal unban
-                            // removes only inbound.
+                            // Startup cleanup removes both directions, as a normal unban does.
                             var result = _firewall.UnblockIp(new UnblockIpRequest
                             {
                                 Ip = ban.Ip,

@@ -13,7 +13,8 @@ public class FirewallRuleDto
     public string RemotePorts { get; set; } = string.Empty;
     /// <summary>NetFw address list, comma-separated; empty or "*" for any.</summary>
     public string RemoteAddresses { get; set; } = string.Empty;
-    public string ApplicationPath { get; set; } = string.Empty;
+    /// <summary>Null unless set, so that ApplicationName is used in its place.</summary>
+    public string? ApplicationPath { get; set; }
     public string ApplicationName { get; set; } = string.Empty;
     public string ServiceName { get; set; } = string.Empty;
     public string Grouping { get; set; } = string.Empty;

@@ -1488,6 +1488,8 @@ public class PipeServer : BackgroundService
                         }
 
                         var result = _firewallService.BlockIp(request);
+                        if (result.Success && request.BanDurationMinutes > 0)
+                            _portDefenderService?.AddTimedBan(request, result.RuleName);
                         response.Type = "FirewallOperationResponse";
                         response.Payload = System.Text.Json.JsonSerializer.Serialize(result, JsonOptions);
                     }
