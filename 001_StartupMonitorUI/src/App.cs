@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using StartupMonitor.UI.Services;
+using StartupMonitor.UI.ViewModels;
 using StartupMonitor.UI.Views;
 using Wpf.Ui.Appearance;
 using Forms = System.Windows.Forms;
@@ -30,9 +31,10 @@ public class App : Application
         Log($"App: запуск {Environment.ProcessPath} (PID {Environment.ProcessId}), IsMinimized={IsMinimized}");
 
         var app = new App { ShutdownMode = ShutdownMode.OnMainWindowClose };
-        // The theme brushes every window asks for by DynamicResource; the saved theme is applied
-        // later by the view model.
-        ThemeService.ApplyTheme(ApplicationTheme.Dark);
+        // The saved language, and the theme brushes every window asks for by DynamicResource, are
+        // applied before the window exists ("system" starts dark; the view model follows Windows).
+        LocalizationService.Instance.ChangeLanguage(MainViewModel.LoadLanguageFromFile());
+        ThemeService.ApplyTheme(MainViewModel.LoadThemeFromFile() == "light" ? ApplicationTheme.Light : ApplicationTheme.Dark);
         app.DispatcherUnhandledException += (_, e) => Log($"App: необработанное исключение: {e.Exception}");
 
         var window = new MainWindow();

@@ -1,23 +1,25 @@
+using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 
 namespace StartupMonitor.UI.Services;
 
 /// <summary>
-/// Starts the UI with Windows through the current user's Run key, minimized to the tray.
+/// Starts the UI with Windows, minimized to the tray, through a logon task with the highest run
+/// level: the UI requires elevation, and Windows does not start such a program from a Run key.
 /// </summary>
 public static class AutostartService
 {
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string ValueName = "StartupMonitor";
+    private const string TaskName = "StartupMonitor";
 
     private static string ExePath => Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "StartupMonitor.UI.exe");
 
     private static string Command => $"\"{ExePath}\" --minimized";
 
     /// <summary>
-    /// Removes every other Run value that starts this program, then applies the setting, so at
-    /// most one autostart entry remains.
+    /// Removes every Run value that starts this program, then applies the setting, so at most one
+    /// autostart entry, the logon task, remains.
     /// </summary>
     public static void EnsureSingleAutostartEntry(bool enabled)
     {
@@ -29,7 +31,6 @@ public static class AutostartService
                 var exeName = Path.GetFileName(ExePath);
                 foreach (var name in key.GetValueNames())
                 {
-                    if (string.Equals(name, ValueName, StringComparison.OrdinalIgnoreCase)) continue;
                     if (key.GetValue(name) is not string command) continue;
 
                     var target = AppIconService.FastCleanPath(command);
@@ -53,20 +54,17 @@ public static class AutostartService
     {
         try
         {
-            using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath, writable: true);
-            if (enabled)
-            {
-                if (!string.Equals(key.GetValue(ValueName) as string, Command, StringComparison.OrdinalIgnoreCase))
-                {
-                    key.SetValue(ValueName, Command, RegistryValueKind.String);
-                    App.Log("AutostartService: автозапуск включён");
-                }
-            }
-            else if (key.GetValue(ValueName) != null)
-            {
-                key.DeleteValue(ValueName, throwOnMissingValue: false);
-                App.Log("AutostartService: автозапуск выключен");
-            }
+            var startInfo = new ProcessStartInfo("schtasks.exe") { UseShellExecute = false, CreateNoWindow = true };
+            string[] arguments = enabled
+                ? ["/Create", "/F", "/TN", TaskName, "/TR", Command, "/SC", "ONLOGON", "/RL", "HIGHEST"]
+                : ["/Delete", "/F", "/TN", TaskName];
+            foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
+
+            using var process = Process.Start(startInfo)!;
+            process.WaitForExit();
+            App.Log(process.ExitCode != 0
+                ? $"AutostartService: schtasks завершился с кодом {process.ExitCode}"
+                : enabled ? "AutostartService: автозапуск включён" : "AutostartService: автозапуск выключен");
         }
         catch (Exception ex)
         {

@@ -674,10 +674,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             await CancelDelayedEntryAsync(entryId);
         }
-        else if (entry.Status == EntryStatus.Enabled)
+        else if (entry.Status is EntryStatus.Enabled or EntryStatus.Warning)
         {
-            // Only an explicit false from the handler cancels. With no handler subscribed, the
-            // result is null, not false, and the disable goes ahead.
+            // Every running entry is disabled, a Warning one too. Only an explicit false from the
+            // handler cancels. With no handler subscribed, the result is null, not false, and the
+            // disable goes ahead.
             if (SystemProtectionHelper.IsProtectedSystemEntry(entry) && SystemDangerConfirmationRequested?.Invoke(entry, "Disable") == false)
             {
                 return;

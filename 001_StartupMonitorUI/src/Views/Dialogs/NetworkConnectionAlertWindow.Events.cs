@@ -437,12 +437,8 @@ namespace StartupMonitor.UI.Views.Dialogs
         private void OnAllowSessionClick(object sender, RoutedEventArgs e) =>
             ResolveAndClose(NetworkAlertResolution.AllowSession);
 
-        /// <summary>
-        /// Block session and the close button send TimedOut, the same resolution as countdown
-        /// expiry.
-        /// </summary>
         private void OnBlockSessionClick(object sender, RoutedEventArgs e) =>
-            ResolveAndClose(NetworkAlertResolution.TimedOut);
+            ResolveAndClose(NetworkAlertResolution.BlockSession);
 
         private void OnBlockAlwaysClick(object sender, RoutedEventArgs e) =>
             ResolveAndClose(NetworkAlertResolution.BlockAlways);
@@ -450,6 +446,9 @@ namespace StartupMonitor.UI.Views.Dialogs
         private void OnAllowPortClick(object sender, RoutedEventArgs e) =>
             ResolveAndClose(NetworkAlertResolution.AllowPort);
 
+        /// <summary>
+        /// The close button sends TimedOut, the same resolution as countdown expiry.
+        /// </summary>
         private void OnCloseClick(object sender, RoutedEventArgs e) =>
             ResolveAndClose(NetworkAlertResolution.TimedOut);
 
