@@ -45,10 +45,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 if (!changed)
                     return;
 
-                _entriesRevision = revision;
                 // A null delta means the full list has to be fetched.
                 var entries = delta ?? await _pipeClient.GetAllEntriesAsync();
                 var rules = await _pipeClient.GetBlacklistAsync();
+                _entriesRevision = revision;
 
                 // An empty result never replaces the current list. The call is logged and skipped
                 // instead.
@@ -101,7 +101,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         _allEntries = entries;
                     }
                     _previousEntryIds = newIds;
-                    ApplyBlacklistToEntries(Blacklist.ToList());
+                    ApplyBlacklistToEntries(rules.ToList());
                     ApplySort();
 
                     var dispatcher = Application.Current?.Dispatcher;
