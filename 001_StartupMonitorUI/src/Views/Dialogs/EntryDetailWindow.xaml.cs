@@ -179,6 +179,12 @@ public partial class EntryDetailWindow : Wpf.Ui.Controls.FluentWindow
         var prevContent = BtnRefreshAi.Content;
         BtnRefreshAi.Content = "Оценка AI...";
 
+        // Keep the current AI data so it can be put back if no new rating arrives
+        var prevRating = _entry.AiRating;
+        var prevCategory = _entry.AiCategory;
+        var prevRisk = _entry.AiRisk;
+        var prevRecommendation = _entry.AiRecommendation;
+
         // Show a pending state while the new rating is requested
         _entry.AiRating = 0;
         _entry.AiCategory = "Подключение к AI...";
@@ -199,10 +205,21 @@ public partial class EntryDetailWindow : Wpf.Ui.Controls.FluentWindow
                 _entry.AiRisk = updated.AiRisk;
                 _entry.AiRecommendation = updated.AiRecommendation;
             }
+            else
+            {
+                _entry.AiRating = prevRating;
+                _entry.AiCategory = prevCategory;
+                _entry.AiRisk = prevRisk;
+                _entry.AiRecommendation = prevRecommendation;
+            }
         }
         catch (Exception ex)
         {
-            _entry.AiRisk = "Ошибка запроса к AI: " + ex.Message;
+            _entry.AiRating = prevRating;
+            _entry.AiCategory = prevCategory;
+            _entry.AiRisk = prevRisk;
+            _entry.AiRecommendation = prevRecommendation;
+            System.Windows.MessageBox.Show("Ошибка запроса к AI: " + ex.Message, "Startup Monitor", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
