@@ -232,8 +232,9 @@ public partial class NetworkSecurityHubView : UserControl
     }
 
     /// <summary>
-    /// True when any Block rule's raw RemoteAddresses text contains the IP as a case-insensitive
-    /// substring. Rule parsing errors give false, not an exception.
+    /// True when any Block rule's RemoteAddresses list has an entry whose address, before any
+    /// "/mask" suffix, equals the IP, compared case-insensitively. Rule parsing errors give false,
+    /// not an exception.
     /// </summary>
     private bool IsIpCoveredByBlockRules(string ip)
     {
@@ -244,7 +245,8 @@ public partial class NetworkSecurityHubView : UserControl
                 if (row.Action == FirewallAction.Block)
                 {
                     var remoteAddrs = row.RemoteAddresses ?? string.Empty;
-                    if (remoteAddrs.IndexOf(ip, StringComparison.OrdinalIgnoreCase) >= 0)
+                    var parts = remoteAddrs.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Any(p => p.Trim().Split('/')[0].Equals(ip, StringComparison.OrdinalIgnoreCase)))
                     {
                         return true;
                     }
