@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using OutsideServices;
@@ -115,6 +116,24 @@ public class OutsideServicesTests
         Assert.Equal((7, "Подозрительное ПО"), (rated.AiRating, rated.AiCategory));
         Assert.Equal((7, "Подозрительное ПО", "Заблокировать и удалить"), (stored.AiRating, stored.AiCategory, stored.AiRecommendation));
         Assert.Contains("SyncHelper", stored.AiRisk);
+    }
+
+    [Fact]
+    public async Task Network_alert_evaluation_returns_the_models_verdict_asked_for_in_valid_json()
+    {
+        await using var app = await OutsideServicesApp.StartAsync();
+        using var service = new ServiceHarness();
+        await service.Send("SetAiConfig", new AiConfigPayload(AiKey, BaseUrl(app) + "/openai/v1/chat/completions", "openai/gpt-oss-120b"));
+
+        var response = await service.Send("EvaluateNetworkAlert", new EvaluateNetworkAlertRequest("alert-1", "sync.exe", @"C:\Users\Public\SyncHelper\sync.exe", "203.0.113.5", 443));
+
+        var verdict = ServiceHarness.Read<EvaluateNetworkAlertResponsePayload>(response);
+        Assert.Equal(("EvaluateNetworkAlertResponse", "alert-1"), (response.Type, verdict.AlertId));
+        Assert.Contains("sync.exe", verdict.Purpose);
+        // The reply format shown to the model is one JSON object with the fields read back.
+        var prompt = JsonNode.Parse(Received(app, "ai").Single().Body)!["messages"]!.AsArray().Last()!["content"]!.GetValue<string>();
+        using var sample = JsonDocument.Parse(prompt[prompt.LastIndexOf("\n{", StringComparison.Ordinal)..]);
+        Assert.True(sample.RootElement.TryGetProperty("recommended_action", out _));
     }
 
     [Fact]

@@ -903,12 +903,12 @@ Respond ONLY with a valid JSON object without any extra text or markdown wrapper
    - ""BlockAlways"" (заблокировать навсегда / опасное ПО)
 
 Ответь ИСКЛЮЧИТЕЛЬНО валидным JSON-объектом без лишних символов и без markdown-блоков:
-{{{{
+{{
   ""purpose"": ""<описание назначения программы на русском языке, 2-4 предложения>"",
   ""blocking_risk"": ""<подробное описание рисков блокировки для ОС, печати, сети и приложения на русском языке, 2-4 предложения>"",
   ""recommendation"": ""<чёткая рекомендация пользователю на русском языке, 1-3 предложения>"",
   ""recommended_action"": ""AllowSession|AllowAlways|BlockSession|BlockAlways""
-}}}}";
+}}";
     }
 
     private (string Purpose, string BlockingRisk, string Recommendation, string RecommendedAction)? ParseNetworkEvaluationResponse(string json, string processName)
