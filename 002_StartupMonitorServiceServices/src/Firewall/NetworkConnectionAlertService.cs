@@ -661,7 +661,7 @@ namespace StartupMonitor.Service.Services.Firewall
                     NetworkAlertResolution.AllowSession => NetworkConnectionVerdict.AllowedBySession,
                     NetworkAlertResolution.BlockSession => NetworkConnectionVerdict.BlockedBySession,
                     NetworkAlertResolution.AutonomousAllow => NetworkConnectionVerdict.AllowedAutonomous,
-                    NetworkAlertResolution.AutonomousBlock => NetworkConnectionVerdict.AllowedAutonomous,
+                    NetworkAlertResolution.AutonomousBlock => NetworkConnectionVerdict.BlockedBySession,
                     NetworkAlertResolution.IgnoreSession => NetworkConnectionVerdict.AllowedAutonomous,
                     NetworkAlertResolution.AlwaysAllow => NetworkConnectionVerdict.AllowedByWhitelist,
                     NetworkAlertResolution.BlockAlways => NetworkConnectionVerdict.BlockedByBlacklist,
