@@ -191,8 +191,10 @@ public class OtherStartupLocationsWatcher : BackgroundService
         foreach (var valName in key.GetValueNames())
         {
             var rawVal = key.GetValue(valName);
-            // Non-string values (for example string arrays) and strings over 2000 characters are
-            // ignored.
+            if (location == EntryLocation.BootExecute && rawVal is string[] bootCommands)
+                rawVal = string.Join(" ", bootCommands.Where(c => !string.IsNullOrWhiteSpace(c)));
+            // Non-string values (for example string arrays, except BootExecute's, which are joined
+            // above) and strings over 2000 characters are ignored.
             if (rawVal is not string rawCommand || string.IsNullOrWhiteSpace(rawCommand) || rawCommand.Length > 2000)
                 continue;
 
