@@ -105,7 +105,7 @@ public class SystemScannerService
         {
             consumers[i] = Task.Run(async () =>
             {
-                await foreach (var entry in channel.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+                await foreach (var entry in channel.Reader.ReadAllAsync().ConfigureAwait(false))
                 {
                     // Обогащение записи
                     try { EntryOperations.ResolveAndEnrichEntry(entry, skipNetwork: false); } catch { }
@@ -113,7 +113,7 @@ public class SystemScannerService
                     // run to run.
                     collected.Add(entry);
                 }
-            }, cancellationToken);
+            });
         }
 
         // Producers — параллельный запуск всех асинхронных и синхронных источников
@@ -415,6 +415,8 @@ public class SystemScannerService
         foreach (var valueName in key.GetValueNames())
         {
             var rawValue = key.GetValue(valueName);
+            if (location == EntryLocation.Registry_SessionManager && rawValue is string[] multi)
+                rawValue = string.Join(" ", multi);
             // Strings longer than 2000 characters are ignored, as are empty and whitespace-only
             // values.
             if (rawValue is not string value || string.IsNullOrWhiteSpace(value) || value.Length > 2000)
@@ -917,7 +919,7 @@ public class SystemScannerService
                     logger?.LogInformation("Scanner: AppX StartupTask — найден {TaskId} в {Pkg} (exe={Exe}, state={State})",
                         taskId, Path.GetFileName(pkgDir), exeRelPath, enabled);
 
-                    WriteEntry(sink, new StartupEntry
+                    var entry = new StartupEntry
                     {
                         Name = displayName,
                         FilePath = exeFullPath,
@@ -926,7 +928,9 @@ public class SystemScannerService
                         LocationDetail = $"{taskId} ({Path.GetFileName(pkgDir)})",
                         Status = enabled ? EntryStatus.Active : EntryStatus.Disabled,
                         DetectedAt = DateTime.UtcNow,
-                    });
+                    };
+                    entry.Id = WatcherHelper.ComputeStableId(entry);
+                    WriteEntry(sink, entry);
                 }
                 catch (Exception ex)
                 {
