@@ -55,7 +55,7 @@ namespace StartupMonitor.Service.Services
 
             // ApplicationPath wins over ApplicationName. Blank fields leave an updated rule's
             // existing values as they are.
-            string? appPath = dto.ApplicationPath ?? dto.ApplicationName;
+            string? appPath = string.IsNullOrWhiteSpace(dto.ApplicationPath) ? dto.ApplicationName : dto.ApplicationPath;
             if (!string.IsNullOrWhiteSpace(appPath))
                 comRule.ApplicationName = appPath;
             if (!string.IsNullOrWhiteSpace(dto.ServiceName))
