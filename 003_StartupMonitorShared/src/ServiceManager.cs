@@ -326,7 +326,7 @@ public static class ServiceManager
                 // If the wait times out or access is denied, the exception is swallowed and the
                 // process kill below runs instead.
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15));
-                return;
+                if (!IsServiceRunning()) return;
             }
             catch
             {
