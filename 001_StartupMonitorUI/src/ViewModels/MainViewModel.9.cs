@@ -24,12 +24,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
             var entries = isDelta && deltaEntries != null
                 ? deltaEntries
                 : await _pipeClient.GetAllEntriesAsync();
+            var rules = await _pipeClient.GetBlacklistAsync();
             // The revision is only kept from a delta reply, so a later delta request can continue
             // from it.
             if (isDelta)
                 _entriesRevision = revision;
-
-            var rules = await _pipeClient.GetBlacklistAsync();
 
             // An empty reply keeps the current entries, and fills the blacklist only if none is
             // shown yet.
