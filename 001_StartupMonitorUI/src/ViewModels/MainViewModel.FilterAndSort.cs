@@ -51,8 +51,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         ActiveSnapshotComparisonText = null;
         SnapshotAddedEntryIds.Clear();
         SnapshotModifiedEntrySummaries.Clear();
-        List<StartupEntry> source = _allEntries;
-        foreach (StartupEntry item in source)
+        foreach (StartupEntry item in _allEntries)
         {
             item.SnapshotDiffBadge = null;
             item.SnapshotDiffColor = null;
@@ -88,12 +87,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 entry.SnapshotDiffTooltip = LocalizationService.Instance["SnapshotNewTooltip"];
                 continue;
             }
-            string value;
-            if (SnapshotModifiedEntrySummaries.TryGetValue(entry.Id, out value))
+            if (SnapshotModifiedEntrySummaries.TryGetValue(entry.Id, out string summary))
             {
                 entry.SnapshotDiffBadge = LocalizationService.Instance.SnapshotBadgeModified;
                 entry.SnapshotDiffColor = "#3B82F6";
-                entry.SnapshotDiffTooltip = string.Format(LocalizationService.Instance["SnapshotModifiedTooltip"], value);
+                entry.SnapshotDiffTooltip = string.Format(LocalizationService.Instance["SnapshotModifiedTooltip"], summary);
                 continue;
             }
             entry.SnapshotDiffBadge = null;
@@ -106,15 +104,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // Only FilePath rules are applied, matched case-insensitively. Entries with an empty path
         // are skipped. Entries are only ever marked here, never unmarked.
-        HashSet<string> blockedPaths = rules.Where((BlacklistRule r) => r.MatchType == BlacklistMatchType.FilePath).Select((BlacklistRule r) => r.Value).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        StartupEntry[] array;
+        HashSet<string> blockedPaths = rules.Where(r => r.MatchType == BlacklistMatchType.FilePath).Select(r => r.Value).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        StartupEntry[] entries;
         // Iterates a copy so the lock is not held while entries are changed.
         lock (_entriesLock)
         {
-            array = _allEntries.ToArray();
+            entries = _allEntries.ToArray();
         }
-        StartupEntry[] array2 = array;
-        foreach (StartupEntry entry in array2)
+        foreach (StartupEntry entry in entries)
         {
             if (!string.IsNullOrEmpty(entry.FilePath) && blockedPaths.Contains(entry.FilePath))
             {
@@ -125,16 +122,16 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
     private bool HasChanges(List<StartupEntry> entries, List<BlacklistRule> rules)
     {
-        StartupEntry[] array;
+        StartupEntry[] currentEntries;
         using (ExecutionProfiler.Measure("UI.Main.HasChanges"))
         {
             lock (_entriesLock)
             {
-                array = _allEntries.ToArray();
+                currentEntries = _allEntries.ToArray();
             }
             // Cheap count checks come first. Rules are compared by count only, so a changed rule
             // with an unchanged count is not seen here.
-            if (entries.Count != array.Length)
+            if (entries.Count != currentEntries.Length)
             {
                 return true;
             }
@@ -143,40 +140,39 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 return true;
             }
             // ToDictionary throws if two current entries share an Id.
-            Dictionary<string, StartupEntry> current = array.ToDictionary((StartupEntry e) => e.Id);
+            Dictionary<string, StartupEntry> current = currentEntries.ToDictionary(e => e.Id);
             foreach (StartupEntry item in entries)
             {
-                StartupEntry value;
-                if (!current.TryGetValue(item.Id, out value))
+                if (!current.TryGetValue(item.Id, out StartupEntry existing))
                 {
                     return true;
                 }
-                if (value.FilePath != item.FilePath)
+                if (existing.FilePath != item.FilePath)
                 {
                     return true;
                 }
-                if (value.Status != item.Status)
+                if (existing.Status != item.Status)
                 {
                     return true;
                 }
-                if (value.AiRating != item.AiRating)
+                if (existing.AiRating != item.AiRating)
                 {
                     return true;
                 }
-                if (value.KasperskyZone != item.KasperskyZone)
+                if (existing.KasperskyZone != item.KasperskyZone)
                 {
                     return true;
                 }
                 // A null ThreatInfo compares as null, so null against non-null counts as a change.
-                if (value.ThreatInfo?.ThreatLevel != item.ThreatInfo?.ThreatLevel)
+                if (existing.ThreatInfo?.ThreatLevel != item.ThreatInfo?.ThreatLevel)
                 {
                     return true;
                 }
-                if (value.ThreatInfo?.HasThreat != item.ThreatInfo?.HasThreat)
+                if (existing.ThreatInfo?.HasThreat != item.ThreatInfo?.HasThreat)
                 {
                     return true;
                 }
-                if (value.ThreatInfo?.BadgeText != item.ThreatInfo?.BadgeText)
+                if (existing.ThreatInfo?.BadgeText != item.ThreatInfo?.BadgeText)
                 {
                     return true;
                 }
@@ -195,8 +191,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             }
             TotalCount = source.Length;
             // Statuses other than Enabled and Blocked count only toward TotalCount.
-            EnabledCount = source.Count((StartupEntry e) => e.Status == EntryStatus.Enabled);
-            BlockedCount = source.Count((StartupEntry e) => e.Status == EntryStatus.Blocked);
+            EnabledCount = source.Count(e => e.Status == EntryStatus.Enabled);
+            BlockedCount = source.Count(e => e.Status == EntryStatus.Blocked);
         }
     }
 
@@ -214,45 +210,45 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // listed. Search still applies.
             if (IsSnapshotComparisonActive)
             {
-                query = query.Where((StartupEntry e) => SnapshotAddedEntryIds.Contains(e.Id) || SnapshotModifiedEntrySummaries.ContainsKey(e.Id));
+                query = query.Where(e => SnapshotAddedEntryIds.Contains(e.Id) || SnapshotModifiedEntrySummaries.ContainsKey(e.Id));
             }
             else
             {
                 if (CurrentFilter == "registry")
                 {
-                    query = query.Where((StartupEntry e) => e.Location is EntryLocation.HklmRun or EntryLocation.HklmRunOnce or EntryLocation.HkcuRun or EntryLocation.HkcuRunOnce);
+                    query = query.Where(e => e.Location is EntryLocation.HklmRun or EntryLocation.HklmRunOnce or EntryLocation.HkcuRun or EntryLocation.HkcuRunOnce);
                 }
                 else if (CurrentFilter == "folder")
                 {
-                    query = query.Where((StartupEntry e) => e.Location == EntryLocation.StartupFolder);
+                    query = query.Where(e => e.Location == EntryLocation.StartupFolder);
                 }
                 else if (CurrentFilter == "services")
                 {
-                    query = query.Where((StartupEntry e) => e.Location == EntryLocation.WindowsService);
+                    query = query.Where(e => e.Location == EntryLocation.WindowsService);
                 }
                 else if (CurrentFilter == "tasks")
                 {
-                    query = query.Where((StartupEntry e) => e.Location == EntryLocation.ScheduledTask);
+                    query = query.Where(e => e.Location == EntryLocation.ScheduledTask);
                 }
                 // "other" keeps every location not named by the four filters above. "all" or any
                 // unknown value leaves the query unfiltered.
                 if (CurrentFilter == "other")
                 {
-                    query = query.Where((StartupEntry e) => e.Location is not (EntryLocation.HklmRun or EntryLocation.HklmRunOnce or EntryLocation.HkcuRun or EntryLocation.HkcuRunOnce or EntryLocation.StartupFolder or EntryLocation.WindowsService or EntryLocation.ScheduledTask));
+                    query = query.Where(e => e.Location is not (EntryLocation.HklmRun or EntryLocation.HklmRunOnce or EntryLocation.HkcuRun or EntryLocation.HkcuRunOnce or EntryLocation.StartupFolder or EntryLocation.WindowsService or EntryLocation.ScheduledTask));
                 }
                 if (CurrentFilter == "recent")
                 {
                     // DetectedAt is compared with UtcNow, so it must hold UTC for the 24-hour
                     // window to be right.
-                    query = query.Where((StartupEntry e) => e.DetectedAt >= DateTime.UtcNow.AddHours(-24));
+                    query = query.Where(e => e.DetectedAt >= DateTime.UtcNow.AddHours(-24));
                 }
             }
             if (!string.IsNullOrWhiteSpace(SearchText))
             {
                 string q = SearchText.Trim().ToLowerInvariant();
-                query = query.Where((StartupEntry e) => e.Name.Contains(q, StringComparison.OrdinalIgnoreCase) || e.FilePath.Contains(q, StringComparison.OrdinalIgnoreCase) || e.Publisher.Contains(q, StringComparison.OrdinalIgnoreCase));
+                query = query.Where(e => e.Name.Contains(q, StringComparison.OrdinalIgnoreCase) || e.FilePath.Contains(q, StringComparison.OrdinalIgnoreCase) || e.Publisher.Contains(q, StringComparison.OrdinalIgnoreCase));
             }
-            List<StartupEntry> list = query.ToList();
+            List<StartupEntry> filtered = query.ToList();
             // The rating and hash loops call this off the UI thread. The collection is then
             // replaced through the dispatcher, synchronously. When no Application exists it is
             // assigned directly.
@@ -260,11 +256,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    FilteredEntries = new ObservableCollection<StartupEntry>(list);
+                    FilteredEntries = new ObservableCollection<StartupEntry>(filtered);
                 });
                 return;
             }
-            FilteredEntries = new ObservableCollection<StartupEntry>(list);
+            FilteredEntries = new ObservableCollection<StartupEntry>(filtered);
         }
     }
 
@@ -350,7 +346,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 foreach (StartupEntry item in updated)
                 {
-                    StartupEntry entry = entries.Find((StartupEntry e) => e.Id == item.Id);
+                    StartupEntry entry = entries.Find(e => e.Id == item.Id);
                     // Detection and file status are copied only when the zone differs. Ids not in
                     // entries are ignored.
                     if (entry != null && entry.KasperskyZone != item.KasperskyZone)
@@ -532,11 +528,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             // Reads the settings file once, updates both sort keys, then writes once.
             string path = FilterConfigPath;
-            string text2 = File.Exists(path) ? File.ReadAllText(path) : "{}";
-            Dictionary<string, object> dictionary = JsonSerializer.Deserialize<Dictionary<string, object>>(text2) ?? new Dictionary<string, object>();
-            dictionary["sortColumn"] = _sortColumn;
-            dictionary["sortAscending"] = _sortAscending;
-            File.WriteAllText(path, JsonSerializer.Serialize(dictionary));
+            string json = File.Exists(path) ? File.ReadAllText(path) : "{}";
+            Dictionary<string, object> settings = JsonSerializer.Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
+            settings["sortColumn"] = _sortColumn;
+            settings["sortAscending"] = _sortAscending;
+            File.WriteAllText(path, JsonSerializer.Serialize(settings));
         }
         catch { }
     }
@@ -556,18 +552,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 if (File.Exists(path))
                 {
                     string json = File.ReadAllText(path).Trim();
-                    JsonElement value;
-                    if (JsonDocument.Parse(json).RootElement.TryGetProperty(key, out value))
+                    if (JsonDocument.Parse(json).RootElement.TryGetProperty(key, out JsonElement value))
                     {
                         if (typeof(T) == typeof(bool) && value.ValueKind == JsonValueKind.True)
                             return (T)(object)true;
                         if (typeof(T) == typeof(bool) && value.ValueKind == JsonValueKind.False)
                             return (T)(object)false;
-                        int intValue;
-                        if (typeof(T) == typeof(int) && value.TryGetInt32(out intValue))
+                        if (typeof(T) == typeof(int) && value.TryGetInt32(out int intValue))
                             return (T)(object)intValue;
-                        double doubleValue;
-                        if (typeof(T) == typeof(double) && value.TryGetDouble(out doubleValue))
+                        if (typeof(T) == typeof(double) && value.TryGetDouble(out double doubleValue))
                             return (T)(object)doubleValue;
                         if (typeof(T) == typeof(string))
                             return (T)(object)(value.GetString() ?? (object)defaultValue);
@@ -593,8 +586,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 if (File.Exists(path))
                 {
                     string json = File.ReadAllText(path).Trim();
-                    JsonElement value;
-                    if (JsonDocument.Parse(json).RootElement.TryGetProperty(key, out value))
+                    if (JsonDocument.Parse(json).RootElement.TryGetProperty(key, out JsonElement value))
                     {
                         if (typeof(T) == typeof(string))
                             return (T)(object)(value.GetString() ?? "");
@@ -613,13 +605,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
             try
             {
                 string path = FilterConfigPath;
-                string text2 = File.Exists(path) ? File.ReadAllText(path) : "{}";
+                string json = File.Exists(path) ? File.ReadAllText(path) : "{}";
                 // Values of keys not being set come back as JsonElement and serialize back
                 // unchanged. The whole read-modify-write stays under _settingsLock so two saves in
                 // this process cannot drop each other's key.
-                Dictionary<string, object> dictionary = JsonSerializer.Deserialize<Dictionary<string, object>>(text2) ?? new Dictionary<string, object>();
-                dictionary[key] = value;
-                string serialized = JsonSerializer.Serialize(dictionary);
+                Dictionary<string, object> settings = JsonSerializer.Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
+                settings[key] = value;
+                string serialized = JsonSerializer.Serialize(settings);
                 // Atomic write via temp file so a partial write on crash or power loss
                 // cannot corrupt the settings file.
                 string tmp = path + ".tmp";
@@ -636,7 +628,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // If the pipe call throws, the local status stays unchanged. Otherwise the entry is marked
         // Override here without reading a result.
         await _pipeClient.DisableEntryAsync(entryId);
-        StartupEntry entry = _allEntries.FirstOrDefault((StartupEntry e) => e.Id == entryId);
+        StartupEntry entry = _allEntries.FirstOrDefault(e => e.Id == entryId);
         if (entry != null)
         {
             entry.Status = EntryStatus.Override;
@@ -649,7 +641,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private async Task EnableEntryAsync(string entryId)
     {
         await _pipeClient.EnableEntryAsync(entryId);
-        StartupEntry entry = _allEntries.FirstOrDefault((StartupEntry e) => e.Id == entryId);
+        StartupEntry entry = _allEntries.FirstOrDefault(e => e.Id == entryId);
         if (entry != null)
         {
             entry.Status = EntryStatus.Enabled;
@@ -661,7 +653,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task ToggleEntryAsync(string entryId)
     {
-        StartupEntry entry = _allEntries.FirstOrDefault((StartupEntry e) => e.Id == entryId);
+        StartupEntry entry = _allEntries.FirstOrDefault(e => e.Id == entryId);
         if (entry == null)
         {
             return;
@@ -703,16 +695,13 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             string[] parts = entryIdWithDelay.Split('|');
             entryId = parts[0];
-            int val = 0;
-            if (parts.Length > 1 && int.TryParse(parts[1], out val))
-                delay = val;
+            if (parts.Length > 1 && int.TryParse(parts[1], out int seconds))
+                delay = seconds;
         }
-        var result = await _pipeClient.SetDelayedEntryAsync(entryId, delay);
-        var success = result.Item1;
-        var message = result.Item2;
+        var (success, message) = await _pipeClient.SetDelayedEntryAsync(entryId, delay);
         if (success)
         {
-            StartupEntry entry = _allEntries.FirstOrDefault((StartupEntry e) => e.Id == entryId);
+            StartupEntry entry = _allEntries.FirstOrDefault(e => e.Id == entryId);
             if (entry != null)
             {
                 entry.Status = EntryStatus.DelayedStartup;

@@ -770,10 +770,9 @@ namespace StartupMonitor.UI.ViewModels
                 // the third. A full failure costs about 600 ms of waiting.
                 for (int attempt = 1; attempt <= 3; attempt++)
                 {
-                    var success = targetPaused
+                    ok = targetPaused
                         ? await _pipeClient.PauseMonitoringAsync()
                         : await _pipeClient.ResumeMonitoringAsync();
-                    ok = success;
                     if (ok) break;
 
                     App.Log($"[TogglePauseMonitoringAsync] Попытка {attempt} вернула false, повтор через 200мс...");

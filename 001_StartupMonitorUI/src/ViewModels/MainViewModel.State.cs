@@ -9,12 +9,12 @@ namespace StartupMonitor.UI.ViewModels;
 
 /// <summary>
 /// State and plumbing of the built MainViewModel that its other pieces use but do not declare.
-/// The first region holds the members of the out-of-build pieces (.5, .6, .8) that the built class
-/// needs; the second, members that no piece declares.
+/// The first region holds the members of the out-of-build pieces (OtherVersion.Fields, .Settings,
+/// .Commands) that the built class needs; the second, members that no piece declares.
 /// </summary>
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-    #region Moved from the variant pieces .5, .6 and .8
+    #region Moved from the variant pieces OtherVersion.Fields, .Settings and .Commands
 
     [ObservableProperty] private int _totalCount;
     [ObservableProperty] private int _enabledCount;
