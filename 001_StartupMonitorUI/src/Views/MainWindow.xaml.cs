@@ -44,7 +44,7 @@ namespace StartupMonitor.UI.Views
 
             // The view model asks for confirmation before acting on a system entry;
             // the window owns the dialog.
-            _viewModel.SystemDangerConfirmationRequested = (StartupMonitor.Shared.Models.StartupEntry entry, string actionName) =>
+            _viewModel.SystemDangerConfirmationRequested = (entry, actionName) =>
             {
                 var loc = StartupMonitor.UI.Services.LocalizationService.Instance;
                 var title = loc.SystemDangerTitle;
@@ -407,10 +407,9 @@ namespace StartupMonitor.UI.Views
             if (entry is null) return;
 
             // Let the click pair finish first, then open the dialog on a fresh dispatcher pass.
-            var capturedEntry = entry;
             Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
             {
-                var detailWindow = new EntryDetailWindow(capturedEntry, _viewModel)
+                var detailWindow = new EntryDetailWindow(entry, _viewModel)
                 {
                     Owner = this
                 };
@@ -866,11 +865,10 @@ namespace StartupMonitor.UI.Views
             {
                 ControlFillColorSecondaryBrush = Brushes.Transparent;
             }
-            var TransparentBrush = Brushes.Transparent;
 
             for (int i = 0; i < navItems.Length; i++)
             {
-                navItems[i].Background = (i == idx) ? ControlFillColorSecondaryBrush : TransparentBrush;
+                navItems[i].Background = (i == idx) ? ControlFillColorSecondaryBrush : Brushes.Transparent;
                 navBars[i].Visibility = (i == idx) ? Visibility.Visible : Visibility.Collapsed;
             }
 

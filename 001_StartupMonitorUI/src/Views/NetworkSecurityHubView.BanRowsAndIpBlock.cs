@@ -91,30 +91,30 @@ public partial class NetworkSecurityHubView : UserControl
                     return "Все";
                 }
 
-                List<string> list = new List<string>(3);
+                List<string> labels = new List<string>(3);
                 if (Profiles.HasFlag(FirewallProfile.Domain))
                 {
-                    list.Add("Доменный");
+                    labels.Add("Доменный");
                 }
 
                 if (Profiles.HasFlag(FirewallProfile.Private))
                 {
-                    list.Add("Частный");
+                    labels.Add("Частный");
                 }
 
                 if (Profiles.HasFlag(FirewallProfile.Public))
                 {
-                    list.Add("Публичный");
+                    labels.Add("Публичный");
                 }
 
                 // When none of the known flags is set, for example 0, the enum's own text is
                 // shown.
-                if (list.Count <= 0)
+                if (labels.Count <= 0)
                 {
                     return Profiles.ToString();
                 }
 
-                return string.Join(", ", list);
+                return string.Join(", ", labels);
             }
         }
     }
@@ -292,14 +292,14 @@ public partial class NetworkSecurityHubView : UserControl
             }
 
             string ip = selectedConnection.RemoteAddress.Trim();
-            if (!FirewallGuard.IsBlockableAddress(ip, out string blocked))
+            if (!FirewallGuard.IsBlockableAddress(ip, out string reason))
             {
-                SetStatus("Блокировка запрещена: " + blocked);
+                SetStatus("Блокировка запрещена: " + reason);
                 return;
             }
 
             SetStatus("Блокировка " + ip + "…");
-            FirewallRuleDto firewallRuleDto = new FirewallRuleDto
+            FirewallRuleDto rule = new FirewallRuleDto
             {
                 Name = "StartupMonitor_Block_" + ip,
                 Description = $"Ручная блокировка IP {ip} ({selectedConnection.ProcessName}, PID {selectedConnection.ProcessId}). " + "Создано из вкладки «Активные соединения».",
@@ -314,17 +314,17 @@ public partial class NetworkSecurityHubView : UserControl
                 IsManaged = true
             };
 
-            FirewallOperationResult firewallOperationResult = await _pipeClient.CreateOrUpdateFirewallRuleAsync(firewallRuleDto);
-            if (firewallOperationResult != null && firewallOperationResult.Success)
+            FirewallOperationResult result = await _pipeClient.CreateOrUpdateFirewallRuleAsync(rule);
+            if (result != null && result.Success)
             {
-                SetStatus(firewallOperationResult.Message);
+                SetStatus(result.Message);
                 // Rules are reloaded before connections so both lists reflect the new rule.
                 await LoadRulesAsync();
                 await LoadLiveConnectionsAsync();
             }
             else
             {
-                SetStatus(firewallOperationResult?.Message ?? ("Не удалось заблокировать " + ip + "."));
+                SetStatus(result?.Message ?? ("Не удалось заблокировать " + ip + "."));
             }
         }
         catch (Exception ex)
@@ -350,18 +350,18 @@ public partial class NetworkSecurityHubView : UserControl
             // being requested, not the previous one.
             bool enable = checkBox?.IsChecked == true;
             SetStatus("Переключение правила «" + row.Name + "»…");
-            FirewallOperationResult firewallOperationResult = await _pipeClient.ToggleFirewallRuleAsync(row.Name, row.Direction, enable);
-            if (firewallOperationResult != null && firewallOperationResult.Success)
+            FirewallOperationResult result = await _pipeClient.ToggleFirewallRuleAsync(row.Name, row.Direction, enable);
+            if (result != null && result.Success)
             {
                 row.Enabled = enable;
-                SetStatus(firewallOperationResult.Message);
+                SetStatus(result.Message);
             }
             else
             {
                 // The click has already flipped IsChecked, so on failure it is set back from
                 // row.Enabled, which changes only after the service reports success.
                 checkBox.IsChecked = row.Enabled;
-                SetStatus(firewallOperationResult?.Message ?? ("Не удалось переключить правило «" + row.Name + "»."));
+                SetStatus(result?.Message ?? ("Не удалось переключить правило «" + row.Name + "»."));
             }
         }
         catch (Exception ex)

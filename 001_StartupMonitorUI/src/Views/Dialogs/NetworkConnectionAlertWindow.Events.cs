@@ -674,7 +674,7 @@ namespace StartupMonitor.UI.Views.Dialogs
             {
                 App.Log($"NetworkConnectionAlertWindow.FadeOut: {ex.Message}");
                 try { Close(); }
-                catch (InvalidOperationException ex2) { App.Log($"NetworkConnectionAlertWindow.CloseFallback: {ex2.Message}"); }
+                catch (InvalidOperationException closeEx) { App.Log($"NetworkConnectionAlertWindow.CloseFallback: {closeEx.Message}"); }
             }
         }
     }

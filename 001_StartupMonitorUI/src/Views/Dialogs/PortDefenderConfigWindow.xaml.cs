@@ -223,7 +223,7 @@ namespace StartupMonitor.UI.Views.Dialogs
                     // Re-sort ports collection
                     var sorted = _portsCollection.OrderBy(p => p.Port).ToList();
                     _portsCollection.Clear();
-                    foreach (var item2 in sorted) _portsCollection.Add(item2);
+                    foreach (var sortedItem in sorted) _portsCollection.Add(sortedItem);
 
                     GridProtectedPorts.SelectedItem = item;
                     SetStatus("DefenderListMovedFormat", oldPort, newPort, item.ServiceName);
