@@ -342,7 +342,7 @@ public class LocalizationService : INotifyPropertyChanged
     public string ActionNotifTitle => this["ActionNotifTitle"];
     public string GetActionNotifText(string action, string name)
     {
-        var formatFormat = CultureInfo.CurrentUICulture;
+        var culture = CultureInfo.CurrentUICulture;
         // Exact matches are case-sensitive, so "Killed" or any unlisted action falls through to
         // the generic ActionPerformed text. A null action also reaches the last branch, and
         // StartsWith then throws NullReferenceException, so callers must pass a non-null action.
@@ -364,7 +364,7 @@ public class LocalizationService : INotifyPropertyChanged
 
         // Every text selected above receives only the name as {0}; the action string itself is
         // never inserted. A translation that uses {1} would throw FormatException here.
-        return string.Format(formatFormat, this[key], name);
+        return string.Format(culture, this[key], name);
     }
 
     public string StatusCheckingService => this["StatusCheckingService"];

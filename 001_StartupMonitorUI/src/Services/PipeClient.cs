@@ -130,10 +130,10 @@ public class PipeClient : IDisposable
 
                     if (line == null) break;
 
-                    List<PipeMessage>? list = null;
+                    List<PipeMessage>? messages = null;
                     try
                     {
-                        list = await DeserializeInBackgroundAsync<List<PipeMessage>>(line, JsonOptions);
+                        messages = await DeserializeInBackgroundAsync<List<PipeMessage>>(line, JsonOptions);
                     }
                     catch (Exception ex) when (ex is JsonException or NotSupportedException)
                     {
@@ -141,10 +141,10 @@ public class PipeClient : IDisposable
                         continue;
                     }
 
-                    if (list != null && list.Count > 0)
+                    if (messages != null && messages.Count > 0)
                     {
-                        EventsReceived?.Invoke(this, list);
-                        foreach (var msg in list)
+                        EventsReceived?.Invoke(this, messages);
+                        foreach (var msg in messages)
                         {
                             if (msg.Type == "ProcessesSnapshot" && !string.IsNullOrEmpty(msg.Payload))
                             {

@@ -212,15 +212,14 @@ public static class ExecutionProfiler
 
         public void Dispose()
         {
-            string? op = this._operationName;
-            if (op is null)
+            if (_operationName is null)
             {
                 return;
             }
 
             // Scope is a struct: disposing two copies of the same scope records the measurement
             // twice.
-            ExecutionProfiler.Record(op, Stopwatch.GetTimestamp() - this._startTimestamp);
+            ExecutionProfiler.Record(_operationName, Stopwatch.GetTimestamp() - this._startTimestamp);
         }
     }
 }
