@@ -412,7 +412,7 @@ public class ProcessNetworkTracker : IDisposable
 
         var buffer = EnsureBuffer(ref _tcp4Buffer, ref _tcp4Capacity, tableSize);
         uint ret = GetExtendedTcpTable(buffer, ref tableSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
-        if (ret == 122u) // ERROR_INSUFFICIENT_BUFFER
+        if (ret == ERROR_INSUFFICIENT_BUFFER)
         {
             buffer = EnsureBuffer(ref _tcp4Buffer, ref _tcp4Capacity, tableSize);
             ret = GetExtendedTcpTable(buffer, ref tableSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
@@ -471,13 +471,13 @@ public class ProcessNetworkTracker : IDisposable
                     }
 
                     // Вызов API
-                    var ret2 = GetPerTcpConnectionEStats(
+                    var statsResult = GetPerTcpConnectionEStats(
                         ref tcpRow, TcpConnectionEstatsData,
                         IntPtr.Zero, 0, 0, // RW not requested
                         IntPtr.Zero, 0, 0, // ROS not requested
                         estatsBuffer, 0, _rodSize); // ROD requested (statistics)
 
-                    if (ret2 == 0)
+                    if (statsResult == 0)
                     {
                         var stats = Marshal.PtrToStructure<TCP_ESTATS_DATA_ROD_v0>(estatsBuffer);
                         // Application bytes in both directions. For example, 1,000 in + 500 out
@@ -519,7 +519,7 @@ public class ProcessNetworkTracker : IDisposable
 
         var buffer6 = EnsureBuffer(ref _tcp6Buffer, ref _tcp6Capacity, tableSize6);
         uint ret6 = GetExtendedTcpTable(buffer6, ref tableSize6, false, AF_INET6, TCP_TABLE_OWNER_PID_ALL, 0);
-        if (ret6 == 122u) // ERROR_INSUFFICIENT_BUFFER
+        if (ret6 == ERROR_INSUFFICIENT_BUFFER)
         {
             buffer6 = EnsureBuffer(ref _tcp6Buffer, ref _tcp6Capacity, tableSize6);
             ret6 = GetExtendedTcpTable(buffer6, ref tableSize6, false, AF_INET6, TCP_TABLE_OWNER_PID_ALL, 0);
@@ -568,13 +568,13 @@ public class ProcessNetworkTracker : IDisposable
                         SetPerTcp6ConnectionEStats(ref tcpRow6, TcpConnectionEstatsData, _rwEnableCollection, 0, _rwEnableCollection.Length, 0);
                     }
 
-                    var ret2 = GetPerTcp6ConnectionEStats(
+                    var statsResult = GetPerTcp6ConnectionEStats(
                         ref tcpRow6, TcpConnectionEstatsData,
                         IntPtr.Zero, 0, 0,
                         IntPtr.Zero, 0, 0,
                         estatsBuffer, 0, _rodSize);
 
-                    if (ret2 == 0)
+                    if (statsResult == 0)
                     {
                         var stats = Marshal.PtrToStructure<TCP_ESTATS_DATA_ROD_v0>(estatsBuffer);
                         ulong totalBytes = stats.DataBytesIn + stats.DataBytesOut;
@@ -604,7 +604,7 @@ public class ProcessNetworkTracker : IDisposable
         {
             var udpBuffer4 = EnsureBuffer(ref _udp4Buffer, ref _udp4Capacity, udpSize4);
             uint udpRet4 = GetExtendedUdpTable(udpBuffer4, ref udpSize4, false, AF_INET, UDP_TABLE_OWNER_PID, 0);
-            if (udpRet4 == 122u) // ERROR_INSUFFICIENT_BUFFER
+            if (udpRet4 == ERROR_INSUFFICIENT_BUFFER)
             {
                 udpBuffer4 = EnsureBuffer(ref _udp4Buffer, ref _udp4Capacity, udpSize4);
                 udpRet4 = GetExtendedUdpTable(udpBuffer4, ref udpSize4, false, AF_INET, UDP_TABLE_OWNER_PID, 0);
@@ -640,7 +640,7 @@ public class ProcessNetworkTracker : IDisposable
         {
             var udpBuffer6 = EnsureBuffer(ref _udp6Buffer, ref _udp6Capacity, udpSize6);
             uint udpRet6 = GetExtendedUdpTable(udpBuffer6, ref udpSize6, false, AF_INET6, UDP_TABLE_OWNER_PID, 0);
-            if (udpRet6 == 122u) // ERROR_INSUFFICIENT_BUFFER
+            if (udpRet6 == ERROR_INSUFFICIENT_BUFFER)
             {
                 udpBuffer6 = EnsureBuffer(ref _udp6Buffer, ref _udp6Capacity, udpSize6);
                 udpRet6 = GetExtendedUdpTable(udpBuffer6, ref udpSize6, false, AF_INET6, UDP_TABLE_OWNER_PID, 0);
@@ -840,7 +840,7 @@ public class ProcessNetworkTracker : IDisposable
 
         var buffer = EnsureBuffer(ref _tcp4Buffer, ref _tcp4Capacity, size);
         uint ret = GetExtendedTcpTable(buffer, ref size, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
-        if (ret == 122u) // ERROR_INSUFFICIENT_BUFFER
+        if (ret == ERROR_INSUFFICIENT_BUFFER)
         {
             buffer = EnsureBuffer(ref _tcp4Buffer, ref _tcp4Capacity, size);
             ret = GetExtendedTcpTable(buffer, ref size, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
@@ -900,7 +900,7 @@ public class ProcessNetworkTracker : IDisposable
 
         var buffer = EnsureBuffer(ref _tcp6Buffer, ref _tcp6Capacity, size);
         uint ret = GetExtendedTcpTable(buffer, ref size, false, AF_INET6, TCP_TABLE_OWNER_PID_ALL, 0);
-        if (ret == 122u) // ERROR_INSUFFICIENT_BUFFER
+        if (ret == ERROR_INSUFFICIENT_BUFFER)
         {
             buffer = EnsureBuffer(ref _tcp6Buffer, ref _tcp6Capacity, size);
             ret = GetExtendedTcpTable(buffer, ref size, false, AF_INET6, TCP_TABLE_OWNER_PID_ALL, 0);
@@ -958,7 +958,7 @@ public class ProcessNetworkTracker : IDisposable
 
         var buffer = EnsureBuffer(ref _udp4Buffer, ref _udp4Capacity, size);
         uint ret = GetExtendedUdpTable(buffer, ref size, false, AF_INET, UDP_TABLE_OWNER_PID, 0);
-        if (ret == 122u) // ERROR_INSUFFICIENT_BUFFER
+        if (ret == ERROR_INSUFFICIENT_BUFFER)
         {
             buffer = EnsureBuffer(ref _udp4Buffer, ref _udp4Capacity, size);
             ret = GetExtendedUdpTable(buffer, ref size, false, AF_INET, UDP_TABLE_OWNER_PID, 0);
@@ -1015,7 +1015,7 @@ public class ProcessNetworkTracker : IDisposable
 
         var buffer = EnsureBuffer(ref _udp6Buffer, ref _udp6Capacity, size);
         uint ret = GetExtendedUdpTable(buffer, ref size, false, AF_INET6, UDP_TABLE_OWNER_PID, 0);
-        if (ret == 122u) // ERROR_INSUFFICIENT_BUFFER
+        if (ret == ERROR_INSUFFICIENT_BUFFER)
         {
             buffer = EnsureBuffer(ref _udp6Buffer, ref _udp6Capacity, size);
             ret = GetExtendedUdpTable(buffer, ref size, false, AF_INET6, UDP_TABLE_OWNER_PID, 0);

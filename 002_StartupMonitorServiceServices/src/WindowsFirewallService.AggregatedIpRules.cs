@@ -13,19 +13,19 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
     {
         // No error handling here: if one profile throws, the profiles set before it keep the new
         // action.
-        foreach (int p in new[] { 1, 2, 4 }) policy.DefaultOutboundAction[p] = action;
+        foreach (int p in new[] { ProfileDomain, ProfilePrivate, ProfilePublic }) policy.DefaultOutboundAction[p] = action;
     }
 
     /// <summary>Check if policy already blocks all outbound by default.</summary>
     private static bool IsDefaultOutboundBlocked(dynamic policy)
     {
-        foreach (int p in new[] { 1, 2, 4 })
+        foreach (int p in new[] { ProfileDomain, ProfilePrivate, ProfilePublic })
         {
             try
             {
                 // True as soon as any one profile reports block, not only when all do. A profile
                 // whose read throws is skipped.
-                if (Convert.ToInt32(policy.DefaultOutboundAction[p]) == 0) return true; // NET_FW_ACTION_BLOCK
+                if (Convert.ToInt32(policy.DefaultOutboundAction[p]) == ActionBlock) return true; // NET_FW_ACTION_BLOCK
             }
             catch { }
         }
@@ -44,8 +44,8 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
         dynamic? rule = null;
         try
         {
-            var pType = CreatePolicy(out policy!);
-            var rulesObj = pType.Rules;
+            var fw = CreatePolicy(out policy!);
+            var rulesObj = fw.Rules;
             // Stored right away so the finally block releases the collection even if FindRule
             // throws.
             rules = rulesObj;
@@ -59,7 +59,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                 rule.Description = description;
                 rule.Grouping = RuleGroup;
                 rule.Direction = direction;
-                rule.Action = 0; // NET_FW_ACTION_BLOCK
+                rule.Action = ActionBlock; // NET_FW_ACTION_BLOCK
                 rule.Enabled = true;
                 rule.Profiles = ProfilesAll;
                 rule.Protocol = ProtoAny;

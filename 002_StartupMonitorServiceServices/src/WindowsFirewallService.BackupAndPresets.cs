@@ -19,19 +19,19 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
     public FirewallFilteringMode GetFilteringMode()
     {
         object? policy = null;
-        object? currentProfile = null;
+        object? rulesHandle = null;
         try
         {
             dynamic fw = CreatePolicy(out policy);
-            var profile = fw.Rules;
+            var rules = fw.Rules;
             // Kept in an outer variable so the finally block releases the rules collection even
             // when a check throws.
-            currentProfile = profile;
+            rulesHandle = rules;
 
             // 1, 2 and 4 are the firewall's domain, private and public profile flags.
-            bool domainEnabled = IsEnabledSafe(fw, 1);
-            bool privateEnabled = IsEnabledSafe(fw, 2);
-            bool publicEnabled = IsEnabledSafe(fw, 4);
+            bool domainEnabled = IsEnabledSafe(fw, ProfileDomain);
+            bool privateEnabled = IsEnabledSafe(fw, ProfilePrivate);
+            bool publicEnabled = IsEnabledSafe(fw, ProfilePublic);
 
             // Checks run in order of precedence: all three profiles off is Disabled even if a
             // killswitch rule is still present.
@@ -40,7 +40,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                 return FirewallFilteringMode.Disabled;
             }
 
-            if (IsKillswitchActive(profile))
+            if (IsKillswitchActive(rules))
             {
                 return FirewallFilteringMode.Killswitch;
             }
@@ -55,7 +55,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
         }
         finally
         {
-            Release(currentProfile);
+            Release(rulesHandle);
             Release(policy);
         }
     }
@@ -88,9 +88,9 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
         
         if (backup is null) throw new ArgumentNullException(nameof(backup));
 
-        var list = backup.Rules ?? new List<FirewallRuleDto>();
+        var rules = backup.Rules ?? new List<FirewallRuleDto>();
         // A null or empty rule list returns (0, 0) without touching the firewall.
-        if (list.Count == 0)
+        if (rules.Count == 0)
         {
             return (0, 0);
         }
@@ -108,7 +108,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
 
         lock (_sync)
         {
-            foreach (var rule in list)
+            foreach (var rule in rules)
             {
                 if (rule is null || string.IsNullOrWhiteSpace(rule.Name))
                 {
@@ -322,12 +322,12 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
     {
         if (backup is null) throw new ArgumentNullException(nameof(backup));
 
-        var list = backup.Rules ?? new List<FirewallRuleDto>();
+        var rules = backup.Rules ?? new List<FirewallRuleDto>();
         // A null set acts as an empty case-insensitive one, so nothing counts as existing.
         var existing = existingNames ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         int imported = 0, skipped = 0;
-        foreach (var rule in list)
+        foreach (var rule in rules)
         {
             if (rule is null || string.IsNullOrWhiteSpace(rule.Name))
             {

@@ -90,10 +90,10 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                 // 1 marks inbound and 2 outbound. Both creates two rules, and their names come
                 // back joined with "+".
                 if (request.Direction is FirewallDirection.Inbound or FirewallDirection.Both)
-                    created.Add(UpsertPortRule(request.Port, request.Protocol, 1, appPath, request.Reason));
+                    created.Add(UpsertPortRule(request.Port, request.Protocol, DirIn, appPath, request.Reason));
 
                 if (request.Direction is FirewallDirection.Outbound or FirewallDirection.Both)
-                    created.Add(UpsertPortRule(request.Port, request.Protocol, 2, appPath, request.Reason));
+                    created.Add(UpsertPortRule(request.Port, request.Protocol, DirOut, appPath, request.Reason));
 
                 Log.Information("Firewall: порт {Proto}/{Port} {Dir} заблокирован (app: {App})",
                     request.Protocol, request.Port, request.Direction, appPath ?? "*");

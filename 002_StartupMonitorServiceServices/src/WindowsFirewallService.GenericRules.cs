@@ -43,12 +43,12 @@ namespace StartupMonitor.Service.Services
             comRule.Name = name;
             if (!string.IsNullOrWhiteSpace(dto.Description)) comRule.Description = dto.Description;
             comRule.Direction = direction;
-            comRule.Action    = dto.Action == FirewallAction.Allow ? 1 : 0;
+            comRule.Action    = dto.Action == FirewallAction.Allow ? ActionAllow : ActionBlock;
             comRule.Enabled   = dto.Enabled;
             comRule.Profiles  = ToComProfiles(dto.Profiles);
             comRule.Protocol  = dto.Protocol switch
             {
-                FirewallProtocol.TCP => 6,
+                FirewallProtocol.TCP => ProtoTcp,
                 FirewallProtocol.UDP => ProtoUdp,
                 _                    => ProtoAny,
             };
@@ -64,7 +64,7 @@ namespace StartupMonitor.Service.Services
             // Protocol is assigned above before any ports are set. Ports are written only for TCP
             // or UDP, so for any other protocol the given ports are ignored.
             int proto = comRule.Protocol is int p ? p : ProtoAny;
-            if (proto is 6 or ProtoUdp)
+            if (proto is ProtoTcp or ProtoUdp)
             {
                 if (!string.IsNullOrWhiteSpace(dto.LocalPorts))
                     comRule.LocalPorts = dto.LocalPorts.Trim();

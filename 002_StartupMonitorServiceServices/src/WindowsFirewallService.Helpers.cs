@@ -265,7 +265,7 @@ public sealed partial class WindowsFirewallService : StartupMonitor.Service.Serv
     /// Direction 2 gives `Out`. Every other value gives `In`.
     /// </summary>
     private static string SingleIpRuleName(string normalizedIp, int direction) =>
-        $"{RulePrefix}Block_IP_{SanitizeIp(normalizedIp)}_{(direction == 2 ? "Out" : "In")}";
+        $"{RulePrefix}Block_IP_{SanitizeIp(normalizedIp)}_{(direction == DirOut ? "Out" : "In")}";
 
     /// <summary>
     /// Очищает путь приложения для per-app правил: обрезает пробелы и кавычки.
@@ -303,7 +303,7 @@ public sealed partial class WindowsFirewallService : StartupMonitor.Service.Serv
               Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
                   Path.GetFullPath(appPath).ToUpperInvariant())));
         return $"{RulePrefix}Block_Port_{protocol}_{port}_" +
-               $"{(direction == 2 ? "Out" : "In")}_{appSuffix}";
+               $"{(direction == DirOut ? "Out" : "In")}_{appSuffix}";
     }
 
     /// <summary>
@@ -317,7 +317,7 @@ public sealed partial class WindowsFirewallService : StartupMonitor.Service.Serv
         if (string.IsNullOrEmpty(appPath)) return null;
         // The old format has no hash suffix, so it differs only in the last segment.
         var legacyName = $"{RulePrefix}Block_Port_{protocol}_{port}_" +
-                         $"{(direction == 2 ? "Out" : "In")}_App_" +
+                         $"{(direction == DirOut ? "Out" : "In")}_App_" +
                          Path.GetFileNameWithoutExtension(appPath);
         object? cand = FindRule(rules, legacyName);
         if (cand is null) return null;
@@ -351,9 +351,9 @@ public sealed partial class WindowsFirewallService : StartupMonitor.Service.Serv
     {
         // Both yields 1 and then 2. Any other value yields nothing.
         if (direction is FirewallDirection.Inbound or FirewallDirection.Both)
-            yield return 1;
+            yield return DirIn;
         if (direction is FirewallDirection.Outbound or FirewallDirection.Both)
-            yield return 2;
+            yield return DirOut;
     }
 
     // ---------------- управление из общего GUI -------------------------

@@ -10,7 +10,7 @@ public sealed partial class WindowsFirewallService
     {
         ArgumentNullException.ThrowIfNull(ruleObject);
         ArgumentException.ThrowIfNullOrWhiteSpace(normalizedIp);
-        if (direction is not (1 or 2)) throw new ArgumentOutOfRangeException(nameof(direction));
+        if (direction is not (DirIn or DirOut)) throw new ArgumentOutOfRangeException(nameof(direction));
 
         dynamic rule = ruleObject;
         var addresses = new HashSet<string>(
@@ -27,13 +27,13 @@ public sealed partial class WindowsFirewallService
 
         // Подтверждаем фактическое типизированное значение, а не вызов метода.
         rule.Direction = direction;
-        rule.Action = 0;
+        rule.Action = ActionBlock;
         rule.Profiles = ProfilesAll;
         rule.Protocol = ProtoAny;
         rule.Enabled = true;
         // The values are read back from the rule. If the firewall ignores or alters a property,
         // this throws instead of leaving a partly configured block rule.
-        if ((bool)rule.Enabled != true || (int)rule.Action != 0 ||
+        if ((bool)rule.Enabled != true || (int)rule.Action != ActionBlock ||
             (int)rule.Direction != direction || (int)rule.Protocol != ProtoAny ||
             (int)rule.Profiles != ProfilesAll)
         {

@@ -33,10 +33,10 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
             rule = CreateRuleObject();
             rule.Name = name;
             // Trim drops the trailing space when reason is null.
-            rule.Description = $"Блокировка порта {(int)protocol}/{port} {(direction == 1 ? "In" : "Out")} (StartupMonitor). {reason ?? string.Empty}".Trim();
+            rule.Description = $"Блокировка порта {(int)protocol}/{port} {(direction == DirIn ? "In" : "Out")} (StartupMonitor). {reason ?? string.Empty}".Trim();
             rule.Grouping = RuleGroup;
             rule.Direction = direction;
-            rule.Action = 0;
+            rule.Action = ActionBlock;
             rule.Enabled = true;
             rule.Profiles = ProfilesAll;
             rule.Protocol = (int)protocol;

@@ -54,8 +54,8 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                         {
                             // SafeGetInt gets 1 as its fallback, so a rule whose Direction cannot
                             // be read counts as inbound: it matches In and never matches Out.
-                            int have = SafeGetInt(rule, "Direction", 1);
-                            bool match = direction == FirewallDirection.In ? have == 1 : have == 2;
+                            int have = SafeGetInt(rule, "Direction", DirIn);
+                            bool match = direction == FirewallDirection.In ? have == DirIn : have == DirOut;
                             if (!match) continue;
                         }
                         finally
@@ -124,8 +124,8 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                         {
                             if (direction is FirewallDirection.In or FirewallDirection.Out)
                             {
-                                int have = SafeGetInt(rule, "Direction", 1);
-                                bool match = direction == FirewallDirection.In ? have == 1 : have == 2;
+                                int have = SafeGetInt(rule, "Direction", DirIn);
+                                bool match = direction == FirewallDirection.In ? have == DirIn : have == DirOut;
                                 // The continue still runs the outer finally, so a skipped rule is
                                 // released too.
                                 if (!match) continue;

@@ -51,7 +51,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                         // as blocking.
                         try { enabled = (bool)(rule.Enabled); } catch { }
                         // 0 = NET_FW_ACTION_BLOCK
-                        try { blocking = (int)(rule.Action) == 0; } catch { }
+                        try { blocking = (int)(rule.Action) == ActionBlock; } catch { }
                         if (enabled && blocking)
                         {
                             return true;
@@ -270,7 +270,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
             finally
             {
                 // The enumerator is released first, then the collection, then the policy.
-                Release((object?)enumerator);
+                Release(enumerator);
                 Release((object?)rules);
                 Release(policyCom);
             }

@@ -12,10 +12,10 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
         // A null name becomes empty so the prefix check below cannot throw.
         string name     = SafeGet(r, "Name") ?? string.Empty;
         // A missing Direction reads as 1; only 2 maps to Outbound, every other value to Inbound.
-        var direction = (int)SafeGetInt(r, "Direction", 1);
+        var direction = (int)SafeGetInt(r, "Direction", DirIn);
         // A missing Action reads as 0 and so maps to Block; only 1 becomes Allow.
-        var action    = (int)SafeGetInt(r, "Action",    0);
-        // Any protocol number other than 6 and ProtoUdp is reported as Any.
+        var action    = (int)SafeGetInt(r, "Action",    ActionBlock);
+        // Any protocol number other than ProtoTcp and ProtoUdp is reported as Any.
         var proto     = (int)SafeGetInt(r, "Protocol", ProtoAny);
 
         // A blank per-rule Profiles mask (0) means the rule applies to all profiles.
@@ -29,9 +29,9 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
         {
             Name          = name,
             Description   = SafeGet(r, "Description") ?? string.Empty,
-            Direction     = direction == 2 ? FirewallDirection.Outbound : FirewallDirection.Inbound,
-            Action        = action  == 1   ? FirewallAction.Allow       : FirewallAction.Block,
-            Protocol      = proto switch { 6 => FirewallProtocol.TCP, ProtoUdp => FirewallProtocol.UDP, _ => FirewallProtocol.Any },
+            Direction     = direction == DirOut ? FirewallDirection.Outbound : FirewallDirection.Inbound,
+            Action        = action  == ActionAllow ? FirewallAction.Allow       : FirewallAction.Block,
+            Protocol      = proto switch { ProtoTcp => FirewallProtocol.TCP, ProtoUdp => FirewallProtocol.UDP, _ => FirewallProtocol.Any },
             LocalPorts    = SafeGet(r, "LocalPorts") ?? string.Empty,
             RemotePorts   = SafeGet(r, "RemotePorts"),
             RemoteAddresses = SafeGet(r, "RemoteAddresses") ?? string.Empty,

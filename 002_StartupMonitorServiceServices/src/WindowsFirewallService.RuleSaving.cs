@@ -28,7 +28,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                 var fw = CreatePolicy(out policy);
                 rulesObj = fw.Rules;
                 enumerator = ((System.Collections.IEnumerable)rulesObj).GetEnumerator();
-                int N = 0;
+                int processed = 0;
                 while (true)
                 {
                     bool moveNext;
@@ -42,9 +42,9 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                         // The defaults (Direction 1, Action 0) fail the filter, so a rule whose
                         // fields cannot be read is skipped. Only Direction 2, which
                         // CreateOrUpdateRule uses for outbound, with Action 1 passes.
-                        int dir = SafeGetInt(rule, "Direction", 1);
-                        int action = SafeGetInt(rule, "Action", 0);
-                        if (dir != 2 || action != 1)
+                        int dir = SafeGetInt(rule, "Direction", DirIn);
+                        int action = SafeGetInt(rule, "Action", ActionBlock);
+                        if (dir != DirOut || action != ActionAllow)
                         {
                             continue;
                         }
@@ -75,7 +75,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                         Release(rule);
                     }
                     // Каждые 100 правил уступаем процессор другим потокам.
-                    if (++N % 100 == 0) Thread.Yield();
+                    if (++processed % 100 == 0) Thread.Yield();
                 }
             }
             catch (Exception ex) when (IsFirewallDown(ex))
@@ -145,10 +145,10 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
                 {
                     // Example: " Web " with InOutBoth gives "Web_In" and "Web_Out". A single
                     // direction keeps the trimmed name.
-                    var olpName = dirs.Length == 1 ? rule.Name.Trim() : rule.Name.Trim()
+                    var ruleName = dirs.Length == 1 ? rule.Name.Trim() : rule.Name.Trim()
                         + (dir == FirewallDirection.Outbound ? "_Out" : "_In");
                     // If the Out write throws, the In rule already written stays in place.
-                    createdNames.Add(UpsertGenericRule(rule, olpName, dir == FirewallDirection.Outbound ? 2 : 1));
+                    createdNames.Add(UpsertGenericRule(rule, ruleName, dir == FirewallDirection.Outbound ? DirOut : DirIn));
                 }
                 Log.Information("Firewall: правило {Name} создано/обновлено ({Dir})", rule.Name, rule.Direction);
                 return FirewallOperationResult.Ok(

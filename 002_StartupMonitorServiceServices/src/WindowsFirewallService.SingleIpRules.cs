@@ -40,7 +40,7 @@ public sealed partial class WindowsFirewallService : IPortDefenderFirewall
             rule.Description = $"Блокировка IP {normalizedIp} (StartupMonitor). {reason ?? string.Empty}".Trim();
             rule.Grouping    = RuleGroup;
             rule.Direction   = direction;
-            rule.Action      = 0; // NET_FW_ACTION_BLOCK
+            rule.Action      = ActionBlock; // NET_FW_ACTION_BLOCK
             rule.Enabled     = true;
             rule.Profiles    = ProfilesAll;
             rule.Protocol    = ProtoAny;
