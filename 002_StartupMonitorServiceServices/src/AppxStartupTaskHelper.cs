@@ -45,11 +45,11 @@ public static class AppxStartupTaskHelper
         TryRead(Registry.CurrentUser);
 
         // 2. Все остальные пользователи
-        foreach (var (userKey, _) in WatcherHelper.GetUserProfiles())
+        foreach (var (sid, _) in WatcherHelper.GetUserProfiles())
         {
             // Profiles whose key cannot be opened are skipped.
-            using var sid = Registry.Users.OpenSubKey(userKey);
-            if (sid != null) TryRead(sid);
+            using var userKey = Registry.Users.OpenSubKey(sid);
+            if (userKey != null) TryRead(userKey);
         }
 
         if (!anyFound) return true;  // Нет state → считаем что включён
@@ -83,12 +83,12 @@ public static class AppxStartupTaskHelper
         bool result = TryWrite(Registry.CurrentUser);
 
         // 2. All other user profiles
-        foreach (var (userKey, _) in WatcherHelper.GetUserProfiles())
+        foreach (var (sid, _) in WatcherHelper.GetUserProfiles())
         {
             // The profile key must be opened writable for CreateSubKey beneath it to succeed.
-            using var sid = Registry.Users.OpenSubKey(userKey, writable: true);
-            if (sid != null)
-                result |= TryWrite(sid);
+            using var userKey = Registry.Users.OpenSubKey(sid, writable: true);
+            if (userKey != null)
+                result |= TryWrite(userKey);
         }
 
         // The result is true when at least one profile was written.

@@ -116,7 +116,7 @@ public class MonitoringStateCoordinator
         {
             // Each subscriber is called on its own, so one throwing handler does not stop the
             // others or the pipe message.
-            foreach (EventHandler<bool> subscriber in handler.GetInvocationList().Cast<EventHandler<bool>>())
+            foreach (var subscriber in handler.GetInvocationList().Cast<EventHandler<bool>>())
             {
                 try
                 {

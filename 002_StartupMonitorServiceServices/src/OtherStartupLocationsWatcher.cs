@@ -120,8 +120,8 @@ public class OtherStartupLocationsWatcher : BackgroundService
                 var manifestPath = Path.Combine(appDir, "AppxManifest.xml");
                 if (!File.Exists(manifestPath)) continue;
 
-                var (extensionName, executable, displayName) = SystemScannerService.ReadStartupTaskFromManifest(manifestPath);
-                if (string.IsNullOrEmpty(extensionName)) continue;
+                var (taskId, executable, displayName) = SystemScannerService.ReadStartupTaskFromManifest(manifestPath);
+                if (string.IsNullOrEmpty(taskId)) continue;
 
                 // Fallback: use any exe in the directory
                 if (string.IsNullOrEmpty(executable))
@@ -137,7 +137,7 @@ public class OtherStartupLocationsWatcher : BackgroundService
                 var packageFamilyName = folderName.Split('_').Length >= 2
                     ? folderName.Split('_')[0] + "_" + folderName.Split('_').Last()
                     : folderName;
-                bool enabled = AppxStartupTaskHelper.ReadState(packageFamilyName, extensionName);
+                bool enabled = AppxStartupTaskHelper.ReadState(packageFamilyName, taskId);
 
                 var entry = new StartupEntry
                 {
@@ -145,7 +145,7 @@ public class OtherStartupLocationsWatcher : BackgroundService
                     FilePath = Path.Combine(appDir, executable),
                     CommandLine = Path.Combine(appDir, executable),
                     Location = EntryLocation.AppxStartupTask,
-                    LocationDetail = extensionName + " (" + Path.GetFileName(appDir) + ")",
+                    LocationDetail = taskId + " (" + Path.GetFileName(appDir) + ")",
                     Status = enabled ? EntryStatus.Safe : EntryStatus.Disabled,
                     DetectedAt = DateTime.UtcNow
                 };
@@ -246,7 +246,7 @@ public class OtherStartupLocationsWatcher : BackgroundService
                     continue;
 
                 var filePath = ParsePath(rawCommand);
-                var entry2 = new StartupEntry
+                var entry = new StartupEntry
                 {
                     Name = subKeyName + "\\" + valName,
                     FilePath = filePath,
@@ -254,12 +254,12 @@ public class OtherStartupLocationsWatcher : BackgroundService
                     Location = location,
                     LocationDetail = $"{hivePrefix}\\{keyPath}\\{subKeyName}\\{valName}"
                 };
-                entry2.Id = WatcherHelper.ComputeStableId(entry2);
-                entry2.DetectedAt = DateTime.UtcNow;
+                entry.Id = WatcherHelper.ComputeStableId(entry);
+                entry.DetectedAt = DateTime.UtcNow;
 
-                EntryOperations.ResolveAndEnrichEntry(entry2, true);
-                ResolveContextMenuClsid(entry2, rawCommand);
-                ProcessEntry(entry2, isInitial);
+                EntryOperations.ResolveAndEnrichEntry(entry, true);
+                ResolveContextMenuClsid(entry, rawCommand);
+                ProcessEntry(entry, isInitial);
             }
         }
     }

@@ -51,7 +51,7 @@ public class ProcessStartupLinker
         public uint   dwSize;
         public uint   cntUsage;
         public uint   th32ProcessID;
-        public nint   th23DefaultHeapID;
+        public nint   th32DefaultHeapID;
         public uint   th32ModuleID;
         public uint   cntThreads;
         public uint   th32ParentProcessID;

@@ -40,7 +40,7 @@ internal class Program
         System.Diagnostics.Process.GetCurrentProcess().PriorityClass = System.Diagnostics.ProcessPriorityClass.Idle;
 
         // Logging: Information+ to a daily rolling file; in console mode also to the console
-        var billingLogger = new LoggerConfiguration()
+        var fileLogger = new LoggerConfiguration()
             .WriteTo.File(
                 Path.Combine(basePath, "logs", "service-.log"),
                 restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Verbose,
@@ -53,7 +53,7 @@ internal class Program
             .CreateLogger();
         // This file-only logger serves the Windows service run. With a 1 GiB (1_073_741_824-byte)
         // limit per file and 14 retained files, the log folder holds at most about 14 GiB.
-        Log.Logger = billingLogger;
+        Log.Logger = fileLogger;
         if (consoleMode)
         {
             // Console mode replaces the logger entirely, so the file sink settings here must be

@@ -125,10 +125,10 @@ public static class ServiceProcessHelper
                         {
                             // A shared-process host runs several services under one PID, hence a
                             // list per key.
-                            if (!result.TryGetValue(pid, out var list))
+                            if (!result.TryGetValue(pid, out var serviceNames))
                             {
-                                list = new List<string>();
-                                result[pid] = list;
+                                serviceNames = new List<string>();
+                                result[pid] = serviceNames;
                             }
 
                             var displayName = service.lpDisplayName;
@@ -137,9 +137,9 @@ public static class ServiceProcessHelper
                             // name already in this PID's list is not added again.
                             var friendly = !string.IsNullOrWhiteSpace(displayName) ? displayName : svcName;
 
-                            if (!string.IsNullOrWhiteSpace(friendly) && !list.Contains(friendly))
+                            if (!string.IsNullOrWhiteSpace(friendly) && !serviceNames.Contains(friendly))
                             {
-                                list.Add(friendly!);
+                                serviceNames.Add(friendly!);
                             }
                         }
                     }

@@ -89,12 +89,12 @@ public class ServiceWatcher : BackgroundService
                 using var searcher = new ManagementObjectSearcher(
                     "SELECT Name, PathName, DisplayName, StartMode, State FROM Win32_Service WHERE StartMode = 'Auto'");
 
-                foreach (ManagementObject obj in searcher.Get())
+                foreach (ManagementObject service in searcher.Get())
                 {
-                    var name = obj["Name"]?.ToString() ?? string.Empty;
-                    var pathName = obj["PathName"]?.ToString() ?? string.Empty;
-                    var displayName = obj["DisplayName"]?.ToString() ?? string.Empty;
-                    var state = obj["State"]?.ToString() ?? string.Empty;
+                    var name = service["Name"]?.ToString() ?? string.Empty;
+                    var pathName = service["PathName"]?.ToString() ?? string.Empty;
+                    var displayName = service["DisplayName"]?.ToString() ?? string.Empty;
+                    var state = service["State"]?.ToString() ?? string.Empty;
 
                     var filePath = WatcherHelper.ParseServicePath(pathName);
 

@@ -240,10 +240,10 @@ public class SystemScannerService
         {
             try
             {
-                using var userKey = Registry.Users.OpenSubKey(p.Item1);
+                using var userKey = Registry.Users.OpenSubKey(p.sid);
                 if (userKey == null) return;
 
-                await ScanHiveRegistryAsync(userKey, $@"HKCU\{p.Item2}", false, sink, token).ConfigureAwait(false);
+                await ScanHiveRegistryAsync(userKey, $@"HKCU\{p.username}", false, sink, token).ConfigureAwait(false);
             }
             catch { }
         }).ConfigureAwait(false);
@@ -333,9 +333,9 @@ public class SystemScannerService
     /// </summary>
     private static void ScanOtherLocations(ChannelWriter<StartupEntry> sink, CancellationToken ct)
     {
-        foreach (var baseKey in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
+        foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
         {
-            using var root = baseKey == RegistryHive.LocalMachine
+            using var root = hive == RegistryHive.LocalMachine
                 ? Registry.LocalMachine
                 : Registry.CurrentUser;
 
@@ -344,7 +344,7 @@ public class SystemScannerService
                 ct.ThrowIfCancellationRequested();
                 // Under HKCU only the keys accepted by IsHkcuOtherKey are read. Winlogon, Session
                 // Manager and IFEO are therefore HKLM-only.
-                if (baseKey == RegistryHive.CurrentUser && !IsHkcuOtherKey(keyPath))
+                if (hive == RegistryHive.CurrentUser && !IsHkcuOtherKey(keyPath))
                     continue;
 
                 try
@@ -352,7 +352,7 @@ public class SystemScannerService
                     using var key = root.OpenSubKey(keyPath);
                     if (key == null) continue;
 
-                    var hivePrefix = GetHivePrefix(baseKey);
+                    var hivePrefix = GetHivePrefix(hive);
                     ScanKeyValues(key, keyPath, location, hivePrefix, sink);
 
                     // Winlogon and Session Manager contribute only their direct values
@@ -379,7 +379,7 @@ public class SystemScannerService
 
             foreach (var path in RegistryWow6432)
             {
-                if (baseKey == RegistryHive.CurrentUser) continue;
+                if (hive == RegistryHive.CurrentUser) continue;
 
                 try
                 {

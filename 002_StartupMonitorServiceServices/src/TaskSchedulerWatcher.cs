@@ -349,9 +349,9 @@ public class TaskSchedulerWatcher : BackgroundService
             // tasks belong to the caller.
             using var root = ts.GetFolder("\\");
             if (root is null) return null;
-            var list = new List<Microsoft.Win32.TaskScheduler.Task>();
-            CollectTasks(root, list);
-            return list;
+            var tasks = new List<Microsoft.Win32.TaskScheduler.Task>();
+            CollectTasks(root, tasks);
+            return tasks;
         }
         catch
         {

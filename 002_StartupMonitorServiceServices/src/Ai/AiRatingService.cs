@@ -740,7 +740,7 @@ Respond ONLY with a valid JSON object without any extra text or markdown wrapper
         var pPath = string.IsNullOrWhiteSpace(processPath) ? string.Empty : processPath.Trim();
         var pAddress = string.IsNullOrWhiteSpace(remoteAddress) ? "0.0.0.0" : remoteAddress.Trim();
 
-        // 2. Мгновенная проверка: самозащита собственного процесса и системные Windows-файлы по белому списку системных папок
+        // Мгновенная проверка: самозащита собственного процесса и системные Windows-файлы по белому списку системных папок
         if (pName.Contains("StartupMonitor", StringComparison.OrdinalIgnoreCase) ||
             pPath.Contains("StartupMonitor", StringComparison.OrdinalIgnoreCase))
         {
@@ -754,13 +754,13 @@ Respond ONLY with a valid JSON object without any extra text or markdown wrapper
 
         var cacheKey = $"{pPath.ToLowerInvariant()}|{pName.ToLowerInvariant()}|{pAddress}:{remotePort}";
 
-        // 3. Кэширование: не дергаем AI повторно для одной и той же программы
+        // Кэширование: не дергаем AI повторно для одной и той же программы
         if (_networkEvaluationsCache.TryGetValue(cacheKey, out var cached))
         {
             return cached;
         }
 
-        // 1. Circuit Breaker: защита при проблемах с сетью / недоступности интернета
+        // Circuit Breaker: защита при проблемах с сетью / недоступности интернета
         if (DateTime.UtcNow < _networkCooldownUntil)
         {
             _logger.LogWarning("AiRatingService: запрос для {Process} отклонён (Circuit Breaker активен до {Until} UTC)", 

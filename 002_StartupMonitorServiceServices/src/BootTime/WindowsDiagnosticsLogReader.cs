@@ -207,15 +207,15 @@ public class WindowsDiagnosticsLogReader
 
         // Name is preferred. FriendlyName is used when Name is missing or blank, and "Event {Id}"
         // only when FriendlyName is missing as well.
-        var name2 = data.GetValueOrDefault("Name")?.Trim() ?? string.Empty;
-        if (string.IsNullOrEmpty(name2))
-            name2 = data.GetValueOrDefault("FriendlyName")?.Trim() ?? $"Event {record.Id}";
+        var displayName = data.GetValueOrDefault("Name")?.Trim() ?? string.Empty;
+        if (string.IsNullOrEmpty(displayName))
+            displayName = data.GetValueOrDefault("FriendlyName")?.Trim() ?? $"Event {record.Id}";
 
         return new BootDegradationEvent
         {
             EventId = record.Id,
             Category = category,
-            Name = name2,
+            Name = displayName,
             FriendlyName = data.GetValueOrDefault("FriendlyName")?.Trim(),
             Path = data.GetValueOrDefault("Path")?.Trim(),
             Publisher = data.GetValueOrDefault("CompanyName")?.Trim(),

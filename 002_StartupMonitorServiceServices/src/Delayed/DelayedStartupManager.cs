@@ -67,7 +67,7 @@ public class DelayedStartupManager : IHostedService
             return (false, "Защищённые системные и служебные компоненты Windows нельзя переводить в отложенный запуск.");
 
         // For example, 2 becomes 5 and 900 becomes 600.
-        int auditedDelay = Math.Clamp(delaySeconds, 5, 600);
+        int clampedDelay = Math.Clamp(delaySeconds, 5, 600);
 
         // Only Enabled entries are removed from system autostart. A failed removal is logged only,
         // and the entry still becomes Delayed.
@@ -83,7 +83,7 @@ public class DelayedStartupManager : IHostedService
         // The status must be saved before ScheduleEntry, because the timer reloads the store and
         // launches only if the entry is still Delayed.
         entry.Status = EntryStatus.Delayed;
-        entry.DelaySeconds = auditedDelay;
+        entry.DelaySeconds = clampedDelay;
         _store.UpdateEntry(entry);
 
         _store.AddHistory(new HistoryEntry
@@ -92,7 +92,7 @@ public class DelayedStartupManager : IHostedService
             EntryPath = entry.FilePath,
             Location = entry.Location.ToString(),
             ChangeType = "DelayedSet",
-            Action = $"Установлен отложенный запуск: задержка {auditedDelay} сек.",
+            Action = $"Установлен отложенный запуск: задержка {clampedDelay} сек.",
             Timestamp = DateTime.UtcNow
         });
 

@@ -926,16 +926,16 @@ namespace StartupMonitor.Service.Services.Firewall
 
             // Ports of valid rules are merged into ProtectedPorts, so any port with a rule is
             // listed as protected.
-            var portsMissingFromSet = config.Rules
+            var rulePorts = config.Rules
                 .Where(r => r.LocalPort is >= 1 and <= 65535)
                 .Select(r => r.LocalPort)
                 .ToHashSet();
 
-            foreach (var existing in portsMissingFromSet)
+            foreach (var rulePort in rulePorts)
             {
-                if (!protectedPortsDistinct.Contains(existing))
+                if (!protectedPortsDistinct.Contains(rulePort))
                 {
-                    protectedPortsDistinct.Add(existing);
+                    protectedPortsDistinct.Add(rulePort);
                 }
             }
 

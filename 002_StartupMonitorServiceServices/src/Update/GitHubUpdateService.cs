@@ -132,8 +132,7 @@ namespace StartupMonitor.Service.Services.Update
                             _logger.LogInformation("Auto-downloading update v{Version} in background...", update.Version);
                             var _ = Task.Run(async () =>
                             {
-                                var res = await DownloadUpdateAsync(null, CancellationToken.None);
-                                return res;
+                                return await DownloadUpdateAsync(null, CancellationToken.None);
                             });
                         }
                     }
@@ -147,7 +146,7 @@ namespace StartupMonitor.Service.Services.Update
 
         public Task<UpdateCheckResult> CheckForUpdatesAsync(bool isManual, CancellationToken ct)
         {
-            return CheckForUpdatesAsync(isManual, ct, (string?)null, null);
+            return CheckForUpdatesAsync(isManual, ct, null, null);
         }
 
         public async Task<UpdateCheckResult> CheckForUpdatesAsync(bool isManual, CancellationToken ct, string? clientVersionString, DateTime? clientBuildDateUtc = null)
@@ -232,8 +231,7 @@ namespace StartupMonitor.Service.Services.Update
                 string body = root.TryGetProperty("body", out var bodyProp) ? bodyProp.GetString() ?? "" : "";
                 DateTime releaseDate = root.TryGetProperty("published_at", out var pubProp) && pubProp.TryGetDateTime(out var dt) ? dt : DateTime.UtcNow;
 
-                var assetResult = FindInstallerAsset(root);
-                var (downloadUrl, fileName, sizeBytes, updatedAt) = assetResult;
+                var (downloadUrl, fileName, sizeBytes, updatedAt) = FindInstallerAsset(root);
                 DateTime remoteInstallerDate = updatedAt ?? releaseDate;
 
                 string cleanVersion = CleanVersionTag(rawTag);
@@ -250,8 +248,8 @@ namespace StartupMonitor.Service.Services.Update
                     try { clientVersion = ParseSemVer(CleanVersionTag(clientVersionString)); } catch { clientVersion = null; }
                     if (clientVersion is not null)
                     {
-                        DateTime bd = clientBuildDateUtc ?? localBuildDate;
-                        isClientUpdateAvailable = IsUpdateCandidate(remoteVersion, clientVersion, remoteInstallerDate, bd, out clientIsNewerByDate);
+                        DateTime clientBuildDate = clientBuildDateUtc ?? localBuildDate;
+                        isClientUpdateAvailable = IsUpdateCandidate(remoteVersion, clientVersion, remoteInstallerDate, clientBuildDate, out clientIsNewerByDate);
                     }
                 }
 

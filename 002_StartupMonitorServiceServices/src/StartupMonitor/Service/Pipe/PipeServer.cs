@@ -2238,13 +2238,13 @@ public class PipeServer : BackgroundService
 
                         if (payload != null)
                         {
-                            var settings = _store.Load();
-                            settings.Settings.AiAutonomousNetworkDecisionsEnabled = payload.Enabled;
+                            var config = _store.Load();
+                            config.Settings.AiAutonomousNetworkDecisionsEnabled = payload.Enabled;
                             if (!string.IsNullOrWhiteSpace(payload.Mode))
                             {
-                                settings.Settings.AiAutonomousDecisionMode = payload.Mode;
+                                config.Settings.AiAutonomousDecisionMode = payload.Mode;
                             }
-                            _store.Save(settings);
+                            _store.Save(config);
                             response.Type = "Success";
                             response.Payload = "Настройки успешно сохранены.";
                         }
@@ -2314,9 +2314,9 @@ public class PipeServer : BackgroundService
                             message.Payload ?? "{}", JsonOptions);
                         if (payload != null)
                         {
-                            var settings = _store.Load();
-                            settings.Settings.FirewallSilentPid0 = payload.Silent;
-                            _store.Save(settings);
+                            var config = _store.Load();
+                            config.Settings.FirewallSilentPid0 = payload.Silent;
+                            _store.Save(config);
                         }
                         response = new PipeMessage { Type = "Success" };
                         break;
