@@ -133,8 +133,8 @@ public sealed class NetworkTimelineChartControl : FrameworkElement
                     && double.IsFinite(point.OutboundBps)
                     && point.InboundBps >= 0d
                     && point.OutboundBps >= 0d
-                    && point.InboundBps <= 9.223372036854776E+18
-                    && point.OutboundBps <= 9.223372036854776E+18;
+                    && point.InboundBps <= long.MaxValue
+                    && point.OutboundBps <= long.MaxValue;
                 _points.Add(new ChartDataPoint(
                     point.Timestamp,
                     valid ? point.InboundBps : 0d,
@@ -210,7 +210,7 @@ public sealed class NetworkTimelineChartControl : FrameworkElement
     internal static (double Minimum, double Maximum) CalculateTrafficRange(double minimum, double maximum)
     {
         if (!double.IsFinite(minimum) || !double.IsFinite(maximum) ||
-            minimum < 0d || maximum < minimum || maximum > 9.223372036854776E+18)
+            minimum < 0d || maximum < minimum || maximum > long.MaxValue)
             return (0, 1024);
 
         if (maximum < 10)
