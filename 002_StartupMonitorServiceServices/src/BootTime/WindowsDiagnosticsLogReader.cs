@@ -197,11 +197,11 @@ public class WindowsDiagnosticsLogReader
         // IDs 104 to 106 and 110 map to Unknown.
         var category = record.Id switch
         {
-            101 => BootDegradationCategory.Service,
+            101 => BootDegradationCategory.Application,
             102 => BootDegradationCategory.Driver,
-            103 => BootDegradationCategory.Process,
-            107 or 108 => BootDegradationCategory.DiskExplorer,
-            109 => BootDegradationCategory.Desktop,
+            103 => BootDegradationCategory.Service,
+            107 or 108 => BootDegradationCategory.GroupPolicy,
+            109 => BootDegradationCategory.Device,
             _ => BootDegradationCategory.Unknown
         };
 

@@ -5,11 +5,8 @@ public enum BootDegradationCategory
 {
     Unknown = 0,
     Application = 1,
-    Process = Application,
     Driver = 2,
     Service = 3,
     GroupPolicy = 4,
     Device = 5,
-    DiskExplorer = 6,
-    Desktop = 7,
 }
