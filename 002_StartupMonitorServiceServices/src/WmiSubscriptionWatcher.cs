@@ -214,6 +214,7 @@ public class WmiSubscriptionWatcher : BackgroundService
                     // each vanished entry. A failure partway aborts the remaining entries; they
                     // are retried on the next scan.
                     _store.RemoveEntry(oldEntry.Id);
+                    Pipe.PipeServer.NotifyExternalEntriesChanged();
                     _store.AddHistory(new HistoryEntry { ChangeType = "Removed", EntryName = oldEntry.Name, EntryPath = oldEntry.FilePath, Location = oldEntry.Location.ToString(), Action = "WMI subscription deleted from root\\subscription" });
                     _notifications.Enqueue(new PipeMessage { Type = "EntryDeleted", Payload = JsonSerializer.Serialize(oldEntry) });
                     _logger.LogInformation("WMI EventSubscription удалена из системы: {Name} (Id={Id})", oldEntry.Name, oldEntry.Id);

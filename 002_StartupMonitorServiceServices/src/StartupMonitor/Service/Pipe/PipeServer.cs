@@ -2674,6 +2674,7 @@ public class PipeServer : BackgroundService
                         cfg = _store.Load();
                         EntryOperations.CleanupStaleEntries(cfg.Entries, _store, currentSnapshot, _logger, scanStartedAtUtc, _scanner.FailedLocations);
                         _store.Save(cfg);
+                        NotifyExternalEntriesChanged();
                     }
                     catch (Exception ex)
                     {
