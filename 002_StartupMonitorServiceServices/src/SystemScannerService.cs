@@ -962,11 +962,11 @@ public class SystemScannerService
 
             var taskId = st.Attribute("TaskId")?.Value ?? string.Empty;
             var app = ext.Ancestors().FirstOrDefault(e => e.Name.LocalName == "Application");
-            // The Executable attribute on StartupTask wins. Otherwise the first Executable element
-            // under the enclosing Application is used, and an empty result makes the caller fall
-            // back to the first .exe.
-            var exePath = st.Attribute("Executable")?.Value
-                         ?? app?.Descendants().FirstOrDefault(e => e.Name.LocalName == "Executable")?.Value
+            // The Executable attribute on the startup-task Extension wins. Otherwise the one on the
+            // enclosing Application is used, and an empty result makes the caller fall back to the
+            // first .exe.
+            var exePath = ext.Attribute("Executable")?.Value
+                         ?? app?.Attribute("Executable")?.Value
                          ?? string.Empty;
             var visual = app?.Descendants().FirstOrDefault(e => e.Name.LocalName == "VisualElements");
             // The display name falls back to the TaskId when VisualElements has none.
@@ -989,12 +989,13 @@ public class SystemScannerService
     public static bool TryMatch(StartupEntry dbEntry, StartupEntry scannedEntry)
     {
         // Locations must always be equal. After that, any one of three rules is enough: equal
-        // LocationDetail, equal Name plus FilePath, or the last backslash segment of the stored
-        // Name plus FilePath.
+        // LocationDetail (not for startup-folder files, whose detail is the folder they share),
+        // equal Name plus FilePath, or the last backslash segment of the stored Name plus FilePath.
         if (dbEntry.Location != scannedEntry.Location)
             return false;
 
-        if (!string.IsNullOrEmpty(dbEntry.LocationDetail) && !string.IsNullOrEmpty(scannedEntry.LocationDetail))
+        if (dbEntry.Location != EntryLocation.StartupFolder
+            && !string.IsNullOrEmpty(dbEntry.LocationDetail) && !string.IsNullOrEmpty(scannedEntry.LocationDetail))
         {
             // Both details must be non-empty. Two empty details never match by this rule.
             if (string.Equals(dbEntry.LocationDetail, scannedEntry.LocationDetail, StringComparison.OrdinalIgnoreCase))
@@ -1070,7 +1071,7 @@ public class SystemScannerService
         }
 
         // LocationDetail exact match
-        if (!string.IsNullOrEmpty(entry.LocationDetail))
+        if (entry.Location != EntryLocation.StartupFolder && !string.IsNullOrEmpty(entry.LocationDetail))
         {
             if (detailSet.Contains($"{(int)entry.Location}\0{entry.LocationDetail}"))
                 return true;

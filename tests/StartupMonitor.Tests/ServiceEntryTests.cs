@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging.Abstractions;
 using StartupMonitor.Service.Services;
 using StartupMonitor.Shared.Models;
 
@@ -176,5 +177,59 @@ public class ServiceEntryTests
 
         // Only a delayed entry can have its delay cancelled.
         Assert.Equal("Error", (await service.Send("CancelDelayedEntry", new CancelDelayedEntryPayload(entry.Id))).Type);
+    }
+    [Fact]
+    public void Stale_cleanup_drops_a_deleted_startup_folder_file_while_another_file_stays()
+    {
+        using var service = new ServiceHarness();
+        var folder = Path.Combine(service.Folder, "Startup");
+        StartupEntry FolderFile(string name)
+        {
+            // Shaped as StartupFolderWatcher and the scanner's ScanFolder shape it.
+            var entry = new StartupEntry { Name = name, FilePath = Path.Combine(folder, name), Location = EntryLocation.StartupFolder, LocationDetail = folder };
+            entry.Id = WatcherHelper.ComputeStableId(entry);
+            return entry;
+        }
+        var others = Enumerable.Range(0, 100).Select(i => new StartupEntry
+        {
+            Name = $"App{i}", FilePath = $@"C:\Appspp{i}.exe", Location = EntryLocation.Registry_Run,
+            LocationDetail = $@"HKCU\Software\Microsoft\Windows\CurrentVersion\Run\App{i}"
+        }).ToList();
+
+        // A small scan is matched entry by entry; one of over 100 entries through the cached sets.
+        foreach (var scan in new[] { new List<StartupEntry> { FolderFile("Bar.lnk") }, [FolderFile("Bar.lnk"), .. others] })
+        {
+            var stored = new List<StartupEntry> { FolderFile("Foo.lnk"), FolderFile("Bar.lnk") };
+            EntryOperations.CleanupStaleEntries(stored, service.Store, scan, NullLogger.Instance, DateTime.UtcNow, []);
+            Assert.Equal(["Bar.lnk"], stored.Select(e => e.Name));
+        }
+    }
+
+    [Fact]
+    public void Appx_startup_task_program_is_read_from_the_extension_then_from_the_application()
+    {
+        using var service = new ServiceHarness();
+        var manifest = Path.Combine(service.Folder, "AppxManifest.xml");
+        string Manifest(string extensionExecutable) => $"""
+            <Package xmlns="http://schemas.microsoft.com/appx/manifest/foundation/windows10"
+                     xmlns:desktop="http://schemas.microsoft.com/appx/manifest/desktop/windows10">
+              <Applications>
+                <Application Id="App" Executable="VFS\ProgramFilesX64\Vendor\app.exe">
+                  <VisualElements DisplayName="Vendor App" />
+                  <Extensions>
+                    <desktop:Extension Category="windows.startupTask" {extensionExecutable}>
+                      <desktop:StartupTask TaskId="VendorStartup" Enabled="true" />
+                    </desktop:Extension>
+                  </Extensions>
+                </Application>
+              </Applications>
+            </Package>
+            """;
+
+        File.WriteAllText(manifest, Manifest("""Executable="VFS\ProgramFilesX64\Vendor\tray.exe" """));
+        Assert.Equal(("VendorStartup", @"VFS\ProgramFilesX64\Vendor\tray.exe", "Vendor App"), SystemScannerService.ReadStartupTaskFromManifest(manifest));
+
+        File.WriteAllText(manifest, Manifest(""));
+        Assert.Equal(@"VFS\ProgramFilesX64\Vendor\app.exe", SystemScannerService.ReadStartupTaskFromManifest(manifest).ExePath);
     }
 }
