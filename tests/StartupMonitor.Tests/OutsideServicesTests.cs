@@ -179,15 +179,19 @@ public class OutsideServicesTests
         // With OpenTIP off, the hash scan loop looks the hashes up in the public hash database.
         await service.Send("SetKasperskyConfig", new KasperskyConfigDto { Enabled = false });
         Configure(service, s => s.HashLookupUrl = BaseUrl(app) + "/api/lookup/sha256/");
-        AddEntry(service, "Known", @"C:\Apps\known-file.dll", NsrlHash);
+        // Known is a file in a startup folder, so it can be disabled on this machine.
+        var known = AddEntry(service, "Known", Path.Combine(Directory.CreateDirectory(Path.Combine(service.Folder, "Startup")).FullName, "known-file.dll"), NsrlHash);
+        known.Location = EntryLocation.StartupFolder;
+        File.WriteAllText(known.FilePath, "");
+        service.Store.UpdateEntry(known);
         AddEntry(service, "Unknown", @"C:\Apps\other.exe", UnknownHash);
 
         // The scan works on entries loaded before it; the user disables one meanwhile.
         var loaded = service.Store.Load().Entries;
-        await service.Send("DisableEntry", "Known");
+        Assert.Equal("Success", (await service.Send("DisableEntry", "Known")).Type);
         await service.Get<HashLookupService>().ScanAllAsync(loaded);
 
-        var known = service.Store.FindEntry(e => e.Id == "Known")!;
+        known = service.Store.FindEntry(e => e.Id == "Known")!;
         var unknown = service.Store.FindEntry(e => e.Id == "Unknown")!;
         Assert.Equal(("Red", "Found", "NSRL"), (known.KasperskyZone, known.KasperskyFileStatus, known.KasperskyDetection));
         Assert.Equal(EntryStatus.Disabled, known.Status);

@@ -109,6 +109,10 @@ public class ServiceCommandTests
         Assert.Equal(("false", "true", "2.0.0"), (Text("auto_check_updates"), Text("auto_download_updates"), Text("skipped_update_version")));
         Assert.Equal("false", Text("firewall_silent_pid0"));
         Assert.Equal(("true", "BlockSession"), (Text("ai_autonomous_network_decisions_enabled"), Text("ai_autonomous_decision_mode")));
+
+        // Strict mode also takes a plain boolean.
+        Assert.Equal("Success", (await service.SendRaw("SetStrictMode", "false")).Type);
+        Assert.False(service.Store.GetSettings().StrictMode);
     }
 
     [Fact]

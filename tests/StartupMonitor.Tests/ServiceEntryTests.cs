@@ -140,7 +140,7 @@ public class ServiceEntryTests
     }
 
     [Fact]
-    public async Task Registry_entry_removal_answers_this_machines_error_and_keeps_the_entry()
+    public async Task Registry_entry_disable_enable_and_removal_answer_this_machines_error_and_keep_the_entry()
     {
         using var service = new ServiceHarness();
         var entry = new StartupEntry
@@ -151,9 +151,17 @@ public class ServiceEntryTests
         entry.Id = WatcherHelper.ComputeStableId(entry);
         service.Store.AddEntry(entry, skipBroadcast: false);
 
+        // There is no Windows registry here: a failed disable or enable leaves the status as it was.
+        Assert.Equal("Error", (await service.Send("DisableEntry", entry.Id)).Type);
+        Assert.Equal(EntryStatus.Enabled, Stored(service, entry.Id).Status);
+        entry.Status = EntryStatus.Disabled;
+        service.Store.UpdateEntry(entry);
+        Assert.Equal("Error", (await service.Send("EnableEntry", entry.Id)).Type);
+        Assert.Equal(EntryStatus.Disabled, Stored(service, entry.Id).Status);
+
         var response = await service.Send("RemoveFromSystem", entry.Id);
 
-        // There is no Windows registry here: the failure is reported, and nothing is recorded as removed.
+        // The removal's failure is reported too, and nothing is recorded as removed.
         Assert.Equal("Error", response.Type);
         Assert.False(string.IsNullOrWhiteSpace(response.Payload));
         Assert.True(service.Store.EntryExists(entry.Id));

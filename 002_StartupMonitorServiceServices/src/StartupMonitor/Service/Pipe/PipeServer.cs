@@ -463,11 +463,14 @@ public class PipeServer : BackgroundService
                         }
 
                         var (disableOk, disableError) = EntryOperations.DisableFromSystem(enToDisable);
-                        enToDisable.Status = EntryStatus.Disabled;
-                        if (!disableOk && disableError != null)
+                        if (!disableOk)
                         {
                             _logger.LogWarning("DisableFromSystem для {Type} ({Name}): {Error}", enToDisable.Location, enToDisable.Name, disableError);
+                            response.Type = "Error";
+                            response.Payload = disableError;
+                            break;
                         }
+                        enToDisable.Status = EntryStatus.Disabled;
                         _store.UpdateEntry(enToDisable);
                         NotifyExternalEntriesChanged();
                         _store.AddHistory(new HistoryEntry { ChangeType = "Disabled", EntryName = enToDisable.Name, EntryPath = enToDisable.FilePath });
@@ -486,9 +489,12 @@ public class PipeServer : BackgroundService
                         if (enToEnable.Status == EntryStatus.Disabled)
                         {
                             var (enableOk, enableError) = EntryOperations.EnableFromSystem(enToEnable);
-                            if (!enableOk && enableError != null)
+                            if (!enableOk)
                             {
                                 _logger.LogWarning("EnableFromSystem для {Type} ({Name}): {Error}", enToEnable.Location, enToEnable.Name, enableError);
+                                response.Type = "Error";
+                                response.Payload = enableError;
+                                break;
                             }
                         }
                         else if (enToEnable.Status == EntryStatus.Blocked)
@@ -763,7 +769,9 @@ public class PipeServer : BackgroundService
 
                 case "SetStrictMode":
                     {
-                        var strictPayload = JsonSerializer.Deserialize<StrictModePayload>(message.Payload, JsonOptions);
+                        StrictModePayload? strictPayload = null;
+                        try { strictPayload = JsonSerializer.Deserialize<StrictModePayload>(message.Payload, JsonOptions); }
+                        catch (JsonException) { }
                         bool strictEnabled = strictPayload is not null ? strictPayload.Enabled :
                             bool.TryParse(message.Payload, out var raw) && raw;
                         var cfg = _store.Load();
